@@ -1,0 +1,1433 @@
+using Autodesk.CoordinationModelDB.Analytics;
+using Autodesk.CoordinationModelDB.Derivatives;
+using Autodesk.CoordinationModelDB.ForgeUtils;
+using Autodesk.CoordinationModelDB.Properties;
+using Autodesk.Forge;
+using Autodesk.Forge.Client;
+using Autodesk.Forge.Model;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.DirectContext3D;
+using Autodesk.Revit.DB.ExternalService;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web;
+
+namespace Autodesk.CoordinationModelDB
+{
+  public class BIM360ExternalDataTypeServer : IExternalDataTypeServer, IExternalServer
+  {
+    private const double DOUBLE_EPS = 1.0E-09;
+
+    private static Guid _id = new Guid("4BA88162-E72E-4901-B446-1E25081AD74A");
+
+    public static Guid Id => CoordinationModelDB.BIM360ExternalDataTypeServer._id;
+
+    public static IBIM360ModelBrowserUIProxy UIProxy { get; set; }
+
+    public ILightboxProxy LightboxProxy { get; set; }
+
+    private string _title = Resources.String_ExternalDataTypeServerName;
+    private IList<ExternalDataPropertyInfo> _propertiesInfo = (IList<ExternalDataPropertyInfo>) new List<ExternalDataPropertyInfo>();
+    private bool DumpPerfInJournal = Autodesk.Revit.ApplicationServices.Application.IsDebugModeSet("Lightbox_InternalUtilities");
+    private bool DumpParamsInFile = Autodesk.Revit.ApplicationServices.Application.IsDebugModeSet("Lightbox_InternalUtilities");
+    private Dictionary<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData> _loadedDrawings = new Dictionary<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>();
+    private CoordinationModelDB.BIM360ExternalDataTypeServer.NWCDrawingsDataCache _drawingsDataCache = new CoordinationModelDB.BIM360ExternalDataTypeServer.NWCDrawingsDataCache();
+    private List<NavisworksDrawing.NavisworksDrawing> _drw2BeDestroyed = new List<NavisworksDrawing.NavisworksDrawing>();
+    private readonly object _NWCDwgCreateLock = new object();
+
+    private CacheData GetOrSetupNWCDrawing(ExternalDataType data, bool bSetup = true)
+    {
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = (CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData) null;
+      this._loadedDrawings.TryGetValue(data.DataSource, out cacheData);
+      if (bSetup)
+      {
+        if (cacheData == null)
+        {
+          cacheData = new CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData();
+          cacheData.extDataTypeId = data.Id != Guid.Empty ? data.Id : Guid.NewGuid();
+          cacheData.DataSource = data.DataSource;
+          this._loadedDrawings.Add(data.DataSource, cacheData);
+        }
+        if (cacheData.drawing == null && cacheData.DrawingStatus == CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.NotSet)
+        {
+          NavisworksDrawing.NavisworksDrawing drawing = this._drawingsDataCache.GetData(data.DataSource);
+          if (drawing == null)
+            cacheData.DrawingStatus = this.CreateNWCDrawingData(data.DataSource, out cacheData.drawing);
+          else
+            cacheData.drawing = drawing;
+        }
+      }
+      return cacheData;
+    }
+
+    private bool isNWCDrawingLoaded(ExternalDataType data, out bool isInCache)
+    {
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      isInCache = orSetupNwcDrawing != null;
+      return isInCache && orSetupNwcDrawing.drawing != null;
+    }
+
+    public static BIM360ExternalDataTypeServer GetBIM360ExternalDataTypeServer()
+    {
+      MultiServerService service = ExternalServiceRegistry.GetService(ExternalServices.BuiltInExternalServices.ExternalDataTypeService) as MultiServerService;
+      if (service != null)
+      {
+        _ = CoordinationModelDB.BIM360ExternalDataTypeServer.Id;
+        if (service.GetServer(CoordinationModelDB.BIM360ExternalDataTypeServer.Id) is CoordinationModelDB.BIM360ExternalDataTypeServer)
+          return service.GetServer(CoordinationModelDB.BIM360ExternalDataTypeServer.Id) as CoordinationModelDB.BIM360ExternalDataTypeServer;
+      }
+      return (CoordinationModelDB.BIM360ExternalDataTypeServer) null;
+    }
+
+    public BIM360ExternalDataTypeServer()
+    {
+      this._propertiesInfo.Add(new ExternalDataPropertyInfo()
+      {
+        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ModelName.ToString(),
+        DisplayName = Resources.String_ExternalDataModelNameColumnHeader
+      });
+      this._propertiesInfo.Add(new ExternalDataPropertyInfo()
+      {
+        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Status.ToString(),
+        DisplayName = Resources.String_ExternalDataStatusColumnHeader
+      });
+      this._propertiesInfo.Add(new ExternalDataPropertyInfo()
+      {
+        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Path.ToString(),
+        DisplayName = Resources.String_ExternalDataPathColumnHeader
+      });
+      this._propertiesInfo.Add(new ExternalDataPropertyInfo()
+      {
+        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.PathType.ToString(),
+        DisplayName = Resources.String_ExternalDataPathTypeColumnHeader
+      });
+      this._propertiesInfo.Add(new ExternalDataPropertyInfo()
+      {
+        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Size.ToString(),
+        DisplayName = Resources.String_ExternalDataSizeColumnHeader
+      });
+      this._propertiesInfo.Add(new ExternalDataPropertyInfo()
+      {
+        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Count.ToString(),
+        DisplayName = Resources.String_ExternalDataCountColumnHeader
+      });
+      this._propertiesInfo.Add(new ExternalDataPropertyInfo()
+      {
+        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.DisplayVersion.ToString(),
+        DisplayName = Resources.String_ExternalDataVersionColumnHeader
+      });
+    }
+
+    public string GetTopicId() => "ID_COORDINATION_MODEL";
+
+    public ExternalDataType GetNewExternalDataType(Autodesk.Revit.DB.Document doc, bool isLocal, ExternalDataType curData)
+    {
+      ExternalDataType externalDataType = (ExternalDataType) null;
+      if (CoordinationModelDB.BIM360ExternalDataTypeServer.UIProxy != null)
+        externalDataType = CoordinationModelDB.BIM360ExternalDataTypeServer.UIProxy.GetNewExternalDataType(doc, CoordinationModelDB.BIM360ExternalDataTypeServer.Id, isLocal, curData);
+      if (externalDataType != null)
+      {
+        CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = (CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData) null;
+        this._loadedDrawings.TryGetValue(externalDataType.DataSource, out cacheData);
+        if (cacheData == null)
+        {
+          this._loadedDrawings.Add(externalDataType.DataSource, new CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData()
+          {
+            extDataTypeId = externalDataType.Id,
+            drawing = (NavisworksDrawing.NavisworksDrawing) null,
+            DataSource = externalDataType.DataSource
+          });
+        }
+        else
+        {
+          externalDataType.Id = cacheData.extDataTypeId;
+        }
+      }
+      return externalDataType ?? new ExternalDataType(Guid.Empty, Guid.Empty, (IDictionary<string, string>) new Dictionary<string, string>());
+    }
+
+    private void RemoveDataFromCache(Autodesk.Revit.DB.Document doc, ExternalDataType data)
+    {
+      if (data == null || data.DataSource == null)
+        return;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = (CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData) null;
+      this._loadedDrawings.TryGetValue(data.DataSource, out cacheData);
+      if (cacheData != null && cacheData.drawing != null)
+      {
+        try
+        {
+          this._drw2BeDestroyed.Add(cacheData.drawing);
+          cacheData.drawing.Close();
+        }
+        catch (Exception ex)
+        {
+          Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(ex.Message, "Jane Roe", "15-Jun-2022");
+        }
+        cacheData.drawing = (NavisworksDrawing.NavisworksDrawing) null;
+      }
+      this._loadedDrawings.Remove(data.DataSource);
+      this._drawingsDataCache.RemoveData(data.DataSource);
+      if (!PathUtilities.IsPathRooted(data.DataSource))
+        return;
+      CoordinationModelDB.FileCache fileCache = CoordinationModelDBApplication.GetFileCache();
+      if (fileCache == null)
+        return;
+      fileCache.DeleteCopy(data.DataSource);
+    }
+
+    public void DataRemoved(Autodesk.Revit.DB.Document doc, ExternalDataType data) => this.RemoveDataFromCache(doc, data);
+
+    private CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus CreateNWCDrawingData(
+      string dataSource,
+      out NavisworksDrawing.NavisworksDrawing drawing)
+    {
+      CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus dcs = CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Success;
+      NavisworksDrawing.NavisworksDrawing navisworksDrawing = (NavisworksDrawing.NavisworksDrawing) null;
+      string str = dataSource;
+      try
+      {
+        Stopwatch stopwatch = Stopwatch.StartNew();
+        lock (this._NWCDwgCreateLock)
+        {
+          if (PathUtilities.IsPathRooted(str))
+          {
+            CoordinationModelDB.FileCache fileCache = CoordinationModelDBApplication.GetFileCache();
+            if (fileCache != null)
+              str = fileCache.ProvideNewCopy(dataSource);
+          }
+          if (!string.IsNullOrWhiteSpace(str))
+          {
+            navisworksDrawing = NavisworksDrawing.NavisworksDrawing.Create(str);
+            dcs = navisworksDrawing != null ? CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Success : CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Error;
+          }
+          else
+            dcs = CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.NotFound;
+        }
+        stopwatch.Stop();
+        Guid edtId = Guid.Empty;
+        CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData;
+        if (this._loadedDrawings.TryGetValue(dataSource, out cacheData))
+          edtId = cacheData.extDataTypeId;
+        this.InstrumentNWCDrawingCreation(edtId, dataSource, dcs, stopwatch.ElapsedMilliseconds);
+        CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to add {0} : {1} seconds.", (object) dataSource, (object) (stopwatch.ElapsedMilliseconds / 1000L)));
+      }
+      catch (Exception ex)
+      {
+        string message = "Exception during svf access: \n" + ex.Message;
+        Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(message, "John Doe", "2021/07/22");
+      }
+      drawing = navisworksDrawing;
+      return dcs;
+    }
+
+    internal void InstrumentNWCDrawingCreation(
+      Guid edtId,
+      string dataSource,
+      CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus dcs,
+      long elapsedMilliseconds)
+    {
+      Dictionary<string, string> dictionary = new Dictionary<string, string>();
+      dictionary[ADPUtils.GetCoordinationModalAttributeName("DataSource")] = dataSource;
+      dictionary[ADPUtils.GetCoordinationModalAttributeName("Status")] = dcs.ToString();
+      dictionary[ADPUtils.GetCoordinationModalAttributeName("Guid")] = edtId.ToString();
+      dictionary[ADPUtils.GetCoordinationModalAttributeName("ElapsedTime_createNWCDrawing")] = string.Format("{0} seconds.", (object) (elapsedMilliseconds / 1000L));
+      CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeDrawingCreated", dictionary, true);
+    }
+
+    public void Draw(
+      Autodesk.Revit.DB.Document doc,
+      Autodesk.Revit.DB.View view,
+      DisplayStyle displayStyle,
+      ExternalDataType data,
+      ElementId instanceId)
+    {
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = this.GetOrSetupNWCDrawing(data);
+      if (cacheData == null || cacheData.drawing == null)
+        return;
+      Dictionary<ulong, Autodesk.Revit.DB.Color> nodeIdsToColors = (Dictionary<ulong, Autodesk.Revit.DB.Color>) null;
+      if (RvtDocumentState.GetState(doc) != null && !RvtDocumentState.GetState(doc).DocSaving && !RvtDocumentState.GetState(doc).DocSynchronizingWithCentral && view != null)
+      {
+        if (cacheData.EDIDocViewObjectColorInfo == null)
+          cacheData.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+        if (!cacheData.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+          instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
+        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+        if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
+          instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
+        if (instanceViewDrawingInfo2 != null)
+        {
+          nodeIdsToColors = new Dictionary<ulong, Autodesk.Revit.DB.Color>((IDictionary<ulong, Autodesk.Revit.DB.Color>) instanceViewDrawingInfo2.GetObjectsColoringForDraw(view.Id));
+          instanceViewDrawingInfo2.AddDrawInfo(view.Id, new DrawInfo()
+          {
+            camera = new Autodesk.Revit.DB.DirectContext3D.Camera(DrawContext.GetCamera()),
+            clipRect = new Autodesk.Revit.DB.Rectangle(DrawContext.GetClipRectangle()),
+            clipPlanes = new List<ClipPlane>((IEnumerable<ClipPlane>) DrawContext.GetClipPlanes())
+          });
+          instanceViewDrawingInfo1[instanceId] = instanceViewDrawingInfo2;
+          cacheData.EDIDocViewObjectColorInfo[doc] = instanceViewDrawingInfo1;
+        }
+      }
+      try
+      {
+        Stopwatch stopwatch = (Stopwatch) null;
+        if (this.DumpPerfInJournal)
+          stopwatch = Stopwatch.StartNew();
+        cacheData.drawing.RenderScene(displayStyle, nodeIdsToColors);
+        if (stopwatch != null)
+        {
+          stopwatch.Stop();
+          CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to render objects for {0} : {1} seconds.", (object) cacheData.DataSource, (object) (stopwatch.ElapsedMilliseconds / 1000L)));
+        }
+      }
+      catch (Exception ex)
+      {
+        string message = "BIM360ExternalDataTypeServer Draw exception: \n" + ex.Message;
+        Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(message, "John Doe", "2021/07/22");
+      }
+    }
+
+    public Autodesk.Revit.DB.Outline GetOutline(
+      Autodesk.Revit.DB.Document doc,
+      Autodesk.Revit.DB.View view,
+      ExternalDataType data)
+    {
+      Autodesk.Revit.DB.Outline outline = (Autodesk.Revit.DB.Outline) null;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data);
+      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+        outline = orSetupNwcDrawing.drawing.GetBoundingBox();
+      if (outline == null)
+      {
+        XYZ mxyz = new XYZ(1E+20, 1E+20, 1E+20);
+        outline = new Autodesk.Revit.DB.Outline(mxyz, -mxyz);
+      }
+      return outline;
+    }
+
+    public string GetName() => this._title;
+
+    public IList<ExternalDataPropertyInfo> GetTypePropertiesNames() => this._propertiesInfo;
+
+    /// <summary>
+    /// This method is synchoronous by forced to be synchronous because of the
+    /// 'internal' external service API.
+    /// </summary>
+    public ExternalDataType GetLatestVersion(ElementId handleTypeId, ExternalDataType currData)
+    {
+      async Task<ExternalDataType> Runner()
+      {
+        // HACK: force an async block to avoid deadlock
+        var latest = await GetLatestVersionAsync(currData);
+        return latest;
+      }
+      var task = Task.Run(Runner);
+      var result = task.Result;
+      return result;
+    }
+
+    public bool UpdateToLatestVersion(
+      Autodesk.Revit.DB.Document doc,
+      ElementId handleTypeId,
+      ExternalDataType data)
+    {
+      bool flag = false;
+      ExternalDataType latestVersion = this.GetLatestVersion(handleTypeId, data);
+      if (latestVersion != null)
+      {
+        flag = true;
+        bool result = ExternalDataTypeManager.EndUpdateLinkToLatestVersion(doc, handleTypeId, latestVersion);
+        if (result)
+        {
+          if (this.LightboxProxy != null)
+            this.LightboxProxy.CheckForChangesAndCommit(doc, handleTypeId, latestVersion);
+          Dictionary<string, string> attributesFromExternalDataType = ADPUtils.ExtractAttributesFromExternalDataType(latestVersion, doc);
+          CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeUpdatedToLatestExternalData", attributesFromExternalDataType, new bool?(false));
+        }
+      }
+      return flag;
+    }
+
+    public void RequestUpdateToLatestVersion(
+      Autodesk.Revit.DB.Document doc,
+      ElementId handleTypeId,
+      ExternalDataType data)
+    {
+      async Task Runner()
+      {
+        // HACK: force an async block to avoid deadlock
+        await ReloadLatestVersionAndCheckForChangesAsync(data, doc, handleTypeId);
+      }
+      var _ = Task.Run(Runner);
+    }
+
+    private async Task ReloadLatestVersionAndCheckForChangesAsync(
+      ExternalDataType currData,
+      Autodesk.Revit.DB.Document doc,
+      ElementId handleTypeId)
+    {
+      ExternalDataType newData = await this.GetLatestVersionAsync(currData);
+      if (newData == null)
+      {
+        newData = currData;
+      }
+      else
+      {
+        NavisworksDrawing.NavisworksDrawing oldDrawing = this._drawingsDataCache.GetData(newData.DataSource);
+        if (oldDrawing == null)
+          this.CreateNWCDrawingData(newData.DataSource, out oldDrawing);
+        if (oldDrawing != null)
+          this._drawingsDataCache.AddData(newData.DataSource, oldDrawing);
+      }
+      if (this.LightboxProxy != null)
+        await this.LightboxProxy.CheckForChangesAsync(doc, handleTypeId, newData);
+      else
+        Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn("Lightbox proxy is missing. Reload latest graphics will fail !", "John Doe", "2021/08/12");
+    }
+
+    private async Task<ExternalDataType> GetLatestVersionAsync(ExternalDataType currData)
+    {
+      ExternalDataType newerData = (ExternalDataType) null;
+      IDictionary<string, string> currProps = currData.GetPropertiesInformation();
+      if (currProps != null)
+      {
+        string strProject;
+        currProps.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ProjectId.ToString(), out strProject);
+        string strItem;
+        currProps.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ItemId.ToString(), out strItem);
+        if (!string.IsNullOrWhiteSpace(strProject) && !string.IsNullOrWhiteSpace(strItem))
+        {
+          try
+          {
+            IItemsApi itemsApi = ClientServicesProxy.GetClient<IItemsApi>();
+            if (itemsApi != null)
+            {
+              var versionsDyn = await itemsApi.GetItemVersionsAsyncWithHttpInfo(strProject, strItem, (List<string>) null, (List<string>) null, (List<string>) null, (List<int?>) null, new int?(), new int?());
+              newerData = await this.CheckVersionsForNewerData(versionsDyn, currData);
+            }
+            else
+              Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn("Cannot accesss Derivatives Items API !", "John Doe", "2021/07/22");
+          }
+          catch (Exception ex)
+          {
+            string message = "BIM360ExternalDataTypeServer exception on GetLatestVersion: \n" + ex.Message;
+            Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(message, "John Doe", "2021/07/22");
+          }
+        }
+      }
+      return newerData;
+    }
+
+    private async Task<ExternalDataType> CheckVersionsForNewerData(
+      ApiResponse<dynamic> versionsDyn,
+      ExternalDataType currData)
+    {
+      ExternalDataType ret = (ExternalDataType) null;
+      if (versionsDyn != null && versionsDyn.Data != null && currData != null)
+      {
+        DynamicJsonResponse dynamicJsonResponse = (DynamicJsonResponse) versionsDyn.Data;
+        IDictionary<string, string> currData1 = currData.GetPropertiesInformation();
+        Versions versions = dynamicJsonResponse.ToObject<Versions>();
+        if (versions != null && currData1 != null)
+        {
+          List<Autodesk.Forge.Model.Version> data = versions.Data;
+          string str1;
+          currData1.TryGetValue("ViewName", out str1);
+          string str2;
+          currData1.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Version.ToString(), out str2);
+          string strDisplayVersion;
+          currData1.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.DisplayVersion.ToString(), out strDisplayVersion);
+          if (!string.IsNullOrWhiteSpace(str1) && !string.IsNullOrWhiteSpace(str2))
+          {
+            int nCurrVersion = 0;
+            int.TryParse(str2, out nCurrVersion);
+            foreach (Autodesk.Forge.Model.Version version in data)
+            {
+              int? versionNumber = version.Attributes.VersionNumber;
+              dynamic obj = JsonConvert.DeserializeObject(((object) version.Attributes.Extension.Data).ToString());
+              int? nThisVersion = versionNumber;
+              
+              int? nThisDisplayVersion = obj.revisionDisplayLabel;
+              if (string.IsNullOrEmpty(strDisplayVersion) || nThisVersion.HasValue && nThisVersion.GetValueOrDefault() > nCurrVersion)
+              {
+                string strBase64VersionId = version.Relationships?.Derivatives?.Data?.Id;
+
+                if (!string.IsNullOrWhiteSpace(strBase64VersionId))
+                  {
+                    IDerivativesApi derivativesApi = ClientServicesProxy.GetClient<IDerivativesApi>();
+                    if (derivativesApi != null)
+                    {
+                      var manifestDyn = await derivativesApi.GetManifestAsyncWithHttpInfo(strBase64VersionId);
+                      if (manifestDyn != null)
+                      {
+                        Derivatives.Manifest manifest = new Derivatives.Manifest(manifestDyn.Data);
+                        List<DerivativeResourceInfo> relevantInfo = DerivativeManifestsUtils.FindRelevantResources(manifest);
+                        if (relevantInfo != null && relevantInfo.Any<DerivativeResourceInfo>())
+                        {
+                          string fileName = Path.GetFileName(currData.DataSource);
+                          fileName = HttpUtility.UrlDecode(fileName);
+                          foreach (DerivativeResourceInfo derivativeResourceInfo in relevantInfo)
+                          {
+                            string extension = Path.GetExtension(derivativeResourceInfo.LocalFileName);
+                            string stringToCompare = Path.GetFileName(derivativeResourceInfo.LocalFileName);
+                            if (string.Compare(extension, ".svf", true) == 0 && string.Compare(stringToCompare, fileName, true) == 0)
+                            {
+                              Dictionary<string, string> currData1Updated = new Dictionary<string, string>((IDictionary<string, string>) currData1);
+                              currData1Updated[CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Version.ToString()] = nThisVersion.ToString();
+                              currData1Updated[CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.DisplayVersion.ToString()] = nThisDisplayVersion.HasValue ? nThisDisplayVersion.ToString() : nThisVersion.ToString();
+                              currData1Updated[CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.VersionUrn.ToString()] = version.Id;
+                              ret = new ExternalDataType(currData.Id, currData.ServerId, (IDictionary<string, string>) currData1Updated);
+                              ret.DisplayName = currData.DisplayName;
+                              ret.DataSource = ForgeAddresses.ModelDerivativeBasePath?.ToString() + strBase64VersionId + "/manifest/" + derivativeResourceInfo.Urn;
+                              break;
+                            }
+                          }
+                        }
+                      }
+                    }
+                    else
+                    {
+                      Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn("Cannot accesss Derivatives API !", "John Doe", "2021/07/22");
+                    }
+                  }
+              }
+              if (ret != null)
+                break;
+            }
+          }
+        }
+      }
+      return ret;
+    }
+
+    public ExternalDataTypeStatus GetStatus(
+      Autodesk.Revit.DB.Document doc,
+      ElementId handleTypeId,
+      ExternalDataType edt)
+    {
+      bool flag = CoordinationModelDB.BIM360ExternalDataTypeServer.IsLinkLoaded(doc, handleTypeId);
+      ExternalDataTypeStatus externalDataTypeStatus = !flag ? ExternalDataTypeStatus.Unloaded : ExternalDataTypeStatus.Valid;
+      if (flag)
+      {
+        CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(edt, false);
+        if (orSetupNwcDrawing != null)
+        {
+          switch (orSetupNwcDrawing.DrawingStatus)
+          {
+            case CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.NotFound:
+              externalDataTypeStatus = ExternalDataTypeStatus.NotFound;
+              break;
+            case CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Error:
+              externalDataTypeStatus = ExternalDataTypeStatus.Invalid;
+              break;
+          }
+        }
+      }
+      return externalDataTypeStatus;
+    }
+
+    public static bool IsLinkLoaded(Autodesk.Revit.DB.Document doc, ElementId handleTypeId)
+    {
+      bool flag = false;
+      if (ElementId.InvalidElementId != handleTypeId)
+      {
+        Element element = doc.GetElement(handleTypeId);
+        if (element != null)
+          flag = element.get_Parameter(BuiltInParameter.RVT_LINK_IS_LOADED).AsInteger() > 0;
+      }
+      return flag;
+    }
+
+    public Guid GetServerId() => CoordinationModelDB.BIM360ExternalDataTypeServer.Id;
+
+    public ExternalServiceId GetServiceId() => ExternalServices.BuiltInExternalServices.ExternalDataTypeService;
+
+    public string GetVendorId() => "Autodesk";
+
+    public string GetDescription() => "Cloud models views links provider";
+
+    public IList<int> PickPoint(
+      Autodesk.Revit.DB.Document doc,
+      Autodesk.Revit.DB.View view,
+      ExternalDataType data,
+      ElementId instanceId,
+      int xCoord,
+      int yCoord,
+      double pickEps)
+    {
+      return this.Pick(doc, view, data, instanceId, xCoord, yCoord, xCoord, yCoord, pickEps);
+    }
+
+    public IList<int> PickBox(
+      Autodesk.Revit.DB.Document doc,
+      Autodesk.Revit.DB.View view,
+      ExternalDataType data,
+      ElementId instanceId,
+      int xCoordMin,
+      int yCoordMin,
+      int xCoordMax,
+      int yCoordMax)
+    {
+      return this.Pick(doc, view, data, instanceId, xCoordMin, yCoordMin, xCoordMax, yCoordMax, 0.0);
+    }
+
+    private IList<int> Pick(
+      Autodesk.Revit.DB.Document doc,
+      Autodesk.Revit.DB.View view,
+      ExternalDataType data,
+      ElementId instanceId,
+      int xCoordMin,
+      int yCoordMin,
+      int xCoordMax,
+      int yCoordMax,
+      double pickEps)
+    {
+      List<int> intList = new List<int>();
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+      {
+        double num = Math.Max(pickEps * 0.0001, 1E-09);
+        DrawInfo drawInfo = orSetupNwcDrawing.GetDrawInfo(doc, view, instanceId);
+        if (drawInfo != null)
+        {
+          foreach (ulong lmvId in orSetupNwcDrawing.drawing.Pick(drawInfo.camera, drawInfo.clipRect, (IList<ClipPlane>) drawInfo.clipPlanes, xCoordMin, yCoordMin, xCoordMax, yCoordMax, num))
+          {
+            int orAddIdMapping = orSetupNwcDrawing.getOrAddIdMapping(lmvId);
+            if (orAddIdMapping >= 0)
+              intList.Add(orAddIdMapping);
+          }
+        }
+      }
+      return (IList<int>) intList;
+    }
+
+    public bool OverrideGraphicsColor(
+      Autodesk.Revit.DB.Document doc,
+      Autodesk.Revit.DB.View view,
+      ExternalDataType data,
+      ElementId instanceId,
+      IList<int> objectKeyIds,
+      Autodesk.Revit.DB.Color color)
+    {
+      bool flag = false;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
+        return flag;
+      if (objectKeyIds == null || objectKeyIds.Count < 1 || color == null)
+        return flag;
+      if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
+        orSetupNwcDrawing.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
+      Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+      if (!orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+        instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
+      ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+      if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
+        instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
+      Dictionary<ulong, Autodesk.Revit.DB.Color> nodeIdsToColors = new Dictionary<ulong, Autodesk.Revit.DB.Color>();
+      foreach (int objectKeyId in (IEnumerable<int>) objectKeyIds)
+      {
+        ulong lmvId;
+        if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
+          nodeIdsToColors[lmvId] = color;
+      }
+      flag = instanceViewDrawingInfo2.AddObjectColors(view != null ? view.Id : ElementId.InvalidElementId, nodeIdsToColors);
+      instanceViewDrawingInfo1[instanceId] = instanceViewDrawingInfo2;
+      orSetupNwcDrawing.EDIDocViewObjectColorInfo[doc] = instanceViewDrawingInfo1;
+      if (flag)
+        orSetupNwcDrawing.drawing.RegisterMaterialColor(color);
+      return flag;
+    }
+
+    public bool ResetGraphicsColorOverride(
+      Autodesk.Revit.DB.Document doc,
+      Autodesk.Revit.DB.View view,
+      ExternalDataType data,
+      ElementId instanceId,
+      IList<int> objectKeyIds)
+    {
+      bool flag = false;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
+        return flag;
+      if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
+        return flag;
+      Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+      if (orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+      {
+        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+        if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
+        {
+          List<ulong> list;
+          if (objectKeyIds != null && objectKeyIds.Count > 0)
+          {
+            list = new List<ulong>();
+            foreach (int objectKeyId in (IEnumerable<int>) objectKeyIds)
+            {
+              ulong lmvId;
+              if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
+                list.Add(lmvId);
+            }
+          }
+          else
+            list = (List<ulong>) null;
+          flag = instanceViewDrawingInfo2.RemoveObjectColors((view != null ? view.Id : (ElementId) null) ?? (ElementId) null, list);
+        }
+      }
+      return flag;
+    }
+
+    public bool Selected(
+      bool selected,
+      Autodesk.Revit.DB.Document doc,
+      ExternalDataType data,
+      ElementId instanceId,
+      IList<int> objectKeyIds)
+    {
+      bool flag = false;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
+        return flag;
+      if (selected)
+      {
+        if (objectKeyIds == null || objectKeyIds.Count < 1)
+          return flag;
+        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
+          orSetupNwcDrawing.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+        if (!orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+          instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
+        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+        if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
+          instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
+        HashSet<ulong> longSet = new HashSet<ulong>();
+        foreach (int objectKeyId in (IEnumerable<int>) objectKeyIds)
+        {
+          ulong lmvId;
+          if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
+            longSet.Add(lmvId);
+        }
+        flag = instanceViewDrawingInfo2.AddSelectedObjects((IEnumerable<ulong>) longSet);
+        instanceViewDrawingInfo1[instanceId] = instanceViewDrawingInfo2;
+        orSetupNwcDrawing.EDIDocViewObjectColorInfo[doc] = instanceViewDrawingInfo1;
+        if (flag)
+          orSetupNwcDrawing.drawing.RegisterMaterialColor(ColorOptions.GetColorOptions().SelectionColor);
+      }
+      else
+      {
+        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
+          return flag;
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+        {
+          ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+          if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
+          {
+            HashSet<ulong> longSet;
+            if (objectKeyIds != null && objectKeyIds.Count > 0)
+            {
+              longSet = new HashSet<ulong>();
+              foreach (int objectKeyId in (IEnumerable<int>) objectKeyIds)
+              {
+                ulong lmvId;
+                if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
+                  longSet.Add(lmvId);
+              }
+            }
+            else
+              longSet = (HashSet<ulong>) null;
+            flag = instanceViewDrawingInfo2.RemoveSelectedObjects((IEnumerable<ulong>) longSet);
+          }
+        }
+      }
+      return flag;
+    }
+
+    public bool Preselected(
+      bool preselected,
+      Autodesk.Revit.DB.Document doc,
+      Autodesk.Revit.DB.View view,
+      ExternalDataType data,
+      ElementId instanceId,
+      int objectKeyId)
+    {
+      bool flag = false;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null || view == null || ElementId.InvalidElementId == view.Id)
+        return flag;
+      if (preselected)
+      {
+        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
+          orSetupNwcDrawing.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+        if (!orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+          instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
+        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+        if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
+          instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
+        ulong lmvId1 = orSetupNwcDrawing.getLmvId(objectKeyId);
+        if (lmvId1 > 0UL)
+          flag = instanceViewDrawingInfo2.AddPreselectedObject(view.Id, lmvId1);
+        instanceViewDrawingInfo1[instanceId] = instanceViewDrawingInfo2;
+        orSetupNwcDrawing.EDIDocViewObjectColorInfo[doc] = instanceViewDrawingInfo1;
+        if (flag)
+          orSetupNwcDrawing.drawing.RegisterMaterialColor(ColorOptions.GetColorOptions().PreselectionColor);
+      }
+      else
+      {
+        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
+          return flag;
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+        {
+          ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+          if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
+          {
+            ulong lmvId = orSetupNwcDrawing.getLmvId(objectKeyId);
+            if (lmvId > 0UL)
+              flag = instanceViewDrawingInfo2.RemovePreselectedObject(view.Id, lmvId);
+          }
+        }
+      }
+      return flag;
+    }
+
+    public IList<ExternalDataPropertyInfo> GetAllParameters(ExternalDataType data)
+    {
+      IList<ExternalDataPropertyInfo> collectedParams = (IList<ExternalDataPropertyInfo>) new List<ExternalDataPropertyInfo>();
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data);
+      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+      {
+        Stopwatch stopwatch = (Stopwatch) null;
+        if (this.DumpPerfInJournal)
+          stopwatch = Stopwatch.StartNew();
+        NavisworksDrawing.NavisworksDrawing drawing = orSetupNwcDrawing.drawing;
+        string str1 = "en-us";
+        string str2 = Resources.String_NameCategoryTitle;
+        ref IList<ExternalDataPropertyInfo> local = ref collectedParams;
+        drawing.GetAllParametersInfo(str1, str2, out local);
+        if (stopwatch != null)
+        {
+          stopwatch.Stop();
+          CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to get {0} parameters information : {1} seconds.", (object) collectedParams?.Count<ExternalDataPropertyInfo>(), (object) (stopwatch.ElapsedMilliseconds / 1000L)));
+        }
+        if (this.DumpParamsInFile)
+        {
+          IDictionary<string, string> propertiesInformation = data.GetPropertiesInformation();
+          string strItemId;
+          propertiesInformation.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ItemId.ToString(), out strItemId);
+          string hexStr = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(strItemId)));
+          string str3 = string.Format("params_{0}.txt", (object) hexStr);
+          using (StreamWriter streamWriter = new StreamWriter(str3))
+          {
+            foreach (ExternalDataPropertyInfo collectedParam in (IEnumerable<ExternalDataPropertyInfo>) collectedParams)
+              streamWriter.WriteLine(string.Format("[{0}]_[{1}]_[{2}]_[{3}]", (object) collectedParam.CategoryName, (object) collectedParam.KeyName, (object) collectedParam.CategoryDisplayName, (object) collectedParam.DisplayName));
+          }
+        }
+      }
+      return collectedParams;
+    }
+
+    public IList<ExternalDataPropertyInfo> GetObjectParameters(ExternalDataType data, int objectKey)
+    {
+      IList<ExternalDataPropertyInfo> collectedParams = (IList<ExternalDataPropertyInfo>) new List<ExternalDataPropertyInfo>();
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+      {
+        ulong lmvId = orSetupNwcDrawing.getLmvId(objectKey);
+        orSetupNwcDrawing.drawing.GetObjectParametersInfo("en-us", lmvId, Resources.String_NameCategoryTitle, ref collectedParams);
+      }
+      return collectedParams;
+    }
+
+    public string GetParameterValue(
+      ExternalDataType data,
+      int objectKey,
+      string paramCategory,
+      string paramInternalName)
+    {
+      string paramVal = string.Empty;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+      {
+        ulong lmvId = orSetupNwcDrawing.getLmvId(objectKey);
+        paramVal = orSetupNwcDrawing.drawing.GetObjectParameterValue(lmvId, paramCategory, paramInternalName);
+      }
+      return paramVal;
+    }
+
+    public string GetExternalObjectId(ExternalDataType data, int objectKey)
+    {
+      string externalObjectId = string.Empty;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+        externalObjectId = orSetupNwcDrawing.getLmvId(objectKey).ToString();
+      return externalObjectId;
+    }
+
+    public string GetExternalObjectOriginalId(ExternalDataType data, int objectKey)
+    {
+      string objectOriginalId = string.Empty;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+      {
+        ulong lmvId = orSetupNwcDrawing.getLmvId(objectKey);
+        objectOriginalId = orSetupNwcDrawing.drawing.GetObjectExternalId(lmvId);
+      }
+      return objectOriginalId;
+    }
+
+    public int GetObjectKey(ExternalDataType data, string originalExternalId)
+    {
+      int objectKey = -1;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData drawingData = this.GetOrSetupNWCDrawing(data, false);
+      if (drawingData != null)
+      {
+        objectKey = drawingData.getObjectKey(originalExternalId);
+        if (objectKey == -1)
+        {
+          this.UpdateExternalIdsMapping(data, (IList<string>) new List<string>()
+          {
+            originalExternalId
+          });
+          objectKey = drawingData.getObjectKey(originalExternalId);
+        }
+      }
+      return objectKey;
+    }
+
+    public void UpdateExternalIdsMapping(ExternalDataType data, IList<string> externalObjectIds)
+    {
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData drawingData = this.GetOrSetupNWCDrawing(data);
+      if (drawingData == null)
+        return;
+      IList<string> list = (IList<string>) externalObjectIds.Where<string>((Func<string, bool>) (x => drawingData.getObjectKey(x) == -1)).ToList<string>();
+      if (list.Count <= 0)
+        return;
+      Stopwatch stopwatch = Stopwatch.StartNew();
+      IDictionary<string, ulong> idMapping = (IDictionary<string, ulong>) new Dictionary<string, ulong>();
+      drawingData.drawing.GetExternalIdsMapping((IList<string>) list.ToList<string>(), out idMapping);
+      foreach (KeyValuePair<string, ulong> keyValuePair in (IEnumerable<KeyValuePair<string, ulong>>) idMapping)
+        drawingData.getOrAddIdMapping(keyValuePair.Value, keyValuePair.Key);
+      stopwatch.Stop();
+      CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to build id mapping for {0} : {1} seconds.", (object) list?.Count, (object) (stopwatch.ElapsedMilliseconds / 1000L)));
+    }
+
+    public void DataUnloaded(
+      Autodesk.Revit.DB.Document doc,
+      ElementId handleTypeId,
+      ExternalDataType data)
+    {
+    }
+
+    public void DataReloaded(
+      Autodesk.Revit.DB.Document doc,
+      ElementId handleTypeId,
+      ExternalDataType curData,
+      ExternalDataType newData)
+    {
+      bool flag1 = curData.DataSource == newData.DataSource;
+      this.RemoveDataFromCache(doc, curData);
+      bool flag2 = true;
+      if (flag1 && this.UpdateToLatestVersion(doc, handleTypeId, curData))
+        flag2 = false;
+      if (!flag2)
+        return;
+      this.GetOrSetupNWCDrawing(newData);
+    }
+
+    public void UpdateOnDocumentOpened(Autodesk.Revit.DB.Document doc)
+    {
+      IDictionary<ElementId, ExternalDataType> dataTypeInstances = ExternalDataTypeManager.GetExternalDataTypes(doc, CoordinationModelDB.BIM360ExternalDataTypeServer.Id);
+      foreach (KeyValuePair<ElementId, ExternalDataType> keyValuePair in (IEnumerable<KeyValuePair<ElementId, ExternalDataType>>) dataTypeInstances)
+      {
+        try
+        {
+          if (keyValuePair.Value != null)
+          {
+            IDictionary<string, string> propertiesInformation = keyValuePair.Value.GetPropertiesInformation();
+            Dictionary<string, string> attributesFromProps = ADPUtils.ExtractAttributesFromExternalDataTypeProps(propertiesInformation, doc);
+            ExternalDataTypeStatus status = CoordinationModelDB.BIM360ExternalDataTypeServer.GetBIM360ExternalDataTypeServer().GetStatus(doc, keyValuePair.Key, keyValuePair.Value);
+            attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("Status")] = status.ToString();
+            attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("DataSource")] = keyValuePair.Value.DataSource;
+            attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("Guid")] = keyValuePair.Value.Id.ToString();
+            attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("InstancesCount")] = ExternalDataTypeManager.GetInstancesOfExternalDataType(doc, keyValuePair.Value).Count.ToString();
+            CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeOnDocOpened", attributesFromProps, new bool?(false));
+            if (PathUtilities.IsPathRooted(keyValuePair.Value.DataSource))
+            {
+              string str;
+              propertiesInformation.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Path.ToString(), out str);
+              if (!string.IsNullOrEmpty(str) && !PathUtilities.IsPathRooted(str))
+              {
+                string fullPath = PathUtilities.MakeAbsolutePathFromDocument(doc, str);
+                if (fullPath != keyValuePair.Value.DataSource)
+                {
+                  keyValuePair.Value.DataSource = PathUtilities.MakeAbsolutePathFromDocument(doc, str);
+                  string fileName = Path.GetFileName(keyValuePair.Value.DataSource);
+                  keyValuePair.Value.DisplayName = string.Format("{0}/{1}", (object) keyValuePair.Value.DataSource, (object) fileName);
+                  ExternalDataTypeManager.UpdateExternalDataTypeForLink(doc, keyValuePair.Key, keyValuePair.Value);
+                }
+              }
+            }
+          }
+        }
+        catch (Exception ex)
+        {
+          string message = "Exception during external type update: \n" + ex.Message;
+          Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(message, "Alex Poe", "2022/05/18");
+        }
+      }
+    }
+
+    public ExternalDataType CreateExternalDataTypeFromSourceId(
+      Autodesk.Revit.DB.Document doc,
+      string sourceId)
+    {
+      ViewData createViewData = CoordinationModelDB.BIM360ExternalDataTypeServer.CreateViewData(doc, sourceId);
+      return CoordinationModelDB.BIM360ExternalDataTypeServer.CreateExternalDataInstanceFromDataSource(doc, CoordinationModelDB.BIM360ExternalDataTypeServer._id, createViewData);
+    }
+
+    public static ViewData CreateViewData(Autodesk.Revit.DB.Document doc, string filePath)
+    {
+      string path = PathUtilities.MakeAbsolutePathFromDocument(doc, filePath);
+      string formattedFileSize = Utilities.GetFormattedFileSize(path);
+      ViewData viewData1 = new ViewData()
+      {
+        CurrentVersion = "-1",
+        LatestVersion = "-1",
+        DisplayVersion = "",
+        ModelName = Path.GetFileName(filePath),
+        ViewName = "",
+        FolderChain = filePath,
+        ViewFullUrl = path,
+        PathType = PathUtilities.IsPathRooted(filePath) ? "Absolute" : "Relative",
+        Size = formattedFileSize,
+        InstancesCount = 1
+      };
+      return viewData1;
+    }
+
+    public void RemoveDataCache()
+    {
+      if (this._loadedDrawings != null)
+      {
+        foreach (KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData> loadedDrawing in this._loadedDrawings)
+        {
+          CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = loadedDrawing.Value;
+          if (cacheData != null && cacheData.drawing != null)
+          {
+            try
+            {
+              cacheData.drawing.Destroy();
+            }
+            catch (Exception ex)
+            {
+              Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(ex.Message, "Jane Roe", "15-Jun-2022");
+            }
+            cacheData.drawing = (NavisworksDrawing.NavisworksDrawing) null;
+          }
+        }
+        this._loadedDrawings.Clear();
+        this._drawingsDataCache.RemoveAllData();
+      }
+      if (this._drw2BeDestroyed == null)
+        return;
+      foreach (NavisworksDrawing.NavisworksDrawing navisworksDrawing in this._drw2BeDestroyed)
+      {
+        try
+        {
+          navisworksDrawing.Destroy();
+        }
+        catch (Exception ex)
+        {
+          Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(ex.Message, "Jane Roe", "15-Jun-2022");
+        }
+      }
+      this._drw2BeDestroyed.Clear();
+    }
+
+    public static ExternalDataType CreateExternalDataInstanceFromDataSource(
+      Autodesk.Revit.DB.Document doc,
+      Guid serverId,
+      ViewData viewData)
+    {
+      ExternalDataType externalDataType1 = (ExternalDataType) null;
+      if (viewData != null && !string.IsNullOrEmpty(viewData.ViewFullUrl))
+      {
+        try
+        {
+          Dictionary<string, string> edtProps = new Dictionary<string, string>()
+          {
+            {
+              "ProjectId",
+              viewData.ProjectId ?? ""
+            },
+            {
+              "ItemId",
+              viewData.ItemId ?? ""
+            },
+            {
+              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ModelName.ToString(),
+              viewData.ModelName ?? ""
+            },
+            {
+              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ViewName.ToString(),
+              viewData.ViewName ?? ""
+            },
+            {
+              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Path.ToString(),
+              viewData.FolderChain ?? ""
+            },
+            {
+              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.PathType.ToString(),
+              viewData.PathType ?? ""
+            },
+            {
+              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Size.ToString(),
+              viewData.Size ?? ""
+            },
+            {
+              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Version.ToString(),
+              viewData.CurrentVersion ?? ""
+            },
+            {
+              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.DisplayVersion.ToString(),
+              viewData.DisplayVersion ?? ""
+            },
+            {
+              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.VersionUrn.ToString(),
+              viewData.VersionUrn ?? ""
+            }
+          };
+          externalDataType1 = new ExternalDataType(Guid.NewGuid(), serverId, (IDictionary<string, string>) edtProps);
+          externalDataType1.DataSource = viewData.ViewFullUrl;
+          string dataSource = CoordinationModelDB.BIM360ExternalDataTypeServer.GetLinkModelNameDisplayString(viewData.ModelName, viewData.ViewName);
+          externalDataType1.DisplayName = string.Format("{0}/{1}", (object) viewData.FolderChain, (object) dataSource);
+          Autodesk.Revit.DB.Transform identity = viewData.Positioning == 1 ? CoordinationModelDB.BIM360ExternalDataTypeServer.GetProjectPositionTransform(doc) : Autodesk.Revit.DB.Transform.Identity;
+          externalDataType1.SetInitialTransform(identity);
+          Dictionary<string, string> attributesFromProps = ADPUtils.ExtractAttributesFromExternalDataTypeProps((IDictionary<string, string>) edtProps, doc);
+          CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelInstanceCreated", attributesFromProps, new bool?(false));
+        }
+        catch (Exception ex)
+        {
+          doc.Application.WriteJournalComment("BIM360ExternalDataType: " + ex.Message, true);
+          externalDataType1 = (ExternalDataType) null;
+        }
+      }
+      return externalDataType1;
+    }
+
+    public static Autodesk.Revit.DB.Transform GetProjectPositionTransform(Autodesk.Revit.DB.Document doc)
+    {
+      ProjectPosition projectPosition = doc.ActiveProjectLocation.GetProjectPosition(XYZ.Zero);
+      return Autodesk.Revit.DB.Transform.CreateRotation(XYZ.BasisZ, -projectPosition.Angle) * Autodesk.Revit.DB.Transform.CreateTranslation(new XYZ(-projectPosition.EastWest, -projectPosition.NorthSouth, -projectPosition.Elevation));
+    }
+
+    public static string GetLinkModelNameDisplayString(string modelName, string viewName)
+    {
+      string linkModelNameDisplayString = modelName;
+      if (!string.IsNullOrWhiteSpace(viewName))
+        linkModelNameDisplayString = string.Format("{0} ({1})", (object) modelName, (object) viewName);
+      return linkModelNameDisplayString;
+    }
+
+    public void AddObjectSnaps(
+      Autodesk.Revit.DB.Document doc,
+      Autodesk.Revit.DB.View view,
+      ElementId instanceId,
+      XYZ refPoint,
+      ref List<XYZ> snapLines,
+      ref List<XYZ> snapPoints)
+    {
+      DirectShape element = doc.GetElement(instanceId) as DirectShape;
+      if (element == null)
+        return;
+      ExternalDataType externalDataType = ExternalDataTypeManager.GetExternalDataType(doc, element.GetTypeId());
+      if (externalDataType == null)
+        return;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(externalDataType, false);
+      if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
+        return;
+      DrawInfo drawInfo = orSetupNwcDrawing.GetDrawInfo(doc, view, instanceId);
+      if (drawInfo == null)
+        return;
+      bool flag = !CoordinationModelDB.BIM360ExternalDataTypeServer.UseNWCEPickForSnapPoints();
+      Autodesk.Revit.DB.Transform directContextTransform = element.GetDirectContextTransform();
+      List<XYZ> snapInputPointLines;
+      List<XYZ> snapInputPoints;
+      if (flag)
+      {
+        Autodesk.Revit.DB.Transform inverse = directContextTransform.Inverse;
+        XYZ refPoint1 = inverse.OfPoint(refPoint);
+        XYZ zdir = inverse.OfVector(-view.ViewDirection);
+        XYZ ydir = inverse.OfVector(view.UpDirection);
+        List<Autodesk.Revit.DB.Plane> planes = new List<Autodesk.Revit.DB.Plane>();
+        foreach (ClipPlane clipPlane in drawInfo.clipPlanes)
+          planes.Add(Autodesk.Revit.DB.Plane.CreateByNormalAndOrigin(clipPlane.Normal, clipPlane.Origin));
+        orSetupNwcDrawing.drawing.GetSnaps(refPoint1, zdir, ydir, (IList<Autodesk.Revit.DB.Plane>) planes, out snapInputPointLines, out snapInputPoints);
+      }
+      else
+        orSetupNwcDrawing.drawing.GetSnaps(refPoint, drawInfo.camera, drawInfo.clipRect, (IList<ClipPlane>) drawInfo.clipPlanes, out snapInputPointLines, out snapInputPoints);
+      int count1 = snapInputPointLines.Count;
+      int count2 = snapInputPoints.Count;
+      if (count1 <= 0 && count2 <= 0)
+        return;
+      for (int index = 0; index < count1; ++index)
+        snapInputPointLines[index] = directContextTransform.OfPoint(snapInputPointLines[index]);
+      for (int index = 0; index < count2; ++index)
+        snapInputPoints[index] = directContextTransform.OfPoint(snapInputPoints[index]);
+      if (flag)
+      {
+        BoundingBoxXYZ box = (BoundingBoxXYZ) null;
+        if (view is Autodesk.Revit.DB.View3D && view.CropBoxActive)
+          box = view.CropBox;
+        foreach (XYZ xyz in snapInputPoints)
+        {
+          bool flag1 = true;
+          if (box != null && !box.IsPointInside(xyz))
+            flag1 = false;
+          if (flag1)
+            snapPoints.Add(xyz);
+        }
+        snapLines.AddRange((IEnumerable<XYZ>) snapInputPointLines);
+      }
+      else
+      {
+        snapLines.AddRange((IEnumerable<XYZ>) snapInputPointLines);
+        snapPoints.AddRange((IEnumerable<XYZ>) snapInputPoints);
+      }
+    }
+
+    public bool AdjustLocalPointForMirroring(
+      Autodesk.Revit.DB.Document doc,
+      Autodesk.Revit.DB.View view,
+      ElementId instanceId,
+      XYZ inPoint,
+      out XYZ adjustedPoint)
+    {
+      bool flag = false;
+      adjustedPoint = new XYZ(inPoint.X, inPoint.Y, inPoint.Z);
+      DirectShape element = doc.GetElement(instanceId) as DirectShape;
+      if (element != null)
+      {
+        Autodesk.Revit.DB.Transform directContextTransform = element.GetDirectContextTransform();
+        if (directContextTransform.HasReflection)
+        {
+          Autodesk.Revit.DB.DirectContext3D.Camera nwcCamera = (Autodesk.Revit.DB.DirectContext3D.Camera) null;
+          IDictionary<ElementId, ExternalDataType> instances = ExternalDataTypeManager.GetExternalDataTypeInstances(doc, CoordinationModelDB.BIM360ExternalDataTypeServer.Id);
+          ExternalDataType data;
+          if (instances.TryGetValue(instanceId, out data))
+          {
+            CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = CoordinationModelDB.BIM360ExternalDataTypeServer.GetBIM360ExternalDataTypeServer().GetOrSetupNWCDrawing(data, false);
+            if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+            {
+              DrawInfo drawInfo = orSetupNwcDrawing.GetDrawInfo(doc, view, instanceId);
+              if (drawInfo != null)
+                nwcCamera = drawInfo.camera;
+            }
+          }
+          if (nwcCamera != null)
+          {
+            Autodesk.Revit.DB.Transform nwcTransform = new Autodesk.Revit.DB.Transform();
+            nwcTransform.Origin = nwcCamera.EyePosition;
+            nwcTransform.BasisY = nwcCamera.UpDirection;
+            nwcTransform.BasisZ = nwcCamera.ViewDirection;
+            nwcTransform.BasisX = nwcTransform.BasisZ.CrossProduct(nwcTransform.BasisY);
+            Autodesk.Revit.DB.Transform transform1 = directContextTransform * nwcTransform;
+            Autodesk.Revit.DB.Transform transform2 = new Autodesk.Revit.DB.Transform(directContextTransform);
+            transform2.BasisX = -transform2.BasisX;
+            adjustedPoint = transform1.Inverse.OfPoint(adjustedPoint);
+            adjustedPoint = directContextTransform.OfPoint(adjustedPoint);
+            adjustedPoint = transform2.Inverse.OfPoint(adjustedPoint);
+            adjustedPoint = transform1.OfPoint(adjustedPoint);
+            flag = true;
+          }
+        }
+      }
+      return flag;
+    }
+
+    public static bool UseNWCEPickForSnapPoints() => Autodesk.Revit.ApplicationServices.Application.IsDebugModeSet("ExternalDataSnapPointsFromPrimitives") || Autodesk.Revit.ApplicationServices.Application.IsDebugModeSet("ExternalDataSnapPointsFromNWCEPickBox");
+
+    public bool ForceReloadCloudLink(string src)
+    {
+      bool cloudLink = false;
+      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = this._loadedDrawings.Where<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>>((Func<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, bool>) (e => string.Compare(src, e.Value.DataSource, true) == 0)).Select<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>((Func<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>) (e => e.Value)).FirstOrDefault<CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>();
+      if (cacheData != null)
+      {
+        cacheData.drawing = NavisworksDrawing.NavisworksDrawing.Create(cacheData.DataSource);
+        cacheData.DrawingStatus = cacheData.drawing != null ? CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Success : CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Error;
+        cloudLink = cacheData.DrawingStatus == CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Success;
+      }
+      else
+        Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn("Why do we try to reload a valid link ?", "John Doe", "2023/04/07");
+      return cloudLink;
+    }
+
+    public IEnumerable<string> GetMissingCloudLinks() => this._loadedDrawings.Where<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>>((Func<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, bool>) (e => e.Value.DrawingStatus == CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Error)).Select<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, string>((Func<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, string>) (e => e.Value.DataSource)).Where<string>((Func<string, bool>) (e => !PathUtilities.IsPathRooted(e)));
+
+    internal void CollectCoordinationModelDocStatistics(Autodesk.Revit.DB.Document doc)
+    {
+      if (doc == null)
+        return;
+      CoordinationModelDocStatistics modelDocStatistics = new CoordinationModelDocStatistics(doc);
+      modelDocStatistics.ProcessAndSendADPData();
+    }
+
+    private class CacheData
+    {
+      public Guid extDataTypeId;
+      public NavisworksDrawing.NavisworksDrawing drawing;
+      private int nextObjectKey = -1;
+      private Dictionary<int, ulong> objKey2objlmvId = new Dictionary<int, ulong>();
+      private Dictionary<ulong, int> objLmvId2objKey = new Dictionary<ulong, int>();
+      private Dictionary<string, int> objExternalId2objKey = new Dictionary<string, int>();
+
+      public string DataSource { get; set; }
+
+      public CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus DrawingStatus { get; set; } = CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.NotSet;
+
+      public Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>> EDIDocViewObjectColorInfo { get; set; } = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
+
+      public int getNextKey() => ++this.nextObjectKey;
+
+      public IList<string> clearMapping()
+      {
+        IList<string> externalIds = (IList<string>) this.objExternalId2objKey.Keys.AsEnumerable<string>().ToList<string>();
+        this.objKey2objlmvId.Clear();
+        this.objLmvId2objKey.Clear();
+        this.objExternalId2objKey.Clear();
+        return externalIds;
+      }
+
+      public ulong getLmvId(int key)
+      {
+        ulong lmvId = 0;
+        this.objKey2objlmvId.TryGetValue(key, out lmvId);
+        return lmvId;
+      }
+
+      public int getObjectKey(ulong lmvId)
+      {
+        int objectKey = -1;
+        if (!this.objLmvId2objKey.TryGetValue(lmvId, out objectKey))
+          objectKey = -1;
+        return objectKey;
+      }
+
+      public int getOrAddIdMapping(ulong lmvId, string externalId = null)
+      {
+        int objectKey = this.getObjectKey(lmvId);
+        if (objectKey < 0)
+        {
+          objectKey = this.getNextKey();
+          if (objectKey >= 0)
+          {
+            if (!this.objLmvId2objKey.ContainsKey(lmvId))
+              this.objLmvId2objKey.Add(lmvId, objectKey);
+            if (!this.objKey2objlmvId.ContainsKey(objectKey))
+              this.objKey2objlmvId.Add(objectKey, lmvId);
+            if (string.IsNullOrEmpty(externalId))
+              externalId = this.drawing.GetObjectExternalId(lmvId);
+            if (!string.IsNullOrEmpty(externalId) && !this.objExternalId2objKey.ContainsKey(externalId))
+              this.objExternalId2objKey.Add(externalId, objectKey);
+          }
+          else
+          {
+            string message = "BIM360ExternalDataTypeServer: Maxium number of object keys was reached!";
+            Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(message, "John Doe", "2021/07/22");
+          }
+        }
+        return objectKey;
+      }
+
+      public int getObjectKey(string externalId)
+      {
+        int objectKey;
+        if (!this.objExternalId2objKey.TryGetValue(externalId, out objectKey))
+          objectKey = -1;
+        return objectKey;
+      }
+
+      public DrawInfo GetDrawInfo(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.View view, ElementId instanceId)
+      {
+        DrawInfo drawInfo = (DrawInfo) null;
+        if (doc == null || view == null || ElementId.InvalidElementId == instanceId)
+          return drawInfo;
+        if (this.EDIDocViewObjectColorInfo != null)
+        {
+          Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+          if (this.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+          {
+            ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+            if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
+              drawInfo = instanceViewDrawingInfo2.GetDrawInfo(view.Id);
+          }
+        }
+        return drawInfo;
+      }
+    }
+
+    private class NWCDrawingsDataCache
+    {
+      private readonly object _dataLock = new object();
+      private Dictionary<string, NavisworksDrawing.NavisworksDrawing> _mapDataSource2DwgData = new Dictionary<string, NavisworksDrawing.NavisworksDrawing>();
+
+      public void AddData(string dataSrc, NavisworksDrawing.NavisworksDrawing dwgData)
+      {
+        lock (this._dataLock)
+        {
+          if (!this._mapDataSource2DwgData.ContainsKey(dataSrc))
+            this._mapDataSource2DwgData.Add(dataSrc, dwgData);
+        }
+      }
+
+      public NavisworksDrawing.NavisworksDrawing GetData(string dataSrc)
+      {
+        NavisworksDrawing.NavisworksDrawing dwgData = (NavisworksDrawing.NavisworksDrawing) null;
+        lock (this._dataLock)
+          this._mapDataSource2DwgData.TryGetValue(dataSrc, out dwgData);
+        return dwgData;
+      }
+
+      public void RemoveData(string dataSrc)
+      {
+        lock (this._dataLock)
+          this._mapDataSource2DwgData.Remove(dataSrc);
+      }
+
+      public void RemoveAllData() => this._mapDataSource2DwgData.Clear();
+    }
+
+    public enum DrawingCreateStatus
+    {
+      NotSet = -1,
+      Success = 0,
+      NotFound = 1,
+      Error = 2,
+    }
+
+    public enum LinkProperties
+    {
+      ModelName,
+      ViewName,
+      Status,
+      Path,
+      PathType,
+      Size,
+      Count,
+      Version,
+      DisplayVersion,
+      VersionUrn,
+      ProjectId,
+      ItemId,
+    }
+  }
+}
