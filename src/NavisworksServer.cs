@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.DirectContext3D;
 using Autodesk.Revit.DB.ExternalService;
 using Autodesk.CoordinationModelDB.Properties;
+using Autodesk.CoordinationModel.NavisworksApplication;
 
 /// <summary>
 /// A server responsible for drawing the handle graphics data.
@@ -13,6 +14,9 @@ namespace Autodesk.CoordinationModelDB
 {
     public class NavisworksServer : IDirectContext3DHandleServer
     {
+        // Ids of the handle type parameters that hold its loaded flag and its source id.
+        public static readonly Guid LOADED_GUID = new Guid("6c4f4a58-1e6b-4b8e-9b43-2f0d2e1a7c01");
+        public static readonly Guid SOURCE_ID_GUID = new Guid("6c4f4a58-1e6b-4b8e-9b43-2f0d2e1a7c02");
         private Guid m_serverGuid;
         /// <summary>
         /// Unique ID of the document

@@ -5,6 +5,7 @@ using System.Reflection;
 
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExternalService;
+using Autodesk.CoordinationModel.NavisworksApplication;
 
 using Autodesk.CoordinationModelDB.Properties;
 
@@ -75,7 +76,7 @@ namespace Autodesk.CoordinationModelDB
                 return null;
             }
 
-            bool isLoaded = handle.IsHandleLoaded();
+            bool isLoaded = CoordinationModelDBManagement.IsHandleLoaded(handle);
             var server = isLoaded
                 ? NavisworksServer.CreateLoadedServer(document, filePath, handle.Id, fileCache)
                 : NavisworksServer.CreateUnloadedServer(document, filePath, handle.Id, fileCache);

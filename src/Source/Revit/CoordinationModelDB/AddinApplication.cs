@@ -26,6 +26,9 @@ namespace Autodesk.CoordinationModelDB
         private static MultiServerService s_serviceDC3D = null;
         private static string s_serverListScript = "NavisFileList.ini";
 
+        // Id of the handle type parameter that holds the application id.
+        public static readonly Guid ApplicationIdGuid = new Guid("6c4f4a58-1e6b-4b8e-9b43-2f0d2e1a7c03");
+
         // Revit documents that have been opened.
         private static HashSet<Autodesk.Revit.DB.Document> m_openedDocuments = new HashSet<Autodesk.Revit.DB.Document>();
 
@@ -477,7 +480,7 @@ namespace Autodesk.CoordinationModelDB
 
                 if (NavisworksServerManagement.DetectInstanceModification(modifiedDocument, modifiedHandleInstances))
                 {
-                    IEnumerable<Element> allHIelems = CoordinationModelDBManagement.GetHandleInstancesFromDocument(modifiedDocument);
+                    ICollection<Element> allHIelems = CoordinationModelDBManagement.GetHandleInstancesFromDocument(modifiedDocument);
                     NavisworksServerManagement.ReassignInstances(serverList, allHIelems);
                 }
                 else

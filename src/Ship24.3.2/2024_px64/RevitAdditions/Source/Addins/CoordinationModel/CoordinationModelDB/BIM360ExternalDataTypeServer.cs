@@ -714,7 +714,7 @@ namespace Autodesk.CoordinationModelDB
           if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
             longSet.Add(lmvId);
         }
-        flag = instanceViewDrawingInfo2.AddSelectedObjects((IEnumerable<ulong>) longSet);
+        flag = instanceViewDrawingInfo2.AddSelectedObjects(longSet);
         instanceViewDrawingInfo1[instanceId] = instanceViewDrawingInfo2;
         orSetupNwcDrawing.EDIDocViewObjectColorInfo[doc] = instanceViewDrawingInfo1;
         if (flag)
@@ -743,7 +743,7 @@ namespace Autodesk.CoordinationModelDB
             }
             else
               longSet = (HashSet<ulong>) null;
-            flag = instanceViewDrawingInfo2.RemoveSelectedObjects((IEnumerable<ulong>) longSet);
+            flag = instanceViewDrawingInfo2.RemoveSelectedObjects(longSet);
           }
         }
       }
