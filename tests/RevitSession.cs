@@ -33,6 +33,8 @@ namespace CoordinationModelDB.Tests
             XElement addIn = XDocument.Load(Path.Combine(Bin, "CoordinationModelDB.addin")).Root.Element("AddIn");
             Assembly assembly = Assembly.LoadFrom(Path.Combine(Bin, (string)addIn.Element("Assembly")));
             AddIn = (IExternalDBApplication)Activator.CreateInstance(assembly.GetType((string)addIn.Element("FullClassName"), true));
+            // Revit loads the add-in once per process: clear the file cache that an earlier session's shutdown emptied.
+            typeof(CoordinationModelDBApplication).GetField("s_fileCache", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Host = new ControlledApplication(new AddInId(new Guid((string)addIn.Element("AddInId"))), addinsDataFolder ?? Path.Combine(Folder, "AddinsData"));
             StartResult = AddIn.OnStartup(Host);
         }
@@ -40,6 +42,34 @@ namespace CoordinationModelDB.Tests
         public BIM360ExternalDataTypeServer Server => BIM360ExternalDataTypeServer.GetBIM360ExternalDataTypeServer();
 
         public bool JournalHas(string text) => Host.Journal.Any(line => line.Contains(text));
+
+        /// <summary>
+        /// Runs the action and returns what it printed (the renderer stand-in prints what it draws).
+        /// </summary>
+        public static string ConsoleOf(Action action)
+        {
+            TextWriter original = Console.Out;
+            StringWriter writer = new StringWriter();
+            Console.SetOut(writer);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+            return writer.ToString();
+        }
+
+        /// <summary>
+        /// Links a model file into the document through the add-in's server, as the host does; returns the instance id.
+        /// </summary>
+        public ElementId Link(Document document, string sourceId, out ExternalDataType data)
+        {
+            data = Server.CreateExternalDataTypeFromSourceId(document, sourceId);
+            return ExternalDataTypeManager.CreateLink(document, data);
+        }
 
         /// <summary>
         /// Writes a model file of <paramref name="count"/> objects: object i (from 1) has the external id "obj-i",

@@ -226,8 +226,10 @@ namespace NavisworksDrawing
 
         public void RenderScene(DisplayStyle displayStyle, Dictionary<ulong, Color> nodeIdsToColors)
         {
-            int overridden = nodeIdsToColors == null ? 0 : nodeIdsToColors.Keys.Count(id => m_byId.ContainsKey(id));
-            Console.WriteLine("NavisworksDrawing: rendered {0} objects of {1} ({2}), {3} with override colour", m_objects.Count, m_fileName, displayStyle, overridden);
+            List<string> overridden = nodeIdsToColors == null ? new List<string>()
+                : nodeIdsToColors.Where(c => m_byId.ContainsKey(c.Key)).OrderBy(c => c.Key).Select(c => c.Key + "=" + c.Value).ToList();
+            Console.WriteLine("NavisworksDrawing: rendered {0} objects of {1} ({2}), {3} with override colour{4}", m_objects.Count, m_fileName, displayStyle,
+                overridden.Count, overridden.Count > 0 ? ": " + string.Join(" ", overridden) : "");
         }
 
         public string GetObjectExternalId(ulong lmvId)
