@@ -50,7 +50,7 @@ namespace Autodesk.CoordinationModelDB
 
         // Temporary lists of servers added, deleted or modified.
         private static List<ElementId> s_addedHandleIds = new List<ElementId>();
-        private static List<Element> s_deletedHandles = new List<Element>();
+        private static List<ElementId> s_deletedHandles = new List<ElementId>();
         private static List<Element> s_modifiedHandles = new List<Element>();
 
         /// <summary>
@@ -378,9 +378,9 @@ namespace Autodesk.CoordinationModelDB
                     }
                 }
 
-                foreach (Element handle in s_deletedHandles)
+                foreach (ElementId handleId in s_deletedHandles)
                 {
-                    NavisworksServer server = NavisworksServerManagement.CreateServerFromHandle(modifiedDocument, handle);
+                    NavisworksServer server = NavisworksServerManagement.CreateServerFromHandle(modifiedDocument, modifiedDocument.GetElement(handleId));
                     if (server == null)
                         WriteJournalComment("CoordinationModelDBApplication.OnDocumentChanged() -> Could not recreate server on Cancel.");
                 }
@@ -429,7 +429,7 @@ namespace Autodesk.CoordinationModelDB
                 foreach (NavisworksServer server in servers)
                 {
                     if (IsInTransactionGroup(modifiedDocument))
-                        s_deletedHandles.Add(server.Handle);
+                        s_deletedHandles.Add(server.HandleId);
                     else
                         server.DestroyServer();
 
