@@ -1,7 +1,6 @@
 // Stand-in for the Forge client SDK (Autodesk.Forge): a small working replacement written for this project that really sends the HTTP GETs and parses the JSON; not Autodesk's code.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -76,13 +75,9 @@ namespace Autodesk.Forge.Client
             return Uri.EscapeDataString(value);
         }
 
-        public static async Task<ApiResponse<dynamic>> GetAsync(Configuration configuration, string path, IList<KeyValuePair<string, string>> query)
+        public static async Task<ApiResponse<dynamic>> GetAsync(Configuration configuration, string path)
         {
             string url = (configuration.BasePath ?? string.Empty).TrimEnd('/') + path;
-            if (query != null && query.Count > 0)
-            {
-                url += "?" + string.Join("&", query.Select(q => Uri.EscapeDataString(q.Key) + "=" + Uri.EscapeDataString(q.Value)));
-            }
             HttpResponseMessage response;
             string body;
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url))
@@ -147,29 +142,9 @@ namespace Autodesk.Forge
 
         public Task<ApiResponse<dynamic>> GetItemVersionsAsyncWithHttpInfo(string projectId, string itemId, List<string> filterType = null, List<string> filterId = null, List<string> filterExtensionType = null, List<int?> filterVersionNumber = null, int? pageNumber = null, int? pageLimit = null)
         {
+            // The filters and pages are not sent: the add-in asks for every version.
             string path = "/data/v1/projects/" + ApiClient.Segment("projectId", projectId) + "/items/" + ApiClient.Segment("itemId", itemId) + "/versions";
-            List<KeyValuePair<string, string>> query = new List<KeyValuePair<string, string>>();
-            AddFilter(query, "filter[type]", filterType);
-            AddFilter(query, "filter[id]", filterId);
-            AddFilter(query, "filter[extension.type]", filterExtensionType);
-            AddFilter(query, "filter[versionNumber]", filterVersionNumber == null ? null : filterVersionNumber.Where(v => v.HasValue).Select(v => v.Value.ToString(CultureInfo.InvariantCulture)).ToList());
-            if (pageNumber.HasValue)
-            {
-                query.Add(new KeyValuePair<string, string>("page[number]", pageNumber.Value.ToString(CultureInfo.InvariantCulture)));
-            }
-            if (pageLimit.HasValue)
-            {
-                query.Add(new KeyValuePair<string, string>("page[limit]", pageLimit.Value.ToString(CultureInfo.InvariantCulture)));
-            }
-            return ApiClient.GetAsync(Configuration, path, query);
-        }
-
-        private static void AddFilter(List<KeyValuePair<string, string>> query, string name, List<string> values)
-        {
-            if (values != null && values.Count > 0)
-            {
-                query.Add(new KeyValuePair<string, string>(name, string.Join(",", values)));
-            }
+            return ApiClient.GetAsync(Configuration, path);
         }
     }
 
@@ -193,7 +168,7 @@ namespace Autodesk.Forge
         public Task<ApiResponse<dynamic>> GetManifestAsyncWithHttpInfo(string urn)
         {
             string path = "/modelderivative/v2/designdata/" + ApiClient.Segment("urn", urn) + "/manifest";
-            return ApiClient.GetAsync(Configuration, path, null);
+            return ApiClient.GetAsync(Configuration, path);
         }
     }
 }
