@@ -10,6 +10,17 @@ namespace Autodesk.CoordinationModelDB.ForgeUtils
   /// </summary>
   public static class ClientServicesProxy
   {
+    // The clients are made at each request, so they carry the token and base address of that moment.
+    private static readonly ServiceProvider s_services = new ServiceCollection()
+      .AddTransient(provider => new Configuration()
+      {
+        BasePath = Configuration.Default.BasePath,
+        AccessToken = Authenticator.GetToken()
+      })
+      .AddTransient<IItemsApi>(provider => new ItemsApi(provider.GetRequiredService<Configuration>()))
+      .AddTransient<IDerivativesApi>(provider => new DerivativesApi(provider.GetRequiredService<Configuration>()))
+      .BuildServiceProvider();
+
     /// <summary>
     /// Gets a Forge client (IItemsApi, IDerivativesApi), or null when no user is signed in.
     /// </summary>
@@ -17,16 +28,7 @@ namespace Autodesk.CoordinationModelDB.ForgeUtils
     {
       if (!Authenticator.EnsureValidToken())
         return null;
-      ServiceCollection services = new ServiceCollection();
-      services.AddTransient(provider => new Configuration()
-      {
-        BasePath = Configuration.Default.BasePath,
-        AccessToken = Authenticator.GetToken()
-      });
-      services.AddTransient<IItemsApi>(provider => new ItemsApi(provider.GetRequiredService<Configuration>()));
-      services.AddTransient<IDerivativesApi>(provider => new DerivativesApi(provider.GetRequiredService<Configuration>()));
-      using (ServiceProvider provider = services.BuildServiceProvider())
-        return provider.GetService<T>();
+      return s_services.GetService<T>();
     }
   }
 
