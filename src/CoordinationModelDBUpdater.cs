@@ -231,7 +231,7 @@ namespace Autodesk.CoordinationModelDB
                         // store to create a server for this type
                         handlesWithoutActiveServer.Add(handleElement);
                     }
-                    else
+                    else if (server.HandleId != handleElement.Id)
                     {
                         // We will create with this handle the server that exists without handle reference.
                         handleServerPairs.Add(new Tuple<Element, NavisworksServer>(handleElement, server));

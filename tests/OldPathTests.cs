@@ -91,13 +91,14 @@ namespace CoordinationModelDB.Tests
             }
         }
 
-        // Job 14: the dialog links a model file; the same file again is refused.
+        // Job 14: the dialog links a model file beside the saved document; the same file again is refused.
         [Fact]
         public void CreateServerLinksACachedModelWithOneInstanceAndLinkingItTwiceFails()
         {
             InNewDocument((session, doc) =>
             {
                 string path = session.WriteModel("models/a.nwc", 2);
+                doc.SaveAs(Path.Combine(session.Folder, "models", "project.rvt"));
                 LinkStatus link = new LinkStatus { SavedPath = path };
                 NavisworksServer server = Link(doc, link);
 
@@ -114,6 +115,7 @@ namespace CoordinationModelDB.Tests
 
                 server.UpdateLinkStatus();
                 Assert.Equal(NavisworksLinkStatusType.Loaded, link.Status);
+                Assert.Equal(1, Loaded(handle));
                 Assert.Equal(new FileInfo(path).Length, link.FileSizeBytes);
                 Assert.Equal(1, link.InstancesCount);
                 Assert.Equal("a.nwc", link.LinkName);
@@ -370,17 +372,16 @@ namespace CoordinationModelDB.Tests
         }
 
         // Job 18: a second handle of one file (the type name resolves to it only for a model in the document's folder)
-        // takes over the instances and the server. The document is saved there only after linking: the updater
-        // would merge a link made afterwards with its own handle and delete it.
+        // takes over the instances and the server.
         [Fact]
         public void ADuplicateHandleOfAModelInTheDocumentFolderIsMergedIntoOneServer()
         {
             InNewDocument((session, doc) =>
             {
                 string path = session.WriteModel("a.nwc", 2);
+                doc.SaveAs(Path.Combine(session.Folder, "project.rvt"));
                 NavisworksServer first = Link(doc, path);
                 Element instance = first.Instances.Single();
-                doc.SaveAs(Path.Combine(session.Folder, "project.rvt"));
 
                 Element duplicate = null;
                 Commit(doc, () => duplicate = AddHandle(doc, path));
