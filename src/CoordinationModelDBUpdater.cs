@@ -262,7 +262,7 @@ namespace Autodesk.CoordinationModelDB
                         foreach (var handleServerPair in handleServerPairs)
                         {
                             if (handleServerPair.Item2.IsHandleInvalid) { continue; }
-                            if (handleServerPair.Item1.Id != handleInstanceElement.GetTypeId())
+                            if (handleServerPair.Item1.Id == handleInstanceElement.GetTypeId())
                             {
                                 // this loop assumes that handleId is a NavisworksServerHandleInstance
                                 handleInstanceElement.ChangeTypeId(handleServerPair.Item2.HandleId);

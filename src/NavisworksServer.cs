@@ -315,6 +315,7 @@ namespace Autodesk.CoordinationModelDB
         {
             using (Transaction t = new Transaction(document, Resources.String_CreateDirectContext3DHandleElements))
             {
+                NavisworksServer server = null;
                 try
                 {
                     t.Start();
@@ -322,7 +323,7 @@ namespace Autodesk.CoordinationModelDB
                     Element handleElement = DirectContext3DDocumentUtils.CreateDirectContext3DHandleType(document, sourceId, CoordinationModelDBApplication.GetApplicationIdString(), new ElementId((BuiltInCategory)(-2000982)));
 
                     // Create a NavisworksServer and register it with the DirectContext3D framework.
-                    NavisworksServer server = NavisworksServer.CreateAndRegisterServer(document, sourceId, handleElement.Id, cache);
+                    server = NavisworksServer.CreateAndRegisterServer(document, sourceId, handleElement.Id, cache);
                     server.loadContent(null, null);
 
                     // Create an instance of DirectContext3DHandle element. There can 
@@ -336,6 +337,11 @@ namespace Autodesk.CoordinationModelDB
                 catch (Exception ex)
                 {
                     t.RollBack();
+                    if (server != null)
+                    {
+                        server.DestroyServer();
+                        NavisworksServerManagement.RemoveActiveServer(document, server);
+                    }
                     CoordinationModelDBApplication.WriteJournalComment("Exception while creating DirectContext3D handle elements: " + ex.ToString());
                     return null;
                 }

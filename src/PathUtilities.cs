@@ -113,10 +113,17 @@ namespace Autodesk.CoordinationModelDB
                 string tmp = Directory.GetCurrentDirectory();
                 // Set the working directory to the directory where the model resides.
                 Directory.SetCurrentDirectory(modelDir);
-                // Combine it with the relative path and normalize the result.
-                string fullRelativePath = Path.GetFullPath(relativePath);
-                // Restore the original working directory.
-                Directory.SetCurrentDirectory(tmp);
+                string fullRelativePath;
+                try
+                {
+                    // Combine it with the relative path and normalize the result.
+                    fullRelativePath = Path.GetFullPath(relativePath);
+                }
+                finally
+                {
+                    // Restore the original working directory.
+                    Directory.SetCurrentDirectory(tmp);
+                }
 
                 return fullRelativePath;
             }

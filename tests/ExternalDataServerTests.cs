@@ -176,6 +176,13 @@ namespace CoordinationModelDB.Tests
                 Assert.Equal(ExternalDataTypeStatus.Valid, session.Server.GetStatus(document, validId, valid));
                 Assert.Equal(ExternalDataTypeStatus.NotFound, session.Server.GetStatus(document, missingId, missing));
                 Assert.Equal(ExternalDataTypeStatus.Invalid, session.Server.GetStatus(document, invalidId, invalid));
+                Assert.Equal(-1, session.Server.GetObjectKey(missing, "obj-1"));
+                // A relative path in an unsaved document cannot be read: the link is invalid, not valid without a drawing.
+                Document unsaved = session.Host.NewDocument();
+                ExternalDataType relative;
+                ElementId relativeId = unsaved.GetElement(session.Link(unsaved, "gone.nwc", out relative)).GetTypeId();
+                Assert.Equal(1e20, session.Server.GetOutline(unsaved, unsaved.Default3DView, relative).MinimumPoint.X);
+                Assert.Equal(ExternalDataTypeStatus.Invalid, session.Server.GetStatus(unsaved, relativeId, relative));
                 ExternalDataTypeManager.SetLinkLoaded(document, validId, false);
                 Assert.False(BIM360ExternalDataTypeServer.IsLinkLoaded(document, validId));
                 Assert.Equal(ExternalDataTypeStatus.Unloaded, session.Server.GetStatus(document, validId, valid));
@@ -311,6 +318,9 @@ namespace CoordinationModelDB.Tests
                 Assert.Equal(instanceId, found);
                 Assert.Equal(data.DisplayName, ExternalDataTypeUtils.GetDisplayName(document, "proj", "item"));
                 Assert.Null(ExternalDataTypeUtils.GetExternalDataTypeInstance(document, "proj", "other", out found));
+                // A link that the model browser made without a project id is skipped.
+                ExternalDataTypeManager.CreateLink(document, new ExternalDataType(Guid.NewGuid(), BIM360ExternalDataTypeServer.Id,
+                    new Dictionary<string, string> { { "ItemId", "item" } }) { DataSource = "https://host/c.svf" });
                 Assert.Equal(ElementId.InvalidElementId, found);
                 Assert.Equal("", ExternalDataTypeUtils.GetDisplayName(document, "other", "item"));
             }

@@ -394,6 +394,13 @@ namespace CoordinationModelDB.Tests
                 Assert.Equal(duplicate.Id, instance.GetTypeId());
                 Assert.Equal(2, merged.Instances.Count);
                 Assert.Equal(15, MaxX(doc, merged));
+
+                // In a workshared document the new instance of a duplicate moves to the linked handle, and the duplicate goes.
+                doc.IsWorkshared = true;
+                Commit(doc, () => AddHandle(doc, path));
+                Assert.Same(merged, Servers(doc).Single());
+                Assert.Equal(duplicate.Id, Handles(doc).Single().Id);
+                Assert.Equal(3, Instances(doc).Count(i => i.GetTypeId() == duplicate.Id));
             });
         }
 

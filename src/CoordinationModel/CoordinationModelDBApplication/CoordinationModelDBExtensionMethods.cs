@@ -48,7 +48,7 @@ namespace Autodesk.CoordinationModelDB
 
       //checking a particular branch of the schema for a particular value we may expect
       Parameter p = currentElementHandle.get_Parameter(CoordinationModelDBApplication.ApplicationIdGuid);
-      if (!p.HasValue)
+      if (p == null || !p.HasValue)
       {
         return false;
       }

@@ -341,7 +341,7 @@ namespace Autodesk.CoordinationModelDB
 
                         CoordinationModelDBApplication.WriteJournalComment("CoordinationModel script: line: " + line);
 
-                        string navisFilePath = line[0] == '.' ? assemblyPath + line.Substring(1) : line;
+                        string navisFilePath = line[0] == '.' ? Path.GetFullPath(Path.Combine(assemblyPath, line)) : line;
                         CoordinationModelDBApplication.WriteJournalComment("CoordinationModel script: navisFilePath: " + navisFilePath);
                         if (File.Exists(navisFilePath))
                         {

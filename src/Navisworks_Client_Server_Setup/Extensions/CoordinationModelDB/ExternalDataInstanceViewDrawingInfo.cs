@@ -160,6 +160,10 @@ namespace Autodesk.CoordinationModelDB
                 }
                 else
                 {
+                    if (!ViewsObjectColors.ContainsKey(allViews))
+                    {
+                        ViewsObjectColors[allViews] = new Dictionary<ulong, Color>();
+                    }
                     foreach (var viewTable in ViewsObjectColors.ToList())
                     {
                         Dictionary<ulong, Color> objectTable = viewTable.Value;

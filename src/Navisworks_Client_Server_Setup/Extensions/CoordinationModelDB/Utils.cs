@@ -148,7 +148,7 @@ namespace Autodesk.CoordinationModelDB
                     // strip leading b. from projectUid when necessary
                     if (projUid != projectUid)
                     {
-                        projUid = projUid.Replace("b.", string.Empty);
+                        projUid = projUid?.Replace("b.", string.Empty);
                         if (projUid != projectUid)
                         {
                             continue;

@@ -223,6 +223,8 @@ namespace Autodesk.CoordinationModelDB
       catch (Exception ex)
       {
         string message = "Exception during svf access: \n" + ex.Message;
+        if (navisworksDrawing == null)
+          dcs = CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Error;
         Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(message, "John Doe", "2021/07/22");
       }
       drawing = navisworksDrawing;
@@ -906,7 +908,7 @@ namespace Autodesk.CoordinationModelDB
     public void UpdateExternalIdsMapping(ExternalDataType data, IList<string> externalObjectIds)
     {
       CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData drawingData = this.GetOrSetupNWCDrawing(data);
-      if (drawingData == null)
+      if (drawingData == null || drawingData.drawing == null)
         return;
       IList<string> list = (IList<string>) externalObjectIds.Where<string>((Func<string, bool>) (x => drawingData.getObjectKey(x) == -1)).ToList<string>();
       if (list.Count <= 0)
@@ -1403,7 +1405,11 @@ namespace Autodesk.CoordinationModelDB
           this._mapDataSource2DwgData.Remove(dataSrc);
       }
 
-      public void RemoveAllData() => this._mapDataSource2DwgData.Clear();
+      public void RemoveAllData()
+      {
+        lock (this._dataLock)
+          this._mapDataSource2DwgData.Clear();
+      }
     }
 
     public enum DrawingCreateStatus
