@@ -318,10 +318,10 @@ namespace CoordinationModelDB.Tests
                 Assert.Equal(instanceId, found);
                 Assert.Equal(data.DisplayName, ExternalDataTypeUtils.GetDisplayName(document, "proj", "item"));
                 Assert.Null(ExternalDataTypeUtils.GetExternalDataTypeInstance(document, "proj", "other", out found));
+                Assert.Equal(ElementId.InvalidElementId, found);
                 // A link that the model browser made without a project id is skipped.
                 ExternalDataTypeManager.CreateLink(document, new ExternalDataType(Guid.NewGuid(), BIM360ExternalDataTypeServer.Id,
                     new Dictionary<string, string> { { "ItemId", "item" } }) { DataSource = "https://host/c.svf" });
-                Assert.Equal(ElementId.InvalidElementId, found);
                 Assert.Equal("", ExternalDataTypeUtils.GetDisplayName(document, "other", "item"));
             }
         }
