@@ -29,7 +29,7 @@ namespace Autodesk.CoordinationModelDB
 
     private static Guid _id = new Guid("4BA88162-E72E-4901-B446-1E25081AD74A");
 
-    public static Guid Id => CoordinationModelDB.BIM360ExternalDataTypeServer._id;
+    public static Guid Id => _id;
 
     public static IBIM360ModelBrowserUIProxy UIProxy { get; set; }
 
@@ -39,25 +39,25 @@ namespace Autodesk.CoordinationModelDB
     private IList<ExternalDataPropertyInfo> _propertiesInfo = (IList<ExternalDataPropertyInfo>) new List<ExternalDataPropertyInfo>();
     private bool DumpPerfInJournal = Autodesk.Revit.ApplicationServices.Application.IsDebugModeSet("Lightbox_InternalUtilities");
     private bool DumpParamsInFile = Autodesk.Revit.ApplicationServices.Application.IsDebugModeSet("Lightbox_InternalUtilities");
-    private Dictionary<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData> _loadedDrawings = new Dictionary<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>();
-    private CoordinationModelDB.BIM360ExternalDataTypeServer.NWCDrawingsDataCache _drawingsDataCache = new CoordinationModelDB.BIM360ExternalDataTypeServer.NWCDrawingsDataCache();
+    private Dictionary<string, CacheData> _loadedDrawings = new Dictionary<string, CacheData>();
+    private NWCDrawingsDataCache _drawingsDataCache = new NWCDrawingsDataCache();
     private List<NavisworksDrawing.NavisworksDrawing> _drw2BeDestroyed = new List<NavisworksDrawing.NavisworksDrawing>();
     private readonly object _NWCDwgCreateLock = new object();
 
     private CacheData GetOrSetupNWCDrawing(ExternalDataType data, bool bSetup = true)
     {
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = (CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData) null;
+      CacheData cacheData = (CacheData) null;
       this._loadedDrawings.TryGetValue(data.DataSource, out cacheData);
       if (bSetup)
       {
         if (cacheData == null)
         {
-          cacheData = new CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData();
+          cacheData = new CacheData();
           cacheData.extDataTypeId = data.Id != Guid.Empty ? data.Id : Guid.NewGuid();
           cacheData.DataSource = data.DataSource;
           this._loadedDrawings.Add(data.DataSource, cacheData);
         }
-        if (cacheData.drawing == null && cacheData.DrawingStatus == CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.NotSet)
+        if (cacheData.drawing == null && cacheData.DrawingStatus == DrawingCreateStatus.NotSet)
         {
           NavisworksDrawing.NavisworksDrawing drawing = this._drawingsDataCache.GetData(data.DataSource);
           if (drawing == null)
@@ -71,7 +71,7 @@ namespace Autodesk.CoordinationModelDB
 
     private bool isNWCDrawingLoaded(ExternalDataType data, out bool isInCache)
     {
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
       isInCache = orSetupNwcDrawing != null;
       return isInCache && orSetupNwcDrawing.drawing != null;
     }
@@ -81,48 +81,47 @@ namespace Autodesk.CoordinationModelDB
       MultiServerService service = ExternalServiceRegistry.GetService(ExternalServices.BuiltInExternalServices.ExternalDataTypeService) as MultiServerService;
       if (service != null)
       {
-        _ = CoordinationModelDB.BIM360ExternalDataTypeServer.Id;
-        if (service.GetServer(CoordinationModelDB.BIM360ExternalDataTypeServer.Id) is CoordinationModelDB.BIM360ExternalDataTypeServer)
-          return service.GetServer(CoordinationModelDB.BIM360ExternalDataTypeServer.Id) as CoordinationModelDB.BIM360ExternalDataTypeServer;
+        if (service.GetServer(Id) is BIM360ExternalDataTypeServer)
+          return service.GetServer(Id) as BIM360ExternalDataTypeServer;
       }
-      return (CoordinationModelDB.BIM360ExternalDataTypeServer) null;
+      return (BIM360ExternalDataTypeServer) null;
     }
 
     public BIM360ExternalDataTypeServer()
     {
       this._propertiesInfo.Add(new ExternalDataPropertyInfo()
       {
-        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ModelName.ToString(),
+        KeyName = LinkProperties.ModelName.ToString(),
         DisplayName = Resources.String_ExternalDataModelNameColumnHeader
       });
       this._propertiesInfo.Add(new ExternalDataPropertyInfo()
       {
-        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Status.ToString(),
+        KeyName = LinkProperties.Status.ToString(),
         DisplayName = Resources.String_ExternalDataStatusColumnHeader
       });
       this._propertiesInfo.Add(new ExternalDataPropertyInfo()
       {
-        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Path.ToString(),
+        KeyName = LinkProperties.Path.ToString(),
         DisplayName = Resources.String_ExternalDataPathColumnHeader
       });
       this._propertiesInfo.Add(new ExternalDataPropertyInfo()
       {
-        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.PathType.ToString(),
+        KeyName = LinkProperties.PathType.ToString(),
         DisplayName = Resources.String_ExternalDataPathTypeColumnHeader
       });
       this._propertiesInfo.Add(new ExternalDataPropertyInfo()
       {
-        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Size.ToString(),
+        KeyName = LinkProperties.Size.ToString(),
         DisplayName = Resources.String_ExternalDataSizeColumnHeader
       });
       this._propertiesInfo.Add(new ExternalDataPropertyInfo()
       {
-        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Count.ToString(),
+        KeyName = LinkProperties.Count.ToString(),
         DisplayName = Resources.String_ExternalDataCountColumnHeader
       });
       this._propertiesInfo.Add(new ExternalDataPropertyInfo()
       {
-        KeyName = CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.DisplayVersion.ToString(),
+        KeyName = LinkProperties.DisplayVersion.ToString(),
         DisplayName = Resources.String_ExternalDataVersionColumnHeader
       });
     }
@@ -132,15 +131,15 @@ namespace Autodesk.CoordinationModelDB
     public ExternalDataType GetNewExternalDataType(Autodesk.Revit.DB.Document doc, bool isLocal, ExternalDataType curData)
     {
       ExternalDataType externalDataType = (ExternalDataType) null;
-      if (CoordinationModelDB.BIM360ExternalDataTypeServer.UIProxy != null)
-        externalDataType = CoordinationModelDB.BIM360ExternalDataTypeServer.UIProxy.GetNewExternalDataType(doc, CoordinationModelDB.BIM360ExternalDataTypeServer.Id, isLocal, curData);
+      if (UIProxy != null)
+        externalDataType = UIProxy.GetNewExternalDataType(doc, Id, isLocal, curData);
       if (externalDataType != null)
       {
-        CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = (CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData) null;
+        CacheData cacheData = (CacheData) null;
         this._loadedDrawings.TryGetValue(externalDataType.DataSource, out cacheData);
         if (cacheData == null)
         {
-          this._loadedDrawings.Add(externalDataType.DataSource, new CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData()
+          this._loadedDrawings.Add(externalDataType.DataSource, new CacheData()
           {
             extDataTypeId = externalDataType.Id,
             drawing = (NavisworksDrawing.NavisworksDrawing) null,
@@ -159,7 +158,7 @@ namespace Autodesk.CoordinationModelDB
     {
       if (data == null || data.DataSource == null)
         return;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = (CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData) null;
+      CacheData cacheData = (CacheData) null;
       this._loadedDrawings.TryGetValue(data.DataSource, out cacheData);
       if (cacheData != null && cacheData.drawing != null)
       {
@@ -178,7 +177,7 @@ namespace Autodesk.CoordinationModelDB
       this._drawingsDataCache.RemoveData(data.DataSource);
       if (!PathUtilities.IsPathRooted(data.DataSource))
         return;
-      CoordinationModelDB.FileCache fileCache = CoordinationModelDBApplication.GetFileCache();
+      FileCache fileCache = CoordinationModelDBApplication.GetFileCache();
       if (fileCache == null)
         return;
       fileCache.DeleteCopy(data.DataSource);
@@ -186,11 +185,11 @@ namespace Autodesk.CoordinationModelDB
 
     public void DataRemoved(Autodesk.Revit.DB.Document doc, ExternalDataType data) => this.RemoveDataFromCache(doc, data);
 
-    private CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus CreateNWCDrawingData(
+    private DrawingCreateStatus CreateNWCDrawingData(
       string dataSource,
       out NavisworksDrawing.NavisworksDrawing drawing)
     {
-      CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus dcs = CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Success;
+      DrawingCreateStatus dcs = DrawingCreateStatus.Success;
       NavisworksDrawing.NavisworksDrawing navisworksDrawing = (NavisworksDrawing.NavisworksDrawing) null;
       string str = dataSource;
       try
@@ -200,21 +199,21 @@ namespace Autodesk.CoordinationModelDB
         {
           if (PathUtilities.IsPathRooted(str))
           {
-            CoordinationModelDB.FileCache fileCache = CoordinationModelDBApplication.GetFileCache();
+            FileCache fileCache = CoordinationModelDBApplication.GetFileCache();
             if (fileCache != null)
               str = fileCache.ProvideNewCopy(dataSource);
           }
           if (!string.IsNullOrWhiteSpace(str))
           {
             navisworksDrawing = NavisworksDrawing.NavisworksDrawing.Create(str);
-            dcs = navisworksDrawing != null ? CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Success : CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Error;
+            dcs = navisworksDrawing != null ? DrawingCreateStatus.Success : DrawingCreateStatus.Error;
           }
           else
-            dcs = CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.NotFound;
+            dcs = DrawingCreateStatus.NotFound;
         }
         stopwatch.Stop();
         Guid edtId = Guid.Empty;
-        CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData;
+        CacheData cacheData;
         if (this._loadedDrawings.TryGetValue(dataSource, out cacheData))
           edtId = cacheData.extDataTypeId;
         this.InstrumentNWCDrawingCreation(edtId, dataSource, dcs, stopwatch.ElapsedMilliseconds);
@@ -224,7 +223,7 @@ namespace Autodesk.CoordinationModelDB
       {
         string message = "Exception during svf access: \n" + ex.Message;
         if (navisworksDrawing == null)
-          dcs = CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Error;
+          dcs = DrawingCreateStatus.Error;
         Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(message, "John Doe", "2021/07/22");
       }
       drawing = navisworksDrawing;
@@ -234,7 +233,7 @@ namespace Autodesk.CoordinationModelDB
     internal void InstrumentNWCDrawingCreation(
       Guid edtId,
       string dataSource,
-      CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus dcs,
+      DrawingCreateStatus dcs,
       long elapsedMilliseconds)
     {
       Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -252,7 +251,7 @@ namespace Autodesk.CoordinationModelDB
       ExternalDataType data,
       ElementId instanceId)
     {
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = this.GetOrSetupNWCDrawing(data);
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data);
       if (cacheData == null || cacheData.drawing == null)
         return;
       Dictionary<ulong, Autodesk.Revit.DB.Color> nodeIdsToColors = (Dictionary<ulong, Autodesk.Revit.DB.Color>) null;
@@ -304,7 +303,7 @@ namespace Autodesk.CoordinationModelDB
       ExternalDataType data)
     {
       Autodesk.Revit.DB.Outline outline = (Autodesk.Revit.DB.Outline) null;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data);
       if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
         outline = orSetupNwcDrawing.drawing.GetBoundingBox();
       if (outline == null)
@@ -402,9 +401,9 @@ namespace Autodesk.CoordinationModelDB
       if (currProps != null)
       {
         string strProject;
-        currProps.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ProjectId.ToString(), out strProject);
+        currProps.TryGetValue(LinkProperties.ProjectId.ToString(), out strProject);
         string strItem;
-        currProps.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ItemId.ToString(), out strItem);
+        currProps.TryGetValue(LinkProperties.ItemId.ToString(), out strItem);
         if (!string.IsNullOrWhiteSpace(strProject) && !string.IsNullOrWhiteSpace(strItem))
         {
           try
@@ -444,9 +443,9 @@ namespace Autodesk.CoordinationModelDB
           string str1;
           currData1.TryGetValue("ViewName", out str1);
           string str2;
-          currData1.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Version.ToString(), out str2);
+          currData1.TryGetValue(LinkProperties.Version.ToString(), out str2);
           string strDisplayVersion;
-          currData1.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.DisplayVersion.ToString(), out strDisplayVersion);
+          currData1.TryGetValue(LinkProperties.DisplayVersion.ToString(), out strDisplayVersion);
           if (!string.IsNullOrWhiteSpace(str1) && !string.IsNullOrWhiteSpace(str2))
           {
             int nCurrVersion = 0;
@@ -483,9 +482,9 @@ namespace Autodesk.CoordinationModelDB
                             if (string.Compare(extension, ".svf", true) == 0 && string.Compare(stringToCompare, fileName, true) == 0)
                             {
                               Dictionary<string, string> currData1Updated = new Dictionary<string, string>((IDictionary<string, string>) currData1);
-                              currData1Updated[CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Version.ToString()] = nThisVersion.ToString();
-                              currData1Updated[CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.DisplayVersion.ToString()] = nThisDisplayVersion.HasValue ? nThisDisplayVersion.ToString() : nThisVersion.ToString();
-                              currData1Updated[CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.VersionUrn.ToString()] = version.Id;
+                              currData1Updated[LinkProperties.Version.ToString()] = nThisVersion.ToString();
+                              currData1Updated[LinkProperties.DisplayVersion.ToString()] = nThisDisplayVersion.HasValue ? nThisDisplayVersion.ToString() : nThisVersion.ToString();
+                              currData1Updated[LinkProperties.VersionUrn.ToString()] = version.Id;
                               ret = new ExternalDataType(currData.Id, currData.ServerId, (IDictionary<string, string>) currData1Updated);
                               ret.DisplayName = currData.DisplayName;
                               ret.DataSource = ForgeAddresses.ModelDerivativeBasePath?.ToString() + strBase64VersionId + "/manifest/" + derivativeResourceInfo.Urn;
@@ -515,19 +514,19 @@ namespace Autodesk.CoordinationModelDB
       ElementId handleTypeId,
       ExternalDataType edt)
     {
-      bool flag = CoordinationModelDB.BIM360ExternalDataTypeServer.IsLinkLoaded(doc, handleTypeId);
+      bool flag = IsLinkLoaded(doc, handleTypeId);
       ExternalDataTypeStatus externalDataTypeStatus = !flag ? ExternalDataTypeStatus.Unloaded : ExternalDataTypeStatus.Valid;
       if (flag)
       {
-        CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(edt, false);
+        CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(edt, false);
         if (orSetupNwcDrawing != null)
         {
           switch (orSetupNwcDrawing.DrawingStatus)
           {
-            case CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.NotFound:
+            case DrawingCreateStatus.NotFound:
               externalDataTypeStatus = ExternalDataTypeStatus.NotFound;
               break;
-            case CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Error:
+            case DrawingCreateStatus.Error:
               externalDataTypeStatus = ExternalDataTypeStatus.Invalid;
               break;
           }
@@ -548,7 +547,7 @@ namespace Autodesk.CoordinationModelDB
       return flag;
     }
 
-    public Guid GetServerId() => CoordinationModelDB.BIM360ExternalDataTypeServer.Id;
+    public Guid GetServerId() => Id;
 
     public ExternalServiceId GetServiceId() => ExternalServices.BuiltInExternalServices.ExternalDataTypeService;
 
@@ -593,7 +592,7 @@ namespace Autodesk.CoordinationModelDB
       double pickEps)
     {
       List<int> intList = new List<int>();
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
       if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
       {
         double num = Math.Max(pickEps * 0.0001, 1E-09);
@@ -620,7 +619,7 @@ namespace Autodesk.CoordinationModelDB
       Autodesk.Revit.DB.Color color)
     {
       bool flag = false;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
       if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
         return flag;
       if (objectKeyIds == null || objectKeyIds.Count < 1 || color == null)
@@ -656,7 +655,7 @@ namespace Autodesk.CoordinationModelDB
       IList<int> objectKeyIds)
     {
       bool flag = false;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
       if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
         return flag;
       if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
@@ -694,7 +693,7 @@ namespace Autodesk.CoordinationModelDB
       IList<int> objectKeyIds)
     {
       bool flag = false;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
       if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
         return flag;
       if (selected)
@@ -761,7 +760,7 @@ namespace Autodesk.CoordinationModelDB
       int objectKeyId)
     {
       bool flag = false;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
       if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null || view == null || ElementId.InvalidElementId == view.Id)
         return flag;
       if (preselected)
@@ -804,7 +803,7 @@ namespace Autodesk.CoordinationModelDB
     public IList<ExternalDataPropertyInfo> GetAllParameters(ExternalDataType data)
     {
       IList<ExternalDataPropertyInfo> collectedParams = (IList<ExternalDataPropertyInfo>) new List<ExternalDataPropertyInfo>();
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data);
       if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
       {
         Stopwatch stopwatch = (Stopwatch) null;
@@ -824,7 +823,7 @@ namespace Autodesk.CoordinationModelDB
         {
           IDictionary<string, string> propertiesInformation = data.GetPropertiesInformation();
           string strItemId;
-          propertiesInformation.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ItemId.ToString(), out strItemId);
+          propertiesInformation.TryGetValue(LinkProperties.ItemId.ToString(), out strItemId);
           string hexStr = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(strItemId)));
           string str3 = string.Format("params_{0}.txt", (object) hexStr);
           using (StreamWriter streamWriter = new StreamWriter(str3))
@@ -840,7 +839,7 @@ namespace Autodesk.CoordinationModelDB
     public IList<ExternalDataPropertyInfo> GetObjectParameters(ExternalDataType data, int objectKey)
     {
       IList<ExternalDataPropertyInfo> collectedParams = (IList<ExternalDataPropertyInfo>) new List<ExternalDataPropertyInfo>();
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
       if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
       {
         ulong lmvId = orSetupNwcDrawing.getLmvId(objectKey);
@@ -856,7 +855,7 @@ namespace Autodesk.CoordinationModelDB
       string paramInternalName)
     {
       string paramVal = string.Empty;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
       if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
       {
         ulong lmvId = orSetupNwcDrawing.getLmvId(objectKey);
@@ -868,7 +867,7 @@ namespace Autodesk.CoordinationModelDB
     public string GetExternalObjectId(ExternalDataType data, int objectKey)
     {
       string externalObjectId = string.Empty;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
       if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
         externalObjectId = orSetupNwcDrawing.getLmvId(objectKey).ToString();
       return externalObjectId;
@@ -877,7 +876,7 @@ namespace Autodesk.CoordinationModelDB
     public string GetExternalObjectOriginalId(ExternalDataType data, int objectKey)
     {
       string objectOriginalId = string.Empty;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
       if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
       {
         ulong lmvId = orSetupNwcDrawing.getLmvId(objectKey);
@@ -889,7 +888,7 @@ namespace Autodesk.CoordinationModelDB
     public int GetObjectKey(ExternalDataType data, string originalExternalId)
     {
       int objectKey = -1;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData drawingData = this.GetOrSetupNWCDrawing(data, false);
+      CacheData drawingData = this.GetOrSetupNWCDrawing(data, false);
       if (drawingData != null)
       {
         objectKey = drawingData.getObjectKey(originalExternalId);
@@ -907,7 +906,7 @@ namespace Autodesk.CoordinationModelDB
 
     public void UpdateExternalIdsMapping(ExternalDataType data, IList<string> externalObjectIds)
     {
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData drawingData = this.GetOrSetupNWCDrawing(data);
+      CacheData drawingData = this.GetOrSetupNWCDrawing(data);
       if (drawingData == null || drawingData.drawing == null)
         return;
       IList<string> list = (IList<string>) externalObjectIds.Where<string>((Func<string, bool>) (x => drawingData.getObjectKey(x) == -1)).ToList<string>();
@@ -947,7 +946,7 @@ namespace Autodesk.CoordinationModelDB
 
     public void UpdateOnDocumentOpened(Autodesk.Revit.DB.Document doc)
     {
-      IDictionary<ElementId, ExternalDataType> dataTypeInstances = ExternalDataTypeManager.GetExternalDataTypes(doc, CoordinationModelDB.BIM360ExternalDataTypeServer.Id);
+      IDictionary<ElementId, ExternalDataType> dataTypeInstances = ExternalDataTypeManager.GetExternalDataTypes(doc, Id);
       foreach (KeyValuePair<ElementId, ExternalDataType> keyValuePair in (IEnumerable<KeyValuePair<ElementId, ExternalDataType>>) dataTypeInstances)
       {
         try
@@ -956,7 +955,7 @@ namespace Autodesk.CoordinationModelDB
           {
             IDictionary<string, string> propertiesInformation = keyValuePair.Value.GetPropertiesInformation();
             Dictionary<string, string> attributesFromProps = ADPUtils.ExtractAttributesFromExternalDataTypeProps(propertiesInformation, doc);
-            ExternalDataTypeStatus status = CoordinationModelDB.BIM360ExternalDataTypeServer.GetBIM360ExternalDataTypeServer().GetStatus(doc, keyValuePair.Key, keyValuePair.Value);
+            ExternalDataTypeStatus status = GetBIM360ExternalDataTypeServer().GetStatus(doc, keyValuePair.Key, keyValuePair.Value);
             attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("Status")] = status.ToString();
             attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("DataSource")] = keyValuePair.Value.DataSource;
             attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("Guid")] = keyValuePair.Value.Id.ToString();
@@ -965,7 +964,7 @@ namespace Autodesk.CoordinationModelDB
             if (PathUtilities.IsPathRooted(keyValuePair.Value.DataSource))
             {
               string str;
-              propertiesInformation.TryGetValue(CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Path.ToString(), out str);
+              propertiesInformation.TryGetValue(LinkProperties.Path.ToString(), out str);
               if (!string.IsNullOrEmpty(str) && !PathUtilities.IsPathRooted(str))
               {
                 string fullPath = PathUtilities.MakeAbsolutePathFromDocument(doc, str);
@@ -992,8 +991,8 @@ namespace Autodesk.CoordinationModelDB
       Autodesk.Revit.DB.Document doc,
       string sourceId)
     {
-      ViewData createViewData = CoordinationModelDB.BIM360ExternalDataTypeServer.CreateViewData(doc, sourceId);
-      return CoordinationModelDB.BIM360ExternalDataTypeServer.CreateExternalDataInstanceFromDataSource(doc, CoordinationModelDB.BIM360ExternalDataTypeServer._id, createViewData);
+      ViewData createViewData = CreateViewData(doc, sourceId);
+      return CreateExternalDataInstanceFromDataSource(doc, _id, createViewData);
     }
 
     public static ViewData CreateViewData(Autodesk.Revit.DB.Document doc, string filePath)
@@ -1020,9 +1019,9 @@ namespace Autodesk.CoordinationModelDB
     {
       if (this._loadedDrawings != null)
       {
-        foreach (KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData> loadedDrawing in this._loadedDrawings)
+        foreach (KeyValuePair<string, CacheData> loadedDrawing in this._loadedDrawings)
         {
-          CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = loadedDrawing.Value;
+          CacheData cacheData = loadedDrawing.Value;
           if (cacheData != null && cacheData.drawing != null)
           {
             try
@@ -1076,43 +1075,43 @@ namespace Autodesk.CoordinationModelDB
               viewData.ItemId ?? ""
             },
             {
-              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ModelName.ToString(),
+              LinkProperties.ModelName.ToString(),
               viewData.ModelName ?? ""
             },
             {
-              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.ViewName.ToString(),
+              LinkProperties.ViewName.ToString(),
               viewData.ViewName ?? ""
             },
             {
-              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Path.ToString(),
+              LinkProperties.Path.ToString(),
               viewData.FolderChain ?? ""
             },
             {
-              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.PathType.ToString(),
+              LinkProperties.PathType.ToString(),
               viewData.PathType ?? ""
             },
             {
-              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Size.ToString(),
+              LinkProperties.Size.ToString(),
               viewData.Size ?? ""
             },
             {
-              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.Version.ToString(),
+              LinkProperties.Version.ToString(),
               viewData.CurrentVersion ?? ""
             },
             {
-              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.DisplayVersion.ToString(),
+              LinkProperties.DisplayVersion.ToString(),
               viewData.DisplayVersion ?? ""
             },
             {
-              CoordinationModelDB.BIM360ExternalDataTypeServer.LinkProperties.VersionUrn.ToString(),
+              LinkProperties.VersionUrn.ToString(),
               viewData.VersionUrn ?? ""
             }
           };
           externalDataType1 = new ExternalDataType(Guid.NewGuid(), serverId, (IDictionary<string, string>) edtProps);
           externalDataType1.DataSource = viewData.ViewFullUrl;
-          string dataSource = CoordinationModelDB.BIM360ExternalDataTypeServer.GetLinkModelNameDisplayString(viewData.ModelName, viewData.ViewName);
+          string dataSource = GetLinkModelNameDisplayString(viewData.ModelName, viewData.ViewName);
           externalDataType1.DisplayName = string.Format("{0}/{1}", (object) viewData.FolderChain, (object) dataSource);
-          Autodesk.Revit.DB.Transform identity = viewData.Positioning == 1 ? CoordinationModelDB.BIM360ExternalDataTypeServer.GetProjectPositionTransform(doc) : Autodesk.Revit.DB.Transform.Identity;
+          Autodesk.Revit.DB.Transform identity = viewData.Positioning == 1 ? GetProjectPositionTransform(doc) : Autodesk.Revit.DB.Transform.Identity;
           externalDataType1.SetInitialTransform(identity);
           Dictionary<string, string> attributesFromProps = ADPUtils.ExtractAttributesFromExternalDataTypeProps((IDictionary<string, string>) edtProps, doc);
           CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelInstanceCreated", attributesFromProps, new bool?(false));
@@ -1154,13 +1153,13 @@ namespace Autodesk.CoordinationModelDB
       ExternalDataType externalDataType = ExternalDataTypeManager.GetExternalDataType(doc, element.GetTypeId());
       if (externalDataType == null)
         return;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(externalDataType, false);
+      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(externalDataType, false);
       if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
         return;
       DrawInfo drawInfo = orSetupNwcDrawing.GetDrawInfo(doc, view, instanceId);
       if (drawInfo == null)
         return;
-      bool flag = !CoordinationModelDB.BIM360ExternalDataTypeServer.UseNWCEPickForSnapPoints();
+      bool flag = !UseNWCEPickForSnapPoints();
       Autodesk.Revit.DB.Transform directContextTransform = element.GetDirectContextTransform();
       List<XYZ> snapInputPointLines;
       List<XYZ> snapInputPoints;
@@ -1223,11 +1222,11 @@ namespace Autodesk.CoordinationModelDB
         if (directContextTransform.HasReflection)
         {
           Autodesk.Revit.DB.DirectContext3D.Camera nwcCamera = (Autodesk.Revit.DB.DirectContext3D.Camera) null;
-          IDictionary<ElementId, ExternalDataType> instances = ExternalDataTypeManager.GetExternalDataTypeInstances(doc, CoordinationModelDB.BIM360ExternalDataTypeServer.Id);
+          IDictionary<ElementId, ExternalDataType> instances = ExternalDataTypeManager.GetExternalDataTypeInstances(doc, Id);
           ExternalDataType data;
           if (instances.TryGetValue(instanceId, out data))
           {
-            CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData orSetupNwcDrawing = CoordinationModelDB.BIM360ExternalDataTypeServer.GetBIM360ExternalDataTypeServer().GetOrSetupNWCDrawing(data, false);
+            CacheData orSetupNwcDrawing = GetBIM360ExternalDataTypeServer().GetOrSetupNWCDrawing(data, false);
             if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
             {
               DrawInfo drawInfo = orSetupNwcDrawing.GetDrawInfo(doc, view, instanceId);
@@ -1261,19 +1260,19 @@ namespace Autodesk.CoordinationModelDB
     public bool ForceReloadCloudLink(string src)
     {
       bool cloudLink = false;
-      CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData cacheData = this._loadedDrawings.Where<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>>((Func<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, bool>) (e => string.Compare(src, e.Value.DataSource, true) == 0)).Select<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>((Func<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>) (e => e.Value)).FirstOrDefault<CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>();
+      CacheData cacheData = this._loadedDrawings.Where<KeyValuePair<string, CacheData>>((Func<KeyValuePair<string, CacheData>, bool>) (e => string.Compare(src, e.Value.DataSource, true) == 0)).Select<KeyValuePair<string, CacheData>, CacheData>((Func<KeyValuePair<string, CacheData>, CacheData>) (e => e.Value)).FirstOrDefault<CacheData>();
       if (cacheData != null)
       {
         cacheData.drawing = NavisworksDrawing.NavisworksDrawing.Create(cacheData.DataSource);
-        cacheData.DrawingStatus = cacheData.drawing != null ? CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Success : CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Error;
-        cloudLink = cacheData.DrawingStatus == CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Success;
+        cacheData.DrawingStatus = cacheData.drawing != null ? DrawingCreateStatus.Success : DrawingCreateStatus.Error;
+        cloudLink = cacheData.DrawingStatus == DrawingCreateStatus.Success;
       }
       else
         Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn("Why do we try to reload a valid link ?", "John Doe", "2023/04/07");
       return cloudLink;
     }
 
-    public IEnumerable<string> GetMissingCloudLinks() => this._loadedDrawings.Where<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>>((Func<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, bool>) (e => e.Value.DrawingStatus == CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.Error)).Select<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, string>((Func<KeyValuePair<string, CoordinationModelDB.BIM360ExternalDataTypeServer.CacheData>, string>) (e => e.Value.DataSource)).Where<string>((Func<string, bool>) (e => !PathUtilities.IsPathRooted(e)));
+    public IEnumerable<string> GetMissingCloudLinks() => this._loadedDrawings.Where<KeyValuePair<string, CacheData>>((Func<KeyValuePair<string, CacheData>, bool>) (e => e.Value.DrawingStatus == DrawingCreateStatus.Error)).Select<KeyValuePair<string, CacheData>, string>((Func<KeyValuePair<string, CacheData>, string>) (e => e.Value.DataSource)).Where<string>((Func<string, bool>) (e => !PathUtilities.IsPathRooted(e)));
 
     internal void CollectCoordinationModelDocStatistics(Autodesk.Revit.DB.Document doc)
     {
@@ -1294,7 +1293,7 @@ namespace Autodesk.CoordinationModelDB
 
       public string DataSource { get; set; }
 
-      public CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus DrawingStatus { get; set; } = CoordinationModelDB.BIM360ExternalDataTypeServer.DrawingCreateStatus.NotSet;
+      public DrawingCreateStatus DrawingStatus { get; set; } = DrawingCreateStatus.NotSet;
 
       public Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>> EDIDocViewObjectColorInfo { get; set; } = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
 
