@@ -36,7 +36,7 @@ namespace Autodesk.CoordinationModelDB
     public ILightboxProxy LightboxProxy { get; set; }
 
     private string _title = Resources.String_ExternalDataTypeServerName;
-    private IList<ExternalDataPropertyInfo> _propertiesInfo = (IList<ExternalDataPropertyInfo>) new List<ExternalDataPropertyInfo>();
+    private IList<ExternalDataPropertyInfo> _propertiesInfo = new List<ExternalDataPropertyInfo>();
     private bool DumpPerfInJournal = Autodesk.Revit.ApplicationServices.Application.IsDebugModeSet("Lightbox_InternalUtilities");
     private bool DumpParamsInFile = Autodesk.Revit.ApplicationServices.Application.IsDebugModeSet("Lightbox_InternalUtilities");
     private Dictionary<string, CacheData> _loadedDrawings = new Dictionary<string, CacheData>();
@@ -46,7 +46,7 @@ namespace Autodesk.CoordinationModelDB
 
     private CacheData GetOrSetupNWCDrawing(ExternalDataType data, bool bSetup = true)
     {
-      CacheData cacheData = (CacheData) null;
+      CacheData cacheData = null;
       this._loadedDrawings.TryGetValue(data.DataSource, out cacheData);
       if (bSetup)
       {
@@ -84,7 +84,7 @@ namespace Autodesk.CoordinationModelDB
         if (service.GetServer(Id) is BIM360ExternalDataTypeServer)
           return service.GetServer(Id) as BIM360ExternalDataTypeServer;
       }
-      return (BIM360ExternalDataTypeServer) null;
+      return null;
     }
 
     public BIM360ExternalDataTypeServer()
@@ -130,19 +130,19 @@ namespace Autodesk.CoordinationModelDB
 
     public ExternalDataType GetNewExternalDataType(Autodesk.Revit.DB.Document doc, bool isLocal, ExternalDataType curData)
     {
-      ExternalDataType externalDataType = (ExternalDataType) null;
+      ExternalDataType externalDataType = null;
       if (UIProxy != null)
         externalDataType = UIProxy.GetNewExternalDataType(doc, Id, isLocal, curData);
       if (externalDataType != null)
       {
-        CacheData cacheData = (CacheData) null;
+        CacheData cacheData = null;
         this._loadedDrawings.TryGetValue(externalDataType.DataSource, out cacheData);
         if (cacheData == null)
         {
           this._loadedDrawings.Add(externalDataType.DataSource, new CacheData()
           {
             extDataTypeId = externalDataType.Id,
-            drawing = (NavisworksDrawing.NavisworksDrawing) null,
+            drawing = null,
             DataSource = externalDataType.DataSource
           });
         }
@@ -151,14 +151,14 @@ namespace Autodesk.CoordinationModelDB
           externalDataType.Id = cacheData.extDataTypeId;
         }
       }
-      return externalDataType ?? new ExternalDataType(Guid.Empty, Guid.Empty, (IDictionary<string, string>) new Dictionary<string, string>());
+      return externalDataType ?? new ExternalDataType(Guid.Empty, Guid.Empty, new Dictionary<string, string>());
     }
 
     private void RemoveDataFromCache(Autodesk.Revit.DB.Document doc, ExternalDataType data)
     {
       if (data == null || data.DataSource == null)
         return;
-      CacheData cacheData = (CacheData) null;
+      CacheData cacheData = null;
       this._loadedDrawings.TryGetValue(data.DataSource, out cacheData);
       if (cacheData != null && cacheData.drawing != null)
       {
@@ -171,7 +171,7 @@ namespace Autodesk.CoordinationModelDB
         {
           Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(ex.Message, "Jane Roe", "15-Jun-2022");
         }
-        cacheData.drawing = (NavisworksDrawing.NavisworksDrawing) null;
+        cacheData.drawing = null;
       }
       this._loadedDrawings.Remove(data.DataSource);
       this._drawingsDataCache.RemoveData(data.DataSource);
@@ -190,7 +190,7 @@ namespace Autodesk.CoordinationModelDB
       out NavisworksDrawing.NavisworksDrawing drawing)
     {
       DrawingCreateStatus dcs = DrawingCreateStatus.Success;
-      NavisworksDrawing.NavisworksDrawing navisworksDrawing = (NavisworksDrawing.NavisworksDrawing) null;
+      NavisworksDrawing.NavisworksDrawing navisworksDrawing = null;
       string str = dataSource;
       try
       {
@@ -217,7 +217,7 @@ namespace Autodesk.CoordinationModelDB
         if (this._loadedDrawings.TryGetValue(dataSource, out cacheData))
           edtId = cacheData.extDataTypeId;
         this.InstrumentNWCDrawingCreation(edtId, dataSource, dcs, stopwatch.ElapsedMilliseconds);
-        CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to add {0} : {1} seconds.", (object) dataSource, (object) (stopwatch.ElapsedMilliseconds / 1000L)));
+        CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to add {0} : {1} seconds.", dataSource, stopwatch.ElapsedMilliseconds / 1000L));
       }
       catch (Exception ex)
       {
@@ -240,7 +240,7 @@ namespace Autodesk.CoordinationModelDB
       dictionary[ADPUtils.GetCoordinationModalAttributeName("DataSource")] = dataSource;
       dictionary[ADPUtils.GetCoordinationModalAttributeName("Status")] = dcs.ToString();
       dictionary[ADPUtils.GetCoordinationModalAttributeName("Guid")] = edtId.ToString();
-      dictionary[ADPUtils.GetCoordinationModalAttributeName("ElapsedTime_createNWCDrawing")] = string.Format("{0} seconds.", (object) (elapsedMilliseconds / 1000L));
+      dictionary[ADPUtils.GetCoordinationModalAttributeName("ElapsedTime_createNWCDrawing")] = string.Format("{0} seconds.", elapsedMilliseconds / 1000L);
       CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeDrawingCreated", dictionary, true);
     }
 
@@ -254,25 +254,25 @@ namespace Autodesk.CoordinationModelDB
       CacheData cacheData = this.GetOrSetupNWCDrawing(data);
       if (cacheData == null || cacheData.drawing == null)
         return;
-      Dictionary<ulong, Autodesk.Revit.DB.Color> nodeIdsToColors = (Dictionary<ulong, Autodesk.Revit.DB.Color>) null;
+      Dictionary<ulong, Autodesk.Revit.DB.Color> nodeIdsToColors = null;
       if (RvtDocumentState.GetState(doc) != null && !RvtDocumentState.GetState(doc).DocSaving && !RvtDocumentState.GetState(doc).DocSynchronizingWithCentral && view != null)
       {
         if (cacheData.EDIDocViewObjectColorInfo == null)
           cacheData.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
-        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
         if (!cacheData.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
           instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
-        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
         if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
           instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
         if (instanceViewDrawingInfo2 != null)
         {
-          nodeIdsToColors = new Dictionary<ulong, Autodesk.Revit.DB.Color>((IDictionary<ulong, Autodesk.Revit.DB.Color>) instanceViewDrawingInfo2.GetObjectsColoringForDraw(view.Id));
+          nodeIdsToColors = new Dictionary<ulong, Autodesk.Revit.DB.Color>(instanceViewDrawingInfo2.GetObjectsColoringForDraw(view.Id));
           instanceViewDrawingInfo2.AddDrawInfo(view.Id, new DrawInfo()
           {
             camera = new Autodesk.Revit.DB.DirectContext3D.Camera(DrawContext.GetCamera()),
             clipRect = new Autodesk.Revit.DB.Rectangle(DrawContext.GetClipRectangle()),
-            clipPlanes = new List<ClipPlane>((IEnumerable<ClipPlane>) DrawContext.GetClipPlanes())
+            clipPlanes = new List<ClipPlane>(DrawContext.GetClipPlanes())
           });
           instanceViewDrawingInfo1[instanceId] = instanceViewDrawingInfo2;
           cacheData.EDIDocViewObjectColorInfo[doc] = instanceViewDrawingInfo1;
@@ -280,14 +280,14 @@ namespace Autodesk.CoordinationModelDB
       }
       try
       {
-        Stopwatch stopwatch = (Stopwatch) null;
+        Stopwatch stopwatch = null;
         if (this.DumpPerfInJournal)
           stopwatch = Stopwatch.StartNew();
         cacheData.drawing.RenderScene(displayStyle, nodeIdsToColors);
         if (stopwatch != null)
         {
           stopwatch.Stop();
-          CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to render objects for {0} : {1} seconds.", (object) cacheData.DataSource, (object) (stopwatch.ElapsedMilliseconds / 1000L)));
+          CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to render objects for {0} : {1} seconds.", cacheData.DataSource, stopwatch.ElapsedMilliseconds / 1000L));
         }
       }
       catch (Exception ex)
@@ -302,7 +302,7 @@ namespace Autodesk.CoordinationModelDB
       Autodesk.Revit.DB.View view,
       ExternalDataType data)
     {
-      Autodesk.Revit.DB.Outline outline = (Autodesk.Revit.DB.Outline) null;
+      Autodesk.Revit.DB.Outline outline = null;
       CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data);
       if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
         outline = orSetupNwcDrawing.drawing.GetBoundingBox();
@@ -351,7 +351,7 @@ namespace Autodesk.CoordinationModelDB
           if (this.LightboxProxy != null)
             this.LightboxProxy.CheckForChangesAndCommit(doc, handleTypeId, latestVersion);
           Dictionary<string, string> attributesFromExternalDataType = ADPUtils.ExtractAttributesFromExternalDataType(latestVersion, doc);
-          CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeUpdatedToLatestExternalData", attributesFromExternalDataType, new bool?(false));
+          CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeUpdatedToLatestExternalData", attributesFromExternalDataType, false);
         }
       }
       return flag;
@@ -396,7 +396,7 @@ namespace Autodesk.CoordinationModelDB
 
     private async Task<ExternalDataType> GetLatestVersionAsync(ExternalDataType currData)
     {
-      ExternalDataType newerData = (ExternalDataType) null;
+      ExternalDataType newerData = null;
       IDictionary<string, string> currProps = currData.GetPropertiesInformation();
       if (currProps != null)
       {
@@ -411,7 +411,7 @@ namespace Autodesk.CoordinationModelDB
             IItemsApi itemsApi = ClientServicesProxy.GetClient<IItemsApi>();
             if (itemsApi != null)
             {
-              var versionsDyn = await itemsApi.GetItemVersionsAsyncWithHttpInfo(strProject, strItem, (List<string>) null, (List<string>) null, (List<string>) null, (List<int?>) null, new int?(), new int?());
+              var versionsDyn = await itemsApi.GetItemVersionsAsyncWithHttpInfo(strProject, strItem, null, null, null, null, null, null);
               newerData = await this.CheckVersionsForNewerData(versionsDyn, currData);
             }
             else
@@ -431,7 +431,7 @@ namespace Autodesk.CoordinationModelDB
       ApiResponse<dynamic> versionsDyn,
       ExternalDataType currData)
     {
-      ExternalDataType ret = (ExternalDataType) null;
+      ExternalDataType ret = null;
       if (versionsDyn != null && versionsDyn.Data != null && currData != null)
       {
         DynamicJsonResponse dynamicJsonResponse = (DynamicJsonResponse) versionsDyn.Data;
@@ -453,7 +453,7 @@ namespace Autodesk.CoordinationModelDB
             foreach (Autodesk.Forge.Model.Version version in data)
             {
               int? versionNumber = version.Attributes.VersionNumber;
-              dynamic obj = JsonConvert.DeserializeObject(((object) version.Attributes.Extension.Data).ToString());
+              dynamic obj = JsonConvert.DeserializeObject(version.Attributes.Extension.Data.ToString());
               int? nThisVersion = versionNumber;
               
               int? nThisDisplayVersion = obj.revisionDisplayLabel;
@@ -471,7 +471,7 @@ namespace Autodesk.CoordinationModelDB
                       {
                         Derivatives.Manifest manifest = new Derivatives.Manifest(manifestDyn.Data);
                         List<DerivativeResourceInfo> relevantInfo = DerivativeManifestsUtils.FindRelevantResources(manifest);
-                        if (relevantInfo != null && relevantInfo.Any<DerivativeResourceInfo>())
+                        if (relevantInfo != null && relevantInfo.Any())
                         {
                           string fileName = Path.GetFileName(currData.DataSource);
                           fileName = HttpUtility.UrlDecode(fileName);
@@ -481,11 +481,11 @@ namespace Autodesk.CoordinationModelDB
                             string stringToCompare = Path.GetFileName(derivativeResourceInfo.LocalFileName);
                             if (string.Compare(extension, ".svf", true) == 0 && string.Compare(stringToCompare, fileName, true) == 0)
                             {
-                              Dictionary<string, string> currData1Updated = new Dictionary<string, string>((IDictionary<string, string>) currData1);
+                              Dictionary<string, string> currData1Updated = new Dictionary<string, string>(currData1);
                               currData1Updated[LinkProperties.Version.ToString()] = nThisVersion.ToString();
                               currData1Updated[LinkProperties.DisplayVersion.ToString()] = nThisDisplayVersion.HasValue ? nThisDisplayVersion.ToString() : nThisVersion.ToString();
                               currData1Updated[LinkProperties.VersionUrn.ToString()] = version.Id;
-                              ret = new ExternalDataType(currData.Id, currData.ServerId, (IDictionary<string, string>) currData1Updated);
+                              ret = new ExternalDataType(currData.Id, currData.ServerId, currData1Updated);
                               ret.DisplayName = currData.DisplayName;
                               ret.DataSource = ForgeAddresses.ModelDerivativeBasePath?.ToString() + strBase64VersionId + "/manifest/" + derivativeResourceInfo.Urn;
                               break;
@@ -599,7 +599,7 @@ namespace Autodesk.CoordinationModelDB
         DrawInfo drawInfo = orSetupNwcDrawing.GetDrawInfo(doc, view, instanceId);
         if (drawInfo != null)
         {
-          foreach (ulong lmvId in orSetupNwcDrawing.drawing.Pick(drawInfo.camera, drawInfo.clipRect, (IList<ClipPlane>) drawInfo.clipPlanes, xCoordMin, yCoordMin, xCoordMax, yCoordMax, num))
+          foreach (ulong lmvId in orSetupNwcDrawing.drawing.Pick(drawInfo.camera, drawInfo.clipRect, drawInfo.clipPlanes, xCoordMin, yCoordMin, xCoordMax, yCoordMax, num))
           {
             int orAddIdMapping = orSetupNwcDrawing.getOrAddIdMapping(lmvId);
             if (orAddIdMapping >= 0)
@@ -607,7 +607,7 @@ namespace Autodesk.CoordinationModelDB
           }
         }
       }
-      return (IList<int>) intList;
+      return intList;
     }
 
     public bool OverrideGraphicsColor(
@@ -626,14 +626,14 @@ namespace Autodesk.CoordinationModelDB
         return flag;
       if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
         orSetupNwcDrawing.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
-      Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+      Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
       if (!orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
         instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
-      ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+      ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
       if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
         instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
       Dictionary<ulong, Autodesk.Revit.DB.Color> nodeIdsToColors = new Dictionary<ulong, Autodesk.Revit.DB.Color>();
-      foreach (int objectKeyId in (IEnumerable<int>) objectKeyIds)
+      foreach (int objectKeyId in objectKeyIds)
       {
         ulong lmvId;
         if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
@@ -660,17 +660,17 @@ namespace Autodesk.CoordinationModelDB
         return flag;
       if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
         return flag;
-      Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+      Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
       if (orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
       {
-        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
         if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
         {
           List<ulong> list;
           if (objectKeyIds != null && objectKeyIds.Count > 0)
           {
             list = new List<ulong>();
-            foreach (int objectKeyId in (IEnumerable<int>) objectKeyIds)
+            foreach (int objectKeyId in objectKeyIds)
             {
               ulong lmvId;
               if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
@@ -678,8 +678,8 @@ namespace Autodesk.CoordinationModelDB
             }
           }
           else
-            list = (List<ulong>) null;
-          flag = instanceViewDrawingInfo2.RemoveObjectColors((view != null ? view.Id : (ElementId) null) ?? (ElementId) null, list);
+            list = null;
+          flag = instanceViewDrawingInfo2.RemoveObjectColors(view?.Id, list);
         }
       }
       return flag;
@@ -702,14 +702,14 @@ namespace Autodesk.CoordinationModelDB
           return flag;
         if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
           orSetupNwcDrawing.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
-        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
         if (!orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
           instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
-        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
         if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
           instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
         HashSet<ulong> longSet = new HashSet<ulong>();
-        foreach (int objectKeyId in (IEnumerable<int>) objectKeyIds)
+        foreach (int objectKeyId in objectKeyIds)
         {
           ulong lmvId;
           if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
@@ -725,17 +725,17 @@ namespace Autodesk.CoordinationModelDB
       {
         if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
           return flag;
-        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
         if (orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
         {
-          ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+          ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
           if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
           {
             HashSet<ulong> longSet;
             if (objectKeyIds != null && objectKeyIds.Count > 0)
             {
               longSet = new HashSet<ulong>();
-              foreach (int objectKeyId in (IEnumerable<int>) objectKeyIds)
+              foreach (int objectKeyId in objectKeyIds)
               {
                 ulong lmvId;
                 if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
@@ -743,7 +743,7 @@ namespace Autodesk.CoordinationModelDB
               }
             }
             else
-              longSet = (HashSet<ulong>) null;
+              longSet = null;
             flag = instanceViewDrawingInfo2.RemoveSelectedObjects(longSet);
           }
         }
@@ -767,10 +767,10 @@ namespace Autodesk.CoordinationModelDB
       {
         if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
           orSetupNwcDrawing.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
-        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
         if (!orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
           instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
-        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
         if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
           instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
         ulong lmvId1 = orSetupNwcDrawing.getLmvId(objectKeyId);
@@ -785,10 +785,10 @@ namespace Autodesk.CoordinationModelDB
       {
         if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
           return flag;
-        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
         if (orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
         {
-          ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+          ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
           if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
           {
             ulong lmvId = orSetupNwcDrawing.getLmvId(objectKeyId);
@@ -802,11 +802,11 @@ namespace Autodesk.CoordinationModelDB
 
     public IList<ExternalDataPropertyInfo> GetAllParameters(ExternalDataType data)
     {
-      IList<ExternalDataPropertyInfo> collectedParams = (IList<ExternalDataPropertyInfo>) new List<ExternalDataPropertyInfo>();
+      IList<ExternalDataPropertyInfo> collectedParams = new List<ExternalDataPropertyInfo>();
       CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data);
       if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
       {
-        Stopwatch stopwatch = (Stopwatch) null;
+        Stopwatch stopwatch = null;
         if (this.DumpPerfInJournal)
           stopwatch = Stopwatch.StartNew();
         NavisworksDrawing.NavisworksDrawing drawing = orSetupNwcDrawing.drawing;
@@ -817,7 +817,7 @@ namespace Autodesk.CoordinationModelDB
         if (stopwatch != null)
         {
           stopwatch.Stop();
-          CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to get {0} parameters information : {1} seconds.", (object) collectedParams?.Count<ExternalDataPropertyInfo>(), (object) (stopwatch.ElapsedMilliseconds / 1000L)));
+          CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to get {0} parameters information : {1} seconds.", collectedParams?.Count, stopwatch.ElapsedMilliseconds / 1000L));
         }
         if (this.DumpParamsInFile)
         {
@@ -825,11 +825,11 @@ namespace Autodesk.CoordinationModelDB
           string strItemId;
           propertiesInformation.TryGetValue(LinkProperties.ItemId.ToString(), out strItemId);
           string hexStr = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(strItemId)));
-          string str3 = string.Format("params_{0}.txt", (object) hexStr);
+          string str3 = string.Format("params_{0}.txt", hexStr);
           using (StreamWriter streamWriter = new StreamWriter(str3))
           {
-            foreach (ExternalDataPropertyInfo collectedParam in (IEnumerable<ExternalDataPropertyInfo>) collectedParams)
-              streamWriter.WriteLine(string.Format("[{0}]_[{1}]_[{2}]_[{3}]", (object) collectedParam.CategoryName, (object) collectedParam.KeyName, (object) collectedParam.CategoryDisplayName, (object) collectedParam.DisplayName));
+            foreach (ExternalDataPropertyInfo collectedParam in collectedParams)
+              streamWriter.WriteLine(string.Format("[{0}]_[{1}]_[{2}]_[{3}]", collectedParam.CategoryName, collectedParam.KeyName, collectedParam.CategoryDisplayName, collectedParam.DisplayName));
           }
         }
       }
@@ -838,7 +838,7 @@ namespace Autodesk.CoordinationModelDB
 
     public IList<ExternalDataPropertyInfo> GetObjectParameters(ExternalDataType data, int objectKey)
     {
-      IList<ExternalDataPropertyInfo> collectedParams = (IList<ExternalDataPropertyInfo>) new List<ExternalDataPropertyInfo>();
+      IList<ExternalDataPropertyInfo> collectedParams = new List<ExternalDataPropertyInfo>();
       CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
       if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
       {
@@ -894,7 +894,7 @@ namespace Autodesk.CoordinationModelDB
         objectKey = drawingData.getObjectKey(originalExternalId);
         if (objectKey == -1)
         {
-          this.UpdateExternalIdsMapping(data, (IList<string>) new List<string>()
+          this.UpdateExternalIdsMapping(data, new List<string>()
           {
             originalExternalId
           });
@@ -909,16 +909,16 @@ namespace Autodesk.CoordinationModelDB
       CacheData drawingData = this.GetOrSetupNWCDrawing(data);
       if (drawingData == null || drawingData.drawing == null)
         return;
-      IList<string> list = (IList<string>) externalObjectIds.Where<string>((Func<string, bool>) (x => drawingData.getObjectKey(x) == -1)).ToList<string>();
+      IList<string> list = externalObjectIds.Where(x => drawingData.getObjectKey(x) == -1).ToList();
       if (list.Count <= 0)
         return;
       Stopwatch stopwatch = Stopwatch.StartNew();
-      IDictionary<string, ulong> idMapping = (IDictionary<string, ulong>) new Dictionary<string, ulong>();
-      drawingData.drawing.GetExternalIdsMapping((IList<string>) list.ToList<string>(), out idMapping);
-      foreach (KeyValuePair<string, ulong> keyValuePair in (IEnumerable<KeyValuePair<string, ulong>>) idMapping)
+      IDictionary<string, ulong> idMapping = new Dictionary<string, ulong>();
+      drawingData.drawing.GetExternalIdsMapping(list.ToList(), out idMapping);
+      foreach (KeyValuePair<string, ulong> keyValuePair in idMapping)
         drawingData.getOrAddIdMapping(keyValuePair.Value, keyValuePair.Key);
       stopwatch.Stop();
-      CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to build id mapping for {0} : {1} seconds.", (object) list?.Count, (object) (stopwatch.ElapsedMilliseconds / 1000L)));
+      CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to build id mapping for {0} : {1} seconds.", list?.Count, stopwatch.ElapsedMilliseconds / 1000L));
     }
 
     public void DataUnloaded(
@@ -947,7 +947,7 @@ namespace Autodesk.CoordinationModelDB
     public void UpdateOnDocumentOpened(Autodesk.Revit.DB.Document doc)
     {
       IDictionary<ElementId, ExternalDataType> dataTypeInstances = ExternalDataTypeManager.GetExternalDataTypes(doc, Id);
-      foreach (KeyValuePair<ElementId, ExternalDataType> keyValuePair in (IEnumerable<KeyValuePair<ElementId, ExternalDataType>>) dataTypeInstances)
+      foreach (KeyValuePair<ElementId, ExternalDataType> keyValuePair in dataTypeInstances)
       {
         try
         {
@@ -960,7 +960,7 @@ namespace Autodesk.CoordinationModelDB
             attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("DataSource")] = keyValuePair.Value.DataSource;
             attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("Guid")] = keyValuePair.Value.Id.ToString();
             attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("InstancesCount")] = ExternalDataTypeManager.GetInstancesOfExternalDataType(doc, keyValuePair.Value).Count.ToString();
-            CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeOnDocOpened", attributesFromProps, new bool?(false));
+            CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeOnDocOpened", attributesFromProps, false);
             if (PathUtilities.IsPathRooted(keyValuePair.Value.DataSource))
             {
               string str;
@@ -972,7 +972,7 @@ namespace Autodesk.CoordinationModelDB
                 {
                   keyValuePair.Value.DataSource = PathUtilities.MakeAbsolutePathFromDocument(doc, str);
                   string fileName = Path.GetFileName(keyValuePair.Value.DataSource);
-                  keyValuePair.Value.DisplayName = string.Format("{0}/{1}", (object) keyValuePair.Value.DataSource, (object) fileName);
+                  keyValuePair.Value.DisplayName = string.Format("{0}/{1}", keyValuePair.Value.DataSource, fileName);
                   ExternalDataTypeManager.UpdateExternalDataTypeForLink(doc, keyValuePair.Key, keyValuePair.Value);
                 }
               }
@@ -1032,7 +1032,7 @@ namespace Autodesk.CoordinationModelDB
             {
               Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn(ex.Message, "Jane Roe", "15-Jun-2022");
             }
-            cacheData.drawing = (NavisworksDrawing.NavisworksDrawing) null;
+            cacheData.drawing = null;
           }
         }
         this._loadedDrawings.Clear();
@@ -1059,7 +1059,7 @@ namespace Autodesk.CoordinationModelDB
       Guid serverId,
       ViewData viewData)
     {
-      ExternalDataType externalDataType1 = (ExternalDataType) null;
+      ExternalDataType externalDataType1 = null;
       if (viewData != null && !string.IsNullOrEmpty(viewData.ViewFullUrl))
       {
         try
@@ -1107,19 +1107,19 @@ namespace Autodesk.CoordinationModelDB
               viewData.VersionUrn ?? ""
             }
           };
-          externalDataType1 = new ExternalDataType(Guid.NewGuid(), serverId, (IDictionary<string, string>) edtProps);
+          externalDataType1 = new ExternalDataType(Guid.NewGuid(), serverId, edtProps);
           externalDataType1.DataSource = viewData.ViewFullUrl;
           string dataSource = GetLinkModelNameDisplayString(viewData.ModelName, viewData.ViewName);
-          externalDataType1.DisplayName = string.Format("{0}/{1}", (object) viewData.FolderChain, (object) dataSource);
+          externalDataType1.DisplayName = string.Format("{0}/{1}", viewData.FolderChain, dataSource);
           Autodesk.Revit.DB.Transform identity = viewData.Positioning == 1 ? GetProjectPositionTransform(doc) : Autodesk.Revit.DB.Transform.Identity;
           externalDataType1.SetInitialTransform(identity);
-          Dictionary<string, string> attributesFromProps = ADPUtils.ExtractAttributesFromExternalDataTypeProps((IDictionary<string, string>) edtProps, doc);
-          CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelInstanceCreated", attributesFromProps, new bool?(false));
+          Dictionary<string, string> attributesFromProps = ADPUtils.ExtractAttributesFromExternalDataTypeProps(edtProps, doc);
+          CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelInstanceCreated", attributesFromProps, false);
         }
         catch (Exception ex)
         {
           doc.Application.WriteJournalComment("BIM360ExternalDataType: " + ex.Message, true);
-          externalDataType1 = (ExternalDataType) null;
+          externalDataType1 = null;
         }
       }
       return externalDataType1;
@@ -1135,7 +1135,7 @@ namespace Autodesk.CoordinationModelDB
     {
       string linkModelNameDisplayString = modelName;
       if (!string.IsNullOrWhiteSpace(viewName))
-        linkModelNameDisplayString = string.Format("{0} ({1})", (object) modelName, (object) viewName);
+        linkModelNameDisplayString = string.Format("{0} ({1})", modelName, viewName);
       return linkModelNameDisplayString;
     }
 
@@ -1172,10 +1172,10 @@ namespace Autodesk.CoordinationModelDB
         List<Autodesk.Revit.DB.Plane> planes = new List<Autodesk.Revit.DB.Plane>();
         foreach (ClipPlane clipPlane in drawInfo.clipPlanes)
           planes.Add(Autodesk.Revit.DB.Plane.CreateByNormalAndOrigin(clipPlane.Normal, clipPlane.Origin));
-        orSetupNwcDrawing.drawing.GetSnaps(refPoint1, zdir, ydir, (IList<Autodesk.Revit.DB.Plane>) planes, out snapInputPointLines, out snapInputPoints);
+        orSetupNwcDrawing.drawing.GetSnaps(refPoint1, zdir, ydir, planes, out snapInputPointLines, out snapInputPoints);
       }
       else
-        orSetupNwcDrawing.drawing.GetSnaps(refPoint, drawInfo.camera, drawInfo.clipRect, (IList<ClipPlane>) drawInfo.clipPlanes, out snapInputPointLines, out snapInputPoints);
+        orSetupNwcDrawing.drawing.GetSnaps(refPoint, drawInfo.camera, drawInfo.clipRect, drawInfo.clipPlanes, out snapInputPointLines, out snapInputPoints);
       int count1 = snapInputPointLines.Count;
       int count2 = snapInputPoints.Count;
       if (count1 <= 0 && count2 <= 0)
@@ -1186,7 +1186,7 @@ namespace Autodesk.CoordinationModelDB
         snapInputPoints[index] = directContextTransform.OfPoint(snapInputPoints[index]);
       if (flag)
       {
-        BoundingBoxXYZ box = (BoundingBoxXYZ) null;
+        BoundingBoxXYZ box = null;
         if (view is Autodesk.Revit.DB.View3D && view.CropBoxActive)
           box = view.CropBox;
         foreach (XYZ xyz in snapInputPoints)
@@ -1197,12 +1197,12 @@ namespace Autodesk.CoordinationModelDB
           if (flag1)
             snapPoints.Add(xyz);
         }
-        snapLines.AddRange((IEnumerable<XYZ>) snapInputPointLines);
+        snapLines.AddRange(snapInputPointLines);
       }
       else
       {
-        snapLines.AddRange((IEnumerable<XYZ>) snapInputPointLines);
-        snapPoints.AddRange((IEnumerable<XYZ>) snapInputPoints);
+        snapLines.AddRange(snapInputPointLines);
+        snapPoints.AddRange(snapInputPoints);
       }
     }
 
@@ -1221,7 +1221,7 @@ namespace Autodesk.CoordinationModelDB
         Autodesk.Revit.DB.Transform directContextTransform = element.GetDirectContextTransform();
         if (directContextTransform.HasReflection)
         {
-          Autodesk.Revit.DB.DirectContext3D.Camera nwcCamera = (Autodesk.Revit.DB.DirectContext3D.Camera) null;
+          Autodesk.Revit.DB.DirectContext3D.Camera nwcCamera = null;
           IDictionary<ElementId, ExternalDataType> instances = ExternalDataTypeManager.GetExternalDataTypeInstances(doc, Id);
           ExternalDataType data;
           if (instances.TryGetValue(instanceId, out data))
@@ -1260,7 +1260,7 @@ namespace Autodesk.CoordinationModelDB
     public bool ForceReloadCloudLink(string src)
     {
       bool cloudLink = false;
-      CacheData cacheData = this._loadedDrawings.Where<KeyValuePair<string, CacheData>>((Func<KeyValuePair<string, CacheData>, bool>) (e => string.Compare(src, e.Value.DataSource, true) == 0)).Select<KeyValuePair<string, CacheData>, CacheData>((Func<KeyValuePair<string, CacheData>, CacheData>) (e => e.Value)).FirstOrDefault<CacheData>();
+      CacheData cacheData = this._loadedDrawings.Where(e => string.Compare(src, e.Value.DataSource, true) == 0).Select(e => e.Value).FirstOrDefault();
       if (cacheData != null)
       {
         cacheData.drawing = NavisworksDrawing.NavisworksDrawing.Create(cacheData.DataSource);
@@ -1272,7 +1272,7 @@ namespace Autodesk.CoordinationModelDB
       return cloudLink;
     }
 
-    public IEnumerable<string> GetMissingCloudLinks() => this._loadedDrawings.Where<KeyValuePair<string, CacheData>>((Func<KeyValuePair<string, CacheData>, bool>) (e => e.Value.DrawingStatus == DrawingCreateStatus.Error)).Select<KeyValuePair<string, CacheData>, string>((Func<KeyValuePair<string, CacheData>, string>) (e => e.Value.DataSource)).Where<string>((Func<string, bool>) (e => !PathUtilities.IsPathRooted(e)));
+    public IEnumerable<string> GetMissingCloudLinks() => this._loadedDrawings.Where(e => e.Value.DrawingStatus == DrawingCreateStatus.Error).Select(e => e.Value.DataSource).Where(e => !PathUtilities.IsPathRooted(e));
 
     internal void CollectCoordinationModelDocStatistics(Autodesk.Revit.DB.Document doc)
     {
@@ -1301,7 +1301,7 @@ namespace Autodesk.CoordinationModelDB
 
       public IList<string> clearMapping()
       {
-        IList<string> externalIds = (IList<string>) this.objExternalId2objKey.Keys.AsEnumerable<string>().ToList<string>();
+        IList<string> externalIds = this.objExternalId2objKey.Keys.ToList();
         this.objKey2objlmvId.Clear();
         this.objLmvId2objKey.Clear();
         this.objExternalId2objKey.Clear();
@@ -1359,15 +1359,15 @@ namespace Autodesk.CoordinationModelDB
 
       public DrawInfo GetDrawInfo(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.View view, ElementId instanceId)
       {
-        DrawInfo drawInfo = (DrawInfo) null;
+        DrawInfo drawInfo = null;
         if (doc == null || view == null || ElementId.InvalidElementId == instanceId)
           return drawInfo;
         if (this.EDIDocViewObjectColorInfo != null)
         {
-          Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = (Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>) null;
+          Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
           if (this.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
           {
-            ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = (ExternalDataInstanceViewDrawingInfo) null;
+            ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
             if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
               drawInfo = instanceViewDrawingInfo2.GetDrawInfo(view.Id);
           }
@@ -1392,7 +1392,7 @@ namespace Autodesk.CoordinationModelDB
 
       public NavisworksDrawing.NavisworksDrawing GetData(string dataSrc)
       {
-        NavisworksDrawing.NavisworksDrawing dwgData = (NavisworksDrawing.NavisworksDrawing) null;
+        NavisworksDrawing.NavisworksDrawing dwgData = null;
         lock (this._dataLock)
           this._mapDataSource2DwgData.TryGetValue(dataSrc, out dwgData);
         return dwgData;

@@ -139,7 +139,7 @@ namespace Autodesk.CoordinationModelDB
       server.Link = link;
       if (server.IsContentInvalid)
       {
-        server.Unload(default(string), false);
+        server.Unload(null, false);
         return false;
       }
       return true;
@@ -167,7 +167,7 @@ namespace Autodesk.CoordinationModelDB
       bool isUpdated = server.Reload(updatedSourceId, updatedAbsoluteFilePath, true);
       if (!isUpdated)
       {
-        server.Unload(default(string), false);
+        server.Unload(null, false);
       }
       return isUpdated;
     }

@@ -27,7 +27,7 @@ namespace Autodesk.CoordinationModelDB.Analytics
       attributes[ADPUtils.GetCoordinationModalAttributeName("LocalLinksCount")] = localLinks.ToString();
       attributes[ADPUtils.GetCoordinationModalAttributeName("CloudLinksCount")] = (links.Count - localLinks).ToString();
       attributes[ADPUtils.GetCoordinationModalAttributeName("InstancesCount")] = instances.Count.ToString();
-      CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelDocStatistics", attributes, new bool?(false));
+      CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelDocStatistics", attributes, false);
     }
   }
 }
