@@ -71,9 +71,9 @@ namespace Autodesk.CoordinationModelDB
 
     private bool isNWCDrawingLoaded(ExternalDataType data, out bool isInCache)
     {
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
-      isInCache = orSetupNwcDrawing != null;
-      return isInCache && orSetupNwcDrawing.drawing != null;
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data, false);
+      isInCache = cacheData != null;
+      return isInCache && cacheData.drawing != null;
     }
 
     public static BIM360ExternalDataTypeServer GetBIM360ExternalDataTypeServer()
@@ -191,21 +191,21 @@ namespace Autodesk.CoordinationModelDB
     {
       DrawingCreateStatus dcs = DrawingCreateStatus.Success;
       NavisworksDrawing.NavisworksDrawing navisworksDrawing = null;
-      string str = dataSource;
+      string filePath = dataSource;
       try
       {
         Stopwatch stopwatch = Stopwatch.StartNew();
         lock (this._NWCDwgCreateLock)
         {
-          if (PathUtilities.IsPathRooted(str))
+          if (PathUtilities.IsPathRooted(filePath))
           {
             FileCache fileCache = CoordinationModelDBApplication.GetFileCache();
             if (fileCache != null)
-              str = fileCache.ProvideNewCopy(dataSource);
+              filePath = fileCache.ProvideNewCopy(dataSource);
           }
-          if (!string.IsNullOrWhiteSpace(str))
+          if (!string.IsNullOrWhiteSpace(filePath))
           {
-            navisworksDrawing = NavisworksDrawing.NavisworksDrawing.Create(str);
+            navisworksDrawing = NavisworksDrawing.NavisworksDrawing.Create(filePath);
             dcs = navisworksDrawing != null ? DrawingCreateStatus.Success : DrawingCreateStatus.Error;
           }
           else
@@ -236,12 +236,12 @@ namespace Autodesk.CoordinationModelDB
       DrawingCreateStatus dcs,
       long elapsedMilliseconds)
     {
-      Dictionary<string, string> dictionary = new Dictionary<string, string>();
-      dictionary[ADPUtils.GetCoordinationModalAttributeName("DataSource")] = dataSource;
-      dictionary[ADPUtils.GetCoordinationModalAttributeName("Status")] = dcs.ToString();
-      dictionary[ADPUtils.GetCoordinationModalAttributeName("Guid")] = edtId.ToString();
-      dictionary[ADPUtils.GetCoordinationModalAttributeName("ElapsedTime_createNWCDrawing")] = string.Format("{0} seconds.", elapsedMilliseconds / 1000L);
-      CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeDrawingCreated", dictionary, true);
+      Dictionary<string, string> attributes = new Dictionary<string, string>();
+      attributes[ADPUtils.GetCoordinationModalAttributeName("DataSource")] = dataSource;
+      attributes[ADPUtils.GetCoordinationModalAttributeName("Status")] = dcs.ToString();
+      attributes[ADPUtils.GetCoordinationModalAttributeName("Guid")] = edtId.ToString();
+      attributes[ADPUtils.GetCoordinationModalAttributeName("ElapsedTime_createNWCDrawing")] = string.Format("{0} seconds.", elapsedMilliseconds / 1000L);
+      CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeDrawingCreated", attributes, true);
     }
 
     public void Draw(
@@ -259,23 +259,23 @@ namespace Autodesk.CoordinationModelDB
       {
         if (cacheData.EDIDocViewObjectColorInfo == null)
           cacheData.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
-        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
-        if (!cacheData.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
-          instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
-        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
-        if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
-          instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
-        if (instanceViewDrawingInfo2 != null)
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceDrawingInfos = null;
+        if (!cacheData.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceDrawingInfos))
+          instanceDrawingInfos = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
+        ExternalDataInstanceViewDrawingInfo instanceDrawingInfo = null;
+        if (!instanceDrawingInfos.TryGetValue(instanceId, out instanceDrawingInfo))
+          instanceDrawingInfo = new ExternalDataInstanceViewDrawingInfo(instanceId);
+        if (instanceDrawingInfo != null)
         {
-          nodeIdsToColors = new Dictionary<ulong, Autodesk.Revit.DB.Color>(instanceViewDrawingInfo2.GetObjectsColoringForDraw(view.Id));
-          instanceViewDrawingInfo2.AddDrawInfo(view.Id, new DrawInfo()
+          nodeIdsToColors = new Dictionary<ulong, Autodesk.Revit.DB.Color>(instanceDrawingInfo.GetObjectsColoringForDraw(view.Id));
+          instanceDrawingInfo.AddDrawInfo(view.Id, new DrawInfo()
           {
             camera = new Autodesk.Revit.DB.DirectContext3D.Camera(DrawContext.GetCamera()),
             clipRect = new Autodesk.Revit.DB.Rectangle(DrawContext.GetClipRectangle()),
             clipPlanes = new List<ClipPlane>(DrawContext.GetClipPlanes())
           });
-          instanceViewDrawingInfo1[instanceId] = instanceViewDrawingInfo2;
-          cacheData.EDIDocViewObjectColorInfo[doc] = instanceViewDrawingInfo1;
+          instanceDrawingInfos[instanceId] = instanceDrawingInfo;
+          cacheData.EDIDocViewObjectColorInfo[doc] = instanceDrawingInfos;
         }
       }
       try
@@ -303,9 +303,9 @@ namespace Autodesk.CoordinationModelDB
       ExternalDataType data)
     {
       Autodesk.Revit.DB.Outline outline = null;
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data);
-      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
-        outline = orSetupNwcDrawing.drawing.GetBoundingBox();
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data);
+      if (cacheData != null && cacheData.drawing != null)
+        outline = cacheData.drawing.GetBoundingBox();
       if (outline == null)
       {
         XYZ mxyz = new XYZ(1E+20, 1E+20, 1E+20);
@@ -340,11 +340,11 @@ namespace Autodesk.CoordinationModelDB
       ElementId handleTypeId,
       ExternalDataType data)
     {
-      bool flag = false;
+      bool foundLatestVersion = false;
       ExternalDataType latestVersion = this.GetLatestVersion(handleTypeId, data);
       if (latestVersion != null)
       {
-        flag = true;
+        foundLatestVersion = true;
         bool result = ExternalDataTypeManager.EndUpdateLinkToLatestVersion(doc, handleTypeId, latestVersion);
         if (result)
         {
@@ -354,7 +354,7 @@ namespace Autodesk.CoordinationModelDB
           CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeUpdatedToLatestExternalData", attributesFromExternalDataType, false);
         }
       }
-      return flag;
+      return foundLatestVersion;
     }
 
     public void RequestUpdateToLatestVersion(
@@ -435,28 +435,26 @@ namespace Autodesk.CoordinationModelDB
       if (versionsDyn != null && versionsDyn.Data != null && currData != null)
       {
         DynamicJsonResponse dynamicJsonResponse = (DynamicJsonResponse) versionsDyn.Data;
-        IDictionary<string, string> currData1 = currData.GetPropertiesInformation();
+        IDictionary<string, string> currProps = currData.GetPropertiesInformation();
         Versions versions = dynamicJsonResponse.ToObject<Versions>();
-        if (versions != null && currData1 != null)
+        if (versions != null && currProps != null)
         {
           List<Autodesk.Forge.Model.Version> data = versions.Data;
-          string str1;
-          currData1.TryGetValue("ViewName", out str1);
-          string str2;
-          currData1.TryGetValue(LinkProperties.Version.ToString(), out str2);
+          string strViewName;
+          currProps.TryGetValue(LinkProperties.ViewName.ToString(), out strViewName);
+          string strVersion;
+          currProps.TryGetValue(LinkProperties.Version.ToString(), out strVersion);
           string strDisplayVersion;
-          currData1.TryGetValue(LinkProperties.DisplayVersion.ToString(), out strDisplayVersion);
-          if (!string.IsNullOrWhiteSpace(str1) && !string.IsNullOrWhiteSpace(str2))
+          currProps.TryGetValue(LinkProperties.DisplayVersion.ToString(), out strDisplayVersion);
+          if (!string.IsNullOrWhiteSpace(strViewName) && !string.IsNullOrWhiteSpace(strVersion))
           {
             int nCurrVersion = 0;
-            int.TryParse(str2, out nCurrVersion);
+            int.TryParse(strVersion, out nCurrVersion);
             foreach (Autodesk.Forge.Model.Version version in data)
             {
-              int? versionNumber = version.Attributes.VersionNumber;
-              dynamic obj = JsonConvert.DeserializeObject(version.Attributes.Extension.Data.ToString());
-              int? nThisVersion = versionNumber;
-              
-              int? nThisDisplayVersion = obj.revisionDisplayLabel;
+              int? nThisVersion = version.Attributes.VersionNumber;
+              dynamic extensionData = JsonConvert.DeserializeObject(version.Attributes.Extension.Data.ToString());
+              int? nThisDisplayVersion = extensionData.revisionDisplayLabel;
               if (string.IsNullOrEmpty(strDisplayVersion) || nThisVersion.HasValue && nThisVersion.GetValueOrDefault() > nCurrVersion)
               {
                 string strBase64VersionId = version.Relationships?.Derivatives?.Data?.Id;
@@ -481,11 +479,11 @@ namespace Autodesk.CoordinationModelDB
                             string stringToCompare = Path.GetFileName(derivativeResourceInfo.LocalFileName);
                             if (string.Compare(extension, ".svf", true) == 0 && string.Compare(stringToCompare, fileName, true) == 0)
                             {
-                              Dictionary<string, string> currData1Updated = new Dictionary<string, string>(currData1);
-                              currData1Updated[LinkProperties.Version.ToString()] = nThisVersion.ToString();
-                              currData1Updated[LinkProperties.DisplayVersion.ToString()] = nThisDisplayVersion.HasValue ? nThisDisplayVersion.ToString() : nThisVersion.ToString();
-                              currData1Updated[LinkProperties.VersionUrn.ToString()] = version.Id;
-                              ret = new ExternalDataType(currData.Id, currData.ServerId, currData1Updated);
+                              Dictionary<string, string> updatedProps = new Dictionary<string, string>(currProps);
+                              updatedProps[LinkProperties.Version.ToString()] = nThisVersion.ToString();
+                              updatedProps[LinkProperties.DisplayVersion.ToString()] = nThisDisplayVersion.HasValue ? nThisDisplayVersion.ToString() : nThisVersion.ToString();
+                              updatedProps[LinkProperties.VersionUrn.ToString()] = version.Id;
+                              ret = new ExternalDataType(currData.Id, currData.ServerId, updatedProps);
                               ret.DisplayName = currData.DisplayName;
                               ret.DataSource = ForgeAddresses.ModelDerivativeBasePath?.ToString() + strBase64VersionId + "/manifest/" + derivativeResourceInfo.Urn;
                               break;
@@ -514,14 +512,14 @@ namespace Autodesk.CoordinationModelDB
       ElementId handleTypeId,
       ExternalDataType edt)
     {
-      bool flag = IsLinkLoaded(doc, handleTypeId);
-      ExternalDataTypeStatus externalDataTypeStatus = !flag ? ExternalDataTypeStatus.Unloaded : ExternalDataTypeStatus.Valid;
-      if (flag)
+      bool isLoaded = IsLinkLoaded(doc, handleTypeId);
+      ExternalDataTypeStatus externalDataTypeStatus = !isLoaded ? ExternalDataTypeStatus.Unloaded : ExternalDataTypeStatus.Valid;
+      if (isLoaded)
       {
-        CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(edt, false);
-        if (orSetupNwcDrawing != null)
+        CacheData cacheData = this.GetOrSetupNWCDrawing(edt, false);
+        if (cacheData != null)
         {
-          switch (orSetupNwcDrawing.DrawingStatus)
+          switch (cacheData.DrawingStatus)
           {
             case DrawingCreateStatus.NotFound:
               externalDataTypeStatus = ExternalDataTypeStatus.NotFound;
@@ -537,14 +535,14 @@ namespace Autodesk.CoordinationModelDB
 
     public static bool IsLinkLoaded(Autodesk.Revit.DB.Document doc, ElementId handleTypeId)
     {
-      bool flag = false;
+      bool isLoaded = false;
       if (ElementId.InvalidElementId != handleTypeId)
       {
         Element element = doc.GetElement(handleTypeId);
         if (element != null)
-          flag = element.get_Parameter(BuiltInParameter.RVT_LINK_IS_LOADED).AsInteger() > 0;
+          isLoaded = element.get_Parameter(BuiltInParameter.RVT_LINK_IS_LOADED).AsInteger() > 0;
       }
-      return flag;
+      return isLoaded;
     }
 
     public Guid GetServerId() => Id;
@@ -591,23 +589,23 @@ namespace Autodesk.CoordinationModelDB
       int yCoordMax,
       double pickEps)
     {
-      List<int> intList = new List<int>();
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
-      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+      List<int> objectKeys = new List<int>();
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data, false);
+      if (cacheData != null && cacheData.drawing != null)
       {
-        double num = Math.Max(pickEps * 0.0001, 1E-09);
-        DrawInfo drawInfo = orSetupNwcDrawing.GetDrawInfo(doc, view, instanceId);
+        double pickTolerance = Math.Max(pickEps * 0.0001, DOUBLE_EPS);
+        DrawInfo drawInfo = cacheData.GetDrawInfo(doc, view, instanceId);
         if (drawInfo != null)
         {
-          foreach (ulong lmvId in orSetupNwcDrawing.drawing.Pick(drawInfo.camera, drawInfo.clipRect, drawInfo.clipPlanes, xCoordMin, yCoordMin, xCoordMax, yCoordMax, num))
+          foreach (ulong lmvId in cacheData.drawing.Pick(drawInfo.camera, drawInfo.clipRect, drawInfo.clipPlanes, xCoordMin, yCoordMin, xCoordMax, yCoordMax, pickTolerance))
           {
-            int orAddIdMapping = orSetupNwcDrawing.getOrAddIdMapping(lmvId);
-            if (orAddIdMapping >= 0)
-              intList.Add(orAddIdMapping);
+            int objectKey = cacheData.getOrAddIdMapping(lmvId);
+            if (objectKey >= 0)
+              objectKeys.Add(objectKey);
           }
         }
       }
-      return intList;
+      return objectKeys;
     }
 
     public bool OverrideGraphicsColor(
@@ -618,33 +616,33 @@ namespace Autodesk.CoordinationModelDB
       IList<int> objectKeyIds,
       Autodesk.Revit.DB.Color color)
     {
-      bool flag = false;
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
-      if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
-        return flag;
+      bool hasChanged = false;
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data, false);
+      if (cacheData == null || cacheData.drawing == null)
+        return hasChanged;
       if (objectKeyIds == null || objectKeyIds.Count < 1 || color == null)
-        return flag;
-      if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
-        orSetupNwcDrawing.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
-      Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
-      if (!orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
-        instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
-      ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
-      if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
-        instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
+        return hasChanged;
+      if (cacheData.EDIDocViewObjectColorInfo == null)
+        cacheData.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
+      Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceDrawingInfos = null;
+      if (!cacheData.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceDrawingInfos))
+        instanceDrawingInfos = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
+      ExternalDataInstanceViewDrawingInfo instanceDrawingInfo = null;
+      if (!instanceDrawingInfos.TryGetValue(instanceId, out instanceDrawingInfo))
+        instanceDrawingInfo = new ExternalDataInstanceViewDrawingInfo(instanceId);
       Dictionary<ulong, Autodesk.Revit.DB.Color> nodeIdsToColors = new Dictionary<ulong, Autodesk.Revit.DB.Color>();
       foreach (int objectKeyId in objectKeyIds)
       {
         ulong lmvId;
-        if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
+        if ((lmvId = cacheData.getLmvId(objectKeyId)) > 0UL)
           nodeIdsToColors[lmvId] = color;
       }
-      flag = instanceViewDrawingInfo2.AddObjectColors(view != null ? view.Id : ElementId.InvalidElementId, nodeIdsToColors);
-      instanceViewDrawingInfo1[instanceId] = instanceViewDrawingInfo2;
-      orSetupNwcDrawing.EDIDocViewObjectColorInfo[doc] = instanceViewDrawingInfo1;
-      if (flag)
-        orSetupNwcDrawing.drawing.RegisterMaterialColor(color);
-      return flag;
+      hasChanged = instanceDrawingInfo.AddObjectColors(view != null ? view.Id : ElementId.InvalidElementId, nodeIdsToColors);
+      instanceDrawingInfos[instanceId] = instanceDrawingInfo;
+      cacheData.EDIDocViewObjectColorInfo[doc] = instanceDrawingInfos;
+      if (hasChanged)
+        cacheData.drawing.RegisterMaterialColor(color);
+      return hasChanged;
     }
 
     public bool ResetGraphicsColorOverride(
@@ -654,35 +652,35 @@ namespace Autodesk.CoordinationModelDB
       ElementId instanceId,
       IList<int> objectKeyIds)
     {
-      bool flag = false;
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
-      if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
-        return flag;
-      if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
-        return flag;
-      Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
-      if (orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+      bool hasChanged = false;
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data, false);
+      if (cacheData == null || cacheData.drawing == null)
+        return hasChanged;
+      if (cacheData.EDIDocViewObjectColorInfo == null)
+        return hasChanged;
+      Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceDrawingInfos = null;
+      if (cacheData.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceDrawingInfos))
       {
-        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
-        if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
+        ExternalDataInstanceViewDrawingInfo instanceDrawingInfo = null;
+        if (instanceDrawingInfos.TryGetValue(instanceId, out instanceDrawingInfo))
         {
-          List<ulong> list;
+          List<ulong> lmvIds;
           if (objectKeyIds != null && objectKeyIds.Count > 0)
           {
-            list = new List<ulong>();
+            lmvIds = new List<ulong>();
             foreach (int objectKeyId in objectKeyIds)
             {
               ulong lmvId;
-              if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
-                list.Add(lmvId);
+              if ((lmvId = cacheData.getLmvId(objectKeyId)) > 0UL)
+                lmvIds.Add(lmvId);
             }
           }
           else
-            list = null;
-          flag = instanceViewDrawingInfo2.RemoveObjectColors(view?.Id, list);
+            lmvIds = null;
+          hasChanged = instanceDrawingInfo.RemoveObjectColors(view?.Id, lmvIds);
         }
       }
-      return flag;
+      return hasChanged;
     }
 
     public bool Selected(
@@ -692,63 +690,63 @@ namespace Autodesk.CoordinationModelDB
       ElementId instanceId,
       IList<int> objectKeyIds)
     {
-      bool flag = false;
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
-      if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
-        return flag;
+      bool hasChanged = false;
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data, false);
+      if (cacheData == null || cacheData.drawing == null)
+        return hasChanged;
       if (selected)
       {
         if (objectKeyIds == null || objectKeyIds.Count < 1)
-          return flag;
-        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
-          orSetupNwcDrawing.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
-        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
-        if (!orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
-          instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
-        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
-        if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
-          instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
-        HashSet<ulong> longSet = new HashSet<ulong>();
+          return hasChanged;
+        if (cacheData.EDIDocViewObjectColorInfo == null)
+          cacheData.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceDrawingInfos = null;
+        if (!cacheData.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceDrawingInfos))
+          instanceDrawingInfos = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
+        ExternalDataInstanceViewDrawingInfo instanceDrawingInfo = null;
+        if (!instanceDrawingInfos.TryGetValue(instanceId, out instanceDrawingInfo))
+          instanceDrawingInfo = new ExternalDataInstanceViewDrawingInfo(instanceId);
+        HashSet<ulong> lmvIds = new HashSet<ulong>();
         foreach (int objectKeyId in objectKeyIds)
         {
           ulong lmvId;
-          if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
-            longSet.Add(lmvId);
+          if ((lmvId = cacheData.getLmvId(objectKeyId)) > 0UL)
+            lmvIds.Add(lmvId);
         }
-        flag = instanceViewDrawingInfo2.AddSelectedObjects(longSet);
-        instanceViewDrawingInfo1[instanceId] = instanceViewDrawingInfo2;
-        orSetupNwcDrawing.EDIDocViewObjectColorInfo[doc] = instanceViewDrawingInfo1;
-        if (flag)
-          orSetupNwcDrawing.drawing.RegisterMaterialColor(ColorOptions.GetColorOptions().SelectionColor);
+        hasChanged = instanceDrawingInfo.AddSelectedObjects(lmvIds);
+        instanceDrawingInfos[instanceId] = instanceDrawingInfo;
+        cacheData.EDIDocViewObjectColorInfo[doc] = instanceDrawingInfos;
+        if (hasChanged)
+          cacheData.drawing.RegisterMaterialColor(ColorOptions.GetColorOptions().SelectionColor);
       }
       else
       {
-        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
-          return flag;
-        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
-        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+        if (cacheData.EDIDocViewObjectColorInfo == null)
+          return hasChanged;
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceDrawingInfos = null;
+        if (cacheData.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceDrawingInfos))
         {
-          ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
-          if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
+          ExternalDataInstanceViewDrawingInfo instanceDrawingInfo = null;
+          if (instanceDrawingInfos.TryGetValue(instanceId, out instanceDrawingInfo))
           {
-            HashSet<ulong> longSet;
+            HashSet<ulong> lmvIds;
             if (objectKeyIds != null && objectKeyIds.Count > 0)
             {
-              longSet = new HashSet<ulong>();
+              lmvIds = new HashSet<ulong>();
               foreach (int objectKeyId in objectKeyIds)
               {
                 ulong lmvId;
-                if ((lmvId = orSetupNwcDrawing.getLmvId(objectKeyId)) > 0UL)
-                  longSet.Add(lmvId);
+                if ((lmvId = cacheData.getLmvId(objectKeyId)) > 0UL)
+                  lmvIds.Add(lmvId);
               }
             }
             else
-              longSet = null;
-            flag = instanceViewDrawingInfo2.RemoveSelectedObjects(longSet);
+              lmvIds = null;
+            hasChanged = instanceDrawingInfo.RemoveSelectedObjects(lmvIds);
           }
         }
       }
-      return flag;
+      return hasChanged;
     }
 
     public bool Preselected(
@@ -759,61 +757,57 @@ namespace Autodesk.CoordinationModelDB
       ElementId instanceId,
       int objectKeyId)
     {
-      bool flag = false;
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
-      if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null || view == null || ElementId.InvalidElementId == view.Id)
-        return flag;
+      bool hasChanged = false;
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data, false);
+      if (cacheData == null || cacheData.drawing == null || view == null || ElementId.InvalidElementId == view.Id)
+        return hasChanged;
       if (preselected)
       {
-        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
-          orSetupNwcDrawing.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
-        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
-        if (!orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
-          instanceViewDrawingInfo1 = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
-        ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
-        if (!instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
-          instanceViewDrawingInfo2 = new ExternalDataInstanceViewDrawingInfo(instanceId);
-        ulong lmvId1 = orSetupNwcDrawing.getLmvId(objectKeyId);
-        if (lmvId1 > 0UL)
-          flag = instanceViewDrawingInfo2.AddPreselectedObject(view.Id, lmvId1);
-        instanceViewDrawingInfo1[instanceId] = instanceViewDrawingInfo2;
-        orSetupNwcDrawing.EDIDocViewObjectColorInfo[doc] = instanceViewDrawingInfo1;
-        if (flag)
-          orSetupNwcDrawing.drawing.RegisterMaterialColor(ColorOptions.GetColorOptions().PreselectionColor);
+        if (cacheData.EDIDocViewObjectColorInfo == null)
+          cacheData.EDIDocViewObjectColorInfo = new Dictionary<Autodesk.Revit.DB.Document, Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>>();
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceDrawingInfos = null;
+        if (!cacheData.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceDrawingInfos))
+          instanceDrawingInfos = new Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo>();
+        ExternalDataInstanceViewDrawingInfo instanceDrawingInfo = null;
+        if (!instanceDrawingInfos.TryGetValue(instanceId, out instanceDrawingInfo))
+          instanceDrawingInfo = new ExternalDataInstanceViewDrawingInfo(instanceId);
+        ulong lmvId = cacheData.getLmvId(objectKeyId);
+        if (lmvId > 0UL)
+          hasChanged = instanceDrawingInfo.AddPreselectedObject(view.Id, lmvId);
+        instanceDrawingInfos[instanceId] = instanceDrawingInfo;
+        cacheData.EDIDocViewObjectColorInfo[doc] = instanceDrawingInfos;
+        if (hasChanged)
+          cacheData.drawing.RegisterMaterialColor(ColorOptions.GetColorOptions().PreselectionColor);
       }
       else
       {
-        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo == null)
-          return flag;
-        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
-        if (orSetupNwcDrawing.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+        if (cacheData.EDIDocViewObjectColorInfo == null)
+          return hasChanged;
+        Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceDrawingInfos = null;
+        if (cacheData.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceDrawingInfos))
         {
-          ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
-          if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
+          ExternalDataInstanceViewDrawingInfo instanceDrawingInfo = null;
+          if (instanceDrawingInfos.TryGetValue(instanceId, out instanceDrawingInfo))
           {
-            ulong lmvId = orSetupNwcDrawing.getLmvId(objectKeyId);
+            ulong lmvId = cacheData.getLmvId(objectKeyId);
             if (lmvId > 0UL)
-              flag = instanceViewDrawingInfo2.RemovePreselectedObject(view.Id, lmvId);
+              hasChanged = instanceDrawingInfo.RemovePreselectedObject(view.Id, lmvId);
           }
         }
       }
-      return flag;
+      return hasChanged;
     }
 
     public IList<ExternalDataPropertyInfo> GetAllParameters(ExternalDataType data)
     {
       IList<ExternalDataPropertyInfo> collectedParams = new List<ExternalDataPropertyInfo>();
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data);
-      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data);
+      if (cacheData != null && cacheData.drawing != null)
       {
         Stopwatch stopwatch = null;
         if (this.DumpPerfInJournal)
           stopwatch = Stopwatch.StartNew();
-        NavisworksDrawing.NavisworksDrawing drawing = orSetupNwcDrawing.drawing;
-        string str1 = "en-us";
-        string str2 = Resources.String_NameCategoryTitle;
-        ref IList<ExternalDataPropertyInfo> local = ref collectedParams;
-        drawing.GetAllParametersInfo(str1, str2, out local);
+        cacheData.drawing.GetAllParametersInfo("en-us", Resources.String_NameCategoryTitle, out collectedParams);
         if (stopwatch != null)
         {
           stopwatch.Stop();
@@ -825,8 +819,8 @@ namespace Autodesk.CoordinationModelDB
           string strItemId;
           propertiesInformation.TryGetValue(LinkProperties.ItemId.ToString(), out strItemId);
           string hexStr = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(strItemId)));
-          string str3 = string.Format("params_{0}.txt", hexStr);
-          using (StreamWriter streamWriter = new StreamWriter(str3))
+          string fileName = string.Format("params_{0}.txt", hexStr);
+          using (StreamWriter streamWriter = new StreamWriter(fileName))
           {
             foreach (ExternalDataPropertyInfo collectedParam in collectedParams)
               streamWriter.WriteLine(string.Format("[{0}]_[{1}]_[{2}]_[{3}]", collectedParam.CategoryName, collectedParam.KeyName, collectedParam.CategoryDisplayName, collectedParam.DisplayName));
@@ -839,11 +833,11 @@ namespace Autodesk.CoordinationModelDB
     public IList<ExternalDataPropertyInfo> GetObjectParameters(ExternalDataType data, int objectKey)
     {
       IList<ExternalDataPropertyInfo> collectedParams = new List<ExternalDataPropertyInfo>();
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
-      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data, false);
+      if (cacheData != null && cacheData.drawing != null)
       {
-        ulong lmvId = orSetupNwcDrawing.getLmvId(objectKey);
-        orSetupNwcDrawing.drawing.GetObjectParametersInfo("en-us", lmvId, Resources.String_NameCategoryTitle, ref collectedParams);
+        ulong lmvId = cacheData.getLmvId(objectKey);
+        cacheData.drawing.GetObjectParametersInfo("en-us", lmvId, Resources.String_NameCategoryTitle, ref collectedParams);
       }
       return collectedParams;
     }
@@ -855,11 +849,11 @@ namespace Autodesk.CoordinationModelDB
       string paramInternalName)
     {
       string paramVal = string.Empty;
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
-      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data, false);
+      if (cacheData != null && cacheData.drawing != null)
       {
-        ulong lmvId = orSetupNwcDrawing.getLmvId(objectKey);
-        paramVal = orSetupNwcDrawing.drawing.GetObjectParameterValue(lmvId, paramCategory, paramInternalName);
+        ulong lmvId = cacheData.getLmvId(objectKey);
+        paramVal = cacheData.drawing.GetObjectParameterValue(lmvId, paramCategory, paramInternalName);
       }
       return paramVal;
     }
@@ -867,20 +861,20 @@ namespace Autodesk.CoordinationModelDB
     public string GetExternalObjectId(ExternalDataType data, int objectKey)
     {
       string externalObjectId = string.Empty;
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
-      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
-        externalObjectId = orSetupNwcDrawing.getLmvId(objectKey).ToString();
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data, false);
+      if (cacheData != null && cacheData.drawing != null)
+        externalObjectId = cacheData.getLmvId(objectKey).ToString();
       return externalObjectId;
     }
 
     public string GetExternalObjectOriginalId(ExternalDataType data, int objectKey)
     {
       string objectOriginalId = string.Empty;
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(data, false);
-      if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+      CacheData cacheData = this.GetOrSetupNWCDrawing(data, false);
+      if (cacheData != null && cacheData.drawing != null)
       {
-        ulong lmvId = orSetupNwcDrawing.getLmvId(objectKey);
-        objectOriginalId = orSetupNwcDrawing.drawing.GetObjectExternalId(lmvId);
+        ulong lmvId = cacheData.getLmvId(objectKey);
+        objectOriginalId = cacheData.drawing.GetObjectExternalId(lmvId);
       }
       return objectOriginalId;
     }
@@ -909,16 +903,16 @@ namespace Autodesk.CoordinationModelDB
       CacheData drawingData = this.GetOrSetupNWCDrawing(data);
       if (drawingData == null || drawingData.drawing == null)
         return;
-      IList<string> list = externalObjectIds.Where(x => drawingData.getObjectKey(x) == -1).ToList();
-      if (list.Count <= 0)
+      IList<string> unmappedIds = externalObjectIds.Where(x => drawingData.getObjectKey(x) == -1).ToList();
+      if (unmappedIds.Count <= 0)
         return;
       Stopwatch stopwatch = Stopwatch.StartNew();
       IDictionary<string, ulong> idMapping = new Dictionary<string, ulong>();
-      drawingData.drawing.GetExternalIdsMapping(list.ToList(), out idMapping);
+      drawingData.drawing.GetExternalIdsMapping(unmappedIds.ToList(), out idMapping);
       foreach (KeyValuePair<string, ulong> keyValuePair in idMapping)
         drawingData.getOrAddIdMapping(keyValuePair.Value, keyValuePair.Key);
       stopwatch.Stop();
-      CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to build id mapping for {0} : {1} seconds.", list?.Count, stopwatch.ElapsedMilliseconds / 1000L));
+      CoordinationModelDBApplication.WriteJournalComment(string.Format("BIM360ExternalDataTypeServer: Time to build id mapping for {0} : {1} seconds.", unmappedIds?.Count, stopwatch.ElapsedMilliseconds / 1000L));
     }
 
     public void DataUnloaded(
@@ -934,12 +928,12 @@ namespace Autodesk.CoordinationModelDB
       ExternalDataType curData,
       ExternalDataType newData)
     {
-      bool flag1 = curData.DataSource == newData.DataSource;
+      bool sameDataSource = curData.DataSource == newData.DataSource;
       this.RemoveDataFromCache(doc, curData);
-      bool flag2 = true;
-      if (flag1 && this.UpdateToLatestVersion(doc, handleTypeId, curData))
-        flag2 = false;
-      if (!flag2)
+      bool setupNewData = true;
+      if (sameDataSource && this.UpdateToLatestVersion(doc, handleTypeId, curData))
+        setupNewData = false;
+      if (!setupNewData)
         return;
       this.GetOrSetupNWCDrawing(newData);
     }
@@ -963,14 +957,14 @@ namespace Autodesk.CoordinationModelDB
             CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeOnDocOpened", attributesFromProps, false);
             if (PathUtilities.IsPathRooted(keyValuePair.Value.DataSource))
             {
-              string str;
-              propertiesInformation.TryGetValue(LinkProperties.Path.ToString(), out str);
-              if (!string.IsNullOrEmpty(str) && !PathUtilities.IsPathRooted(str))
+              string strPath;
+              propertiesInformation.TryGetValue(LinkProperties.Path.ToString(), out strPath);
+              if (!string.IsNullOrEmpty(strPath) && !PathUtilities.IsPathRooted(strPath))
               {
-                string fullPath = PathUtilities.MakeAbsolutePathFromDocument(doc, str);
+                string fullPath = PathUtilities.MakeAbsolutePathFromDocument(doc, strPath);
                 if (fullPath != keyValuePair.Value.DataSource)
                 {
-                  keyValuePair.Value.DataSource = PathUtilities.MakeAbsolutePathFromDocument(doc, str);
+                  keyValuePair.Value.DataSource = PathUtilities.MakeAbsolutePathFromDocument(doc, strPath);
                   string fileName = Path.GetFileName(keyValuePair.Value.DataSource);
                   keyValuePair.Value.DisplayName = string.Format("{0}/{1}", keyValuePair.Value.DataSource, fileName);
                   ExternalDataTypeManager.UpdateExternalDataTypeForLink(doc, keyValuePair.Key, keyValuePair.Value);
@@ -999,7 +993,7 @@ namespace Autodesk.CoordinationModelDB
     {
       string path = PathUtilities.MakeAbsolutePathFromDocument(doc, filePath);
       string formattedFileSize = Utilities.GetFormattedFileSize(path);
-      ViewData viewData1 = new ViewData()
+      ViewData viewData = new ViewData()
       {
         CurrentVersion = "-1",
         LatestVersion = "-1",
@@ -1012,7 +1006,7 @@ namespace Autodesk.CoordinationModelDB
         Size = formattedFileSize,
         InstancesCount = 1
       };
-      return viewData1;
+      return viewData;
     }
 
     public void RemoveDataCache()
@@ -1059,7 +1053,7 @@ namespace Autodesk.CoordinationModelDB
       Guid serverId,
       ViewData viewData)
     {
-      ExternalDataType externalDataType1 = null;
+      ExternalDataType externalDataType = null;
       if (viewData != null && !string.IsNullOrEmpty(viewData.ViewFullUrl))
       {
         try
@@ -1067,11 +1061,11 @@ namespace Autodesk.CoordinationModelDB
           Dictionary<string, string> edtProps = new Dictionary<string, string>()
           {
             {
-              "ProjectId",
+              LinkProperties.ProjectId.ToString(),
               viewData.ProjectId ?? ""
             },
             {
-              "ItemId",
+              LinkProperties.ItemId.ToString(),
               viewData.ItemId ?? ""
             },
             {
@@ -1107,22 +1101,22 @@ namespace Autodesk.CoordinationModelDB
               viewData.VersionUrn ?? ""
             }
           };
-          externalDataType1 = new ExternalDataType(Guid.NewGuid(), serverId, edtProps);
-          externalDataType1.DataSource = viewData.ViewFullUrl;
-          string dataSource = GetLinkModelNameDisplayString(viewData.ModelName, viewData.ViewName);
-          externalDataType1.DisplayName = string.Format("{0}/{1}", viewData.FolderChain, dataSource);
-          Autodesk.Revit.DB.Transform identity = viewData.Positioning == 1 ? GetProjectPositionTransform(doc) : Autodesk.Revit.DB.Transform.Identity;
-          externalDataType1.SetInitialTransform(identity);
+          externalDataType = new ExternalDataType(Guid.NewGuid(), serverId, edtProps);
+          externalDataType.DataSource = viewData.ViewFullUrl;
+          string linkModelName = GetLinkModelNameDisplayString(viewData.ModelName, viewData.ViewName);
+          externalDataType.DisplayName = string.Format("{0}/{1}", viewData.FolderChain, linkModelName);
+          Autodesk.Revit.DB.Transform transform = viewData.Positioning == 1 ? GetProjectPositionTransform(doc) : Autodesk.Revit.DB.Transform.Identity;
+          externalDataType.SetInitialTransform(transform);
           Dictionary<string, string> attributesFromProps = ADPUtils.ExtractAttributesFromExternalDataTypeProps(edtProps, doc);
           CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelInstanceCreated", attributesFromProps, false);
         }
         catch (Exception ex)
         {
           doc.Application.WriteJournalComment("BIM360ExternalDataType: " + ex.Message, true);
-          externalDataType1 = null;
+          externalDataType = null;
         }
       }
-      return externalDataType1;
+      return externalDataType;
     }
 
     public static Autodesk.Revit.DB.Transform GetProjectPositionTransform(Autodesk.Revit.DB.Document doc)
@@ -1153,48 +1147,48 @@ namespace Autodesk.CoordinationModelDB
       ExternalDataType externalDataType = ExternalDataTypeManager.GetExternalDataType(doc, element.GetTypeId());
       if (externalDataType == null)
         return;
-      CacheData orSetupNwcDrawing = this.GetOrSetupNWCDrawing(externalDataType, false);
-      if (orSetupNwcDrawing == null || orSetupNwcDrawing.drawing == null)
+      CacheData cacheData = this.GetOrSetupNWCDrawing(externalDataType, false);
+      if (cacheData == null || cacheData.drawing == null)
         return;
-      DrawInfo drawInfo = orSetupNwcDrawing.GetDrawInfo(doc, view, instanceId);
+      DrawInfo drawInfo = cacheData.GetDrawInfo(doc, view, instanceId);
       if (drawInfo == null)
         return;
-      bool flag = !UseNWCEPickForSnapPoints();
+      bool useViewDirections = !UseNWCEPickForSnapPoints();
       Autodesk.Revit.DB.Transform directContextTransform = element.GetDirectContextTransform();
       List<XYZ> snapInputPointLines;
       List<XYZ> snapInputPoints;
-      if (flag)
+      if (useViewDirections)
       {
         Autodesk.Revit.DB.Transform inverse = directContextTransform.Inverse;
-        XYZ refPoint1 = inverse.OfPoint(refPoint);
+        XYZ localRefPoint = inverse.OfPoint(refPoint);
         XYZ zdir = inverse.OfVector(-view.ViewDirection);
         XYZ ydir = inverse.OfVector(view.UpDirection);
         List<Autodesk.Revit.DB.Plane> planes = new List<Autodesk.Revit.DB.Plane>();
         foreach (ClipPlane clipPlane in drawInfo.clipPlanes)
           planes.Add(Autodesk.Revit.DB.Plane.CreateByNormalAndOrigin(clipPlane.Normal, clipPlane.Origin));
-        orSetupNwcDrawing.drawing.GetSnaps(refPoint1, zdir, ydir, planes, out snapInputPointLines, out snapInputPoints);
+        cacheData.drawing.GetSnaps(localRefPoint, zdir, ydir, planes, out snapInputPointLines, out snapInputPoints);
       }
       else
-        orSetupNwcDrawing.drawing.GetSnaps(refPoint, drawInfo.camera, drawInfo.clipRect, drawInfo.clipPlanes, out snapInputPointLines, out snapInputPoints);
-      int count1 = snapInputPointLines.Count;
-      int count2 = snapInputPoints.Count;
-      if (count1 <= 0 && count2 <= 0)
+        cacheData.drawing.GetSnaps(refPoint, drawInfo.camera, drawInfo.clipRect, drawInfo.clipPlanes, out snapInputPointLines, out snapInputPoints);
+      int lineCount = snapInputPointLines.Count;
+      int pointCount = snapInputPoints.Count;
+      if (lineCount <= 0 && pointCount <= 0)
         return;
-      for (int index = 0; index < count1; ++index)
+      for (int index = 0; index < lineCount; ++index)
         snapInputPointLines[index] = directContextTransform.OfPoint(snapInputPointLines[index]);
-      for (int index = 0; index < count2; ++index)
+      for (int index = 0; index < pointCount; ++index)
         snapInputPoints[index] = directContextTransform.OfPoint(snapInputPoints[index]);
-      if (flag)
+      if (useViewDirections)
       {
         BoundingBoxXYZ box = null;
         if (view is Autodesk.Revit.DB.View3D && view.CropBoxActive)
           box = view.CropBox;
         foreach (XYZ xyz in snapInputPoints)
         {
-          bool flag1 = true;
+          bool isInside = true;
           if (box != null && !box.IsPointInside(xyz))
-            flag1 = false;
-          if (flag1)
+            isInside = false;
+          if (isInside)
             snapPoints.Add(xyz);
         }
         snapLines.AddRange(snapInputPointLines);
@@ -1213,7 +1207,7 @@ namespace Autodesk.CoordinationModelDB
       XYZ inPoint,
       out XYZ adjustedPoint)
     {
-      bool flag = false;
+      bool adjusted = false;
       adjustedPoint = new XYZ(inPoint.X, inPoint.Y, inPoint.Z);
       DirectShape element = doc.GetElement(instanceId) as DirectShape;
       if (element != null)
@@ -1226,10 +1220,10 @@ namespace Autodesk.CoordinationModelDB
           ExternalDataType data;
           if (instances.TryGetValue(instanceId, out data))
           {
-            CacheData orSetupNwcDrawing = GetBIM360ExternalDataTypeServer().GetOrSetupNWCDrawing(data, false);
-            if (orSetupNwcDrawing != null && orSetupNwcDrawing.drawing != null)
+            CacheData cacheData = GetBIM360ExternalDataTypeServer().GetOrSetupNWCDrawing(data, false);
+            if (cacheData != null && cacheData.drawing != null)
             {
-              DrawInfo drawInfo = orSetupNwcDrawing.GetDrawInfo(doc, view, instanceId);
+              DrawInfo drawInfo = cacheData.GetDrawInfo(doc, view, instanceId);
               if (drawInfo != null)
                 nwcCamera = drawInfo.camera;
             }
@@ -1241,35 +1235,35 @@ namespace Autodesk.CoordinationModelDB
             nwcTransform.BasisY = nwcCamera.UpDirection;
             nwcTransform.BasisZ = nwcCamera.ViewDirection;
             nwcTransform.BasisX = nwcTransform.BasisZ.CrossProduct(nwcTransform.BasisY);
-            Autodesk.Revit.DB.Transform transform1 = directContextTransform * nwcTransform;
-            Autodesk.Revit.DB.Transform transform2 = new Autodesk.Revit.DB.Transform(directContextTransform);
-            transform2.BasisX = -transform2.BasisX;
-            adjustedPoint = transform1.Inverse.OfPoint(adjustedPoint);
+            Autodesk.Revit.DB.Transform cameraTransform = directContextTransform * nwcTransform;
+            Autodesk.Revit.DB.Transform mirroredTransform = new Autodesk.Revit.DB.Transform(directContextTransform);
+            mirroredTransform.BasisX = -mirroredTransform.BasisX;
+            adjustedPoint = cameraTransform.Inverse.OfPoint(adjustedPoint);
             adjustedPoint = directContextTransform.OfPoint(adjustedPoint);
-            adjustedPoint = transform2.Inverse.OfPoint(adjustedPoint);
-            adjustedPoint = transform1.OfPoint(adjustedPoint);
-            flag = true;
+            adjustedPoint = mirroredTransform.Inverse.OfPoint(adjustedPoint);
+            adjustedPoint = cameraTransform.OfPoint(adjustedPoint);
+            adjusted = true;
           }
         }
       }
-      return flag;
+      return adjusted;
     }
 
     public static bool UseNWCEPickForSnapPoints() => Autodesk.Revit.ApplicationServices.Application.IsDebugModeSet("ExternalDataSnapPointsFromPrimitives") || Autodesk.Revit.ApplicationServices.Application.IsDebugModeSet("ExternalDataSnapPointsFromNWCEPickBox");
 
     public bool ForceReloadCloudLink(string src)
     {
-      bool cloudLink = false;
+      bool reloaded = false;
       CacheData cacheData = this._loadedDrawings.Where(e => string.Compare(src, e.Value.DataSource, true) == 0).Select(e => e.Value).FirstOrDefault();
       if (cacheData != null)
       {
         cacheData.drawing = NavisworksDrawing.NavisworksDrawing.Create(cacheData.DataSource);
         cacheData.DrawingStatus = cacheData.drawing != null ? DrawingCreateStatus.Success : DrawingCreateStatus.Error;
-        cloudLink = cacheData.DrawingStatus == DrawingCreateStatus.Success;
+        reloaded = cacheData.DrawingStatus == DrawingCreateStatus.Success;
       }
       else
         Autodesk.Revit.ApplicationServices.Application.PostInHouseDbgWarn("Why do we try to reload a valid link ?", "John Doe", "2023/04/07");
-      return cloudLink;
+      return reloaded;
     }
 
     public IEnumerable<string> GetMissingCloudLinks() => this._loadedDrawings.Where(e => e.Value.DrawingStatus == DrawingCreateStatus.Error).Select(e => e.Value.DataSource).Where(e => !PathUtilities.IsPathRooted(e));
@@ -1364,12 +1358,12 @@ namespace Autodesk.CoordinationModelDB
           return drawInfo;
         if (this.EDIDocViewObjectColorInfo != null)
         {
-          Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceViewDrawingInfo1 = null;
-          if (this.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceViewDrawingInfo1))
+          Dictionary<ElementId, ExternalDataInstanceViewDrawingInfo> instanceDrawingInfos = null;
+          if (this.EDIDocViewObjectColorInfo.TryGetValue(doc, out instanceDrawingInfos))
           {
-            ExternalDataInstanceViewDrawingInfo instanceViewDrawingInfo2 = null;
-            if (instanceViewDrawingInfo1.TryGetValue(instanceId, out instanceViewDrawingInfo2))
-              drawInfo = instanceViewDrawingInfo2.GetDrawInfo(view.Id);
+            ExternalDataInstanceViewDrawingInfo instanceDrawingInfo = null;
+            if (instanceDrawingInfos.TryGetValue(instanceId, out instanceDrawingInfo))
+              drawInfo = instanceDrawingInfo.GetDrawInfo(view.Id);
           }
         }
         return drawInfo;

@@ -156,7 +156,7 @@ namespace Autodesk.CoordinationModelDB
                     }
                 }
                 // check for matching item ID
-                props.TryGetValue("ItemId", out string currItemId);
+                props.TryGetValue(BIM360ExternalDataTypeServer.LinkProperties.ItemId.ToString(), out string currItemId);
                 if (currItemId != itemId)
                 {
                     continue;
