@@ -22,11 +22,11 @@ namespace Autodesk.CoordinationModelDB
             CoordinationModelDBUpdater dmu = new CoordinationModelDBUpdater(applicationId);
             UpdaterRegistry.RegisterUpdater(dmu, true);
 
-            // Subscribe to changes on the Mesh Part elements.
-            ElementCategoryFilter meshPartFilter
-              = new ElementCategoryFilter((BuiltInCategory)(-2000982));
+            // Subscribe to changes on the coordination model elements.
+            ElementCategoryFilter coordinationModelFilter
+              = new ElementCategoryFilter(BuiltInCategory.OST_Coordination_Model);
 
-            UpdaterRegistry.AddTrigger(dmu.GetUpdaterId(), meshPartFilter,
+            UpdaterRegistry.AddTrigger(dmu.GetUpdaterId(), coordinationModelFilter,
               ChangeType.ConcatenateChangeTypes(Element.GetChangeTypeElementAddition(),
                 Element.GetChangeTypeElementDeletion()));
         }

@@ -320,7 +320,7 @@ namespace Autodesk.CoordinationModelDB
                 {
                     t.Start();
                     // Create a DirectContext3DHandle element
-                    Element handleElement = DirectContext3DDocumentUtils.CreateDirectContext3DHandleType(document, sourceId, CoordinationModelDBApplication.GetApplicationIdString(), new ElementId((BuiltInCategory)(-2000982)));
+                    Element handleElement = DirectContext3DDocumentUtils.CreateDirectContext3DHandleType(document, sourceId, CoordinationModelDBApplication.GetApplicationIdString(), new ElementId(BuiltInCategory.OST_Coordination_Model));
 
                     // Create a NavisworksServer and register it with the DirectContext3D framework.
                     server = NavisworksServer.CreateAndRegisterServer(document, sourceId, handleElement.Id, cache);
@@ -488,7 +488,6 @@ namespace Autodesk.CoordinationModelDB
         /// <param name="displayStyle">The current display style of the view</param>
         public virtual void RenderScene(View view, DisplayStyle displayStyle)
         {
-            ElementId handleId = ElementId.InvalidElementId;
             if (m_navisDrawing != null)
             {
                 m_navisDrawing.RenderScene(displayStyle,null);
@@ -572,7 +571,7 @@ namespace Autodesk.CoordinationModelDB
             // Note: only primitive parameter type can be
             // dynamically changed. Any unknown parameters of 
             // type ParameterType.Invalid can not be changed.
-            Parameter param = handle.get_Parameter(unchecked((BuiltInParameter)(-1154677L)));// DirectContext3DDocumentUtils.PARAM_CPM_IS_LOADED);
+            Parameter param = handle.get_Parameter((BuiltInParameter)(-1154677));// DirectContext3DDocumentUtils.PARAM_CPM_IS_LOADED);
             param.Set(Convert.ToInt32(isLoaded));
         }
 
