@@ -9,13 +9,11 @@ namespace Autodesk.CoordinationModelDB
     public static AdWebServicesBaseUI InstanceUI => AdWebServicesBaseUI.GetInstance();
     public static Authenticator GetInstance()
     {
-      Authenticator res = new Authenticator();
-      return res;
+      return new Authenticator();
     }
     public static string GetToken()
     {
-      string tocken = Instance.GetOAuth2AccessToken();
-      return tocken;
+      return Instance.GetOAuth2AccessToken();
     }
     public static string GetUserId()
     {

@@ -237,10 +237,10 @@ namespace Autodesk.CoordinationModelDB
       long elapsedMilliseconds)
     {
       Dictionary<string, string> attributes = new Dictionary<string, string>();
-      attributes[ADPUtils.GetCoordinationModalAttributeName("DataSource")] = dataSource;
-      attributes[ADPUtils.GetCoordinationModalAttributeName("Status")] = dcs.ToString();
-      attributes[ADPUtils.GetCoordinationModalAttributeName("Guid")] = edtId.ToString();
-      attributes[ADPUtils.GetCoordinationModalAttributeName("ElapsedTime_createNWCDrawing")] = string.Format("{0} seconds.", elapsedMilliseconds / 1000L);
+      attributes[ADPUtils.GetCoordinationModelAttributeName("DataSource")] = dataSource;
+      attributes[ADPUtils.GetCoordinationModelAttributeName("Status")] = dcs.ToString();
+      attributes[ADPUtils.GetCoordinationModelAttributeName("Guid")] = edtId.ToString();
+      attributes[ADPUtils.GetCoordinationModelAttributeName("ElapsedTime_createNWCDrawing")] = string.Format("{0} seconds.", elapsedMilliseconds / 1000L);
       CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeDrawingCreated", attributes, true);
     }
 
@@ -950,10 +950,10 @@ namespace Autodesk.CoordinationModelDB
             IDictionary<string, string> propertiesInformation = keyValuePair.Value.GetPropertiesInformation();
             Dictionary<string, string> attributesFromProps = ADPUtils.ExtractAttributesFromExternalDataTypeProps(propertiesInformation, doc);
             ExternalDataTypeStatus status = GetBIM360ExternalDataTypeServer().GetStatus(doc, keyValuePair.Key, keyValuePair.Value);
-            attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("Status")] = status.ToString();
-            attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("DataSource")] = keyValuePair.Value.DataSource;
-            attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("Guid")] = keyValuePair.Value.Id.ToString();
-            attributesFromProps[ADPUtils.GetCoordinationModalAttributeName("InstancesCount")] = ExternalDataTypeManager.GetInstancesOfExternalDataType(doc, keyValuePair.Value).Count.ToString();
+            attributesFromProps[ADPUtils.GetCoordinationModelAttributeName("Status")] = status.ToString();
+            attributesFromProps[ADPUtils.GetCoordinationModelAttributeName("DataSource")] = keyValuePair.Value.DataSource;
+            attributesFromProps[ADPUtils.GetCoordinationModelAttributeName("Guid")] = keyValuePair.Value.Id.ToString();
+            attributesFromProps[ADPUtils.GetCoordinationModelAttributeName("InstancesCount")] = ExternalDataTypeManager.GetInstancesOfExternalDataType(doc, keyValuePair.Value).Count.ToString();
             CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelTypeOnDocOpened", attributesFromProps, false);
             if (PathUtilities.IsPathRooted(keyValuePair.Value.DataSource))
             {

@@ -1,5 +1,5 @@
 /////////////////////////////////////////////////////////////////////////
-// AddinApplication.cs - deals with application-level stuff for the CoordinationModelDB.
+// CoordinationModelDBApplication.cs - deals with application-level stuff for the CoordinationModelDB.
 /////////////////////////////////////////////////////////////////////////
 using System;
 using System.IO;
@@ -543,7 +543,7 @@ namespace Autodesk.CoordinationModelDB
 
         #endregion Document events
 
-        #region Fiecache
+        #region FileCache
 
         public static FileCache GetFileCache()
         {

@@ -118,9 +118,9 @@ namespace Autodesk.CoordinationModelDB
             if (null == currData) { return val; }
 
             IDictionary<string, string> properties = currData.GetPropertiesInformation();
-            if (properties.TryGetValue(BIM360ExternalDataTypeServer.LinkProperties.Version.ToString(), out string tmp))
+            if (properties.TryGetValue(BIM360ExternalDataTypeServer.LinkProperties.Version.ToString(), out string value))
             {
-                int.TryParse(tmp, out val);
+                int.TryParse(value, out val);
             }
 
             return val;

@@ -110,22 +110,22 @@ namespace Autodesk.CoordinationModelDB
             if (!string.IsNullOrEmpty(modelDir))
             {
                 // Save the current working directory.
-                string tmp = Directory.GetCurrentDirectory();
+                string currentDirectory = Directory.GetCurrentDirectory();
                 // Set the working directory to the directory where the model resides.
                 Directory.SetCurrentDirectory(modelDir);
-                string fullRelativePath;
+                string absolutePath;
                 try
                 {
                     // Combine it with the relative path and normalize the result.
-                    fullRelativePath = Path.GetFullPath(relativePath);
+                    absolutePath = Path.GetFullPath(relativePath);
                 }
                 finally
                 {
                     // Restore the original working directory.
-                    Directory.SetCurrentDirectory(tmp);
+                    Directory.SetCurrentDirectory(currentDirectory);
                 }
 
-                return fullRelativePath;
+                return absolutePath;
             }
             else
             {

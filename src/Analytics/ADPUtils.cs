@@ -5,7 +5,7 @@ namespace Autodesk.CoordinationModelDB.Analytics
 {
   public static class ADPUtils
   {
-    public static string GetCoordinationModalAttributeName(string name) => "CoordinationModel." + name;
+    public static string GetCoordinationModelAttributeName(string name) => "CoordinationModel." + name;
 
     public static Dictionary<string, string> ExtractAttributesFromExternalDataTypeProps(IDictionary<string, string> props, Document doc)
     {
@@ -13,17 +13,17 @@ namespace Autodesk.CoordinationModelDB.Analytics
       if (props != null)
       {
         foreach (KeyValuePair<string, string> prop in props)
-          attributes[GetCoordinationModalAttributeName(prop.Key)] = prop.Value;
+          attributes[GetCoordinationModelAttributeName(prop.Key)] = prop.Value;
       }
-      attributes[GetCoordinationModalAttributeName("Document")] = doc?.PathName ?? string.Empty;
+      attributes[GetCoordinationModelAttributeName("Document")] = doc?.PathName ?? string.Empty;
       return attributes;
     }
 
     public static Dictionary<string, string> ExtractAttributesFromExternalDataType(ExternalDataType data, Document doc)
     {
       Dictionary<string, string> attributes = ExtractAttributesFromExternalDataTypeProps(data.GetPropertiesInformation(), doc);
-      attributes[GetCoordinationModalAttributeName("DataSource")] = data.DataSource;
-      attributes[GetCoordinationModalAttributeName("Guid")] = data.Id.ToString();
+      attributes[GetCoordinationModelAttributeName("DataSource")] = data.DataSource;
+      attributes[GetCoordinationModelAttributeName("Guid")] = data.Id.ToString();
       return attributes;
     }
   }

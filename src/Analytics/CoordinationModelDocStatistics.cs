@@ -22,11 +22,11 @@ namespace Autodesk.CoordinationModelDB.Analytics
       IDictionary<ElementId, ExternalDataType> instances = ExternalDataTypeManager.GetExternalDataTypeInstances(m_document, BIM360ExternalDataTypeServer.Id);
       int localLinks = links.Values.Count(l => l != null && PathUtilities.IsPathRooted(l.DataSource));
       Dictionary<string, string> attributes = new Dictionary<string, string>();
-      attributes[ADPUtils.GetCoordinationModalAttributeName("Document")] = m_document.PathName ?? string.Empty;
-      attributes[ADPUtils.GetCoordinationModalAttributeName("LinksCount")] = links.Count.ToString();
-      attributes[ADPUtils.GetCoordinationModalAttributeName("LocalLinksCount")] = localLinks.ToString();
-      attributes[ADPUtils.GetCoordinationModalAttributeName("CloudLinksCount")] = (links.Count - localLinks).ToString();
-      attributes[ADPUtils.GetCoordinationModalAttributeName("InstancesCount")] = instances.Count.ToString();
+      attributes[ADPUtils.GetCoordinationModelAttributeName("Document")] = m_document.PathName ?? string.Empty;
+      attributes[ADPUtils.GetCoordinationModelAttributeName("LinksCount")] = links.Count.ToString();
+      attributes[ADPUtils.GetCoordinationModelAttributeName("LocalLinksCount")] = localLinks.ToString();
+      attributes[ADPUtils.GetCoordinationModelAttributeName("CloudLinksCount")] = (links.Count - localLinks).ToString();
+      attributes[ADPUtils.GetCoordinationModelAttributeName("InstancesCount")] = instances.Count.ToString();
       CoordinationModelADPAnalytics.Instance.CollectADPData("CoordModelDocStatistics", attributes, false);
     }
   }
