@@ -50,7 +50,7 @@ namespace Autodesk.CoordinationModelDB
 
         // Temporary lists of servers added, deleted or modified.
         private static List<ElementId> s_addedHandleIds = new List<ElementId>();
-        private static List<ElementId> s_deletedHandles = new List<ElementId>();
+        private static List<ElementId> s_deletedHandleIds = new List<ElementId>();
         private static List<Element> s_modifiedHandles = new List<Element>();
 
         /// <summary>
@@ -378,7 +378,7 @@ namespace Autodesk.CoordinationModelDB
                     }
                 }
 
-                foreach (ElementId handleId in s_deletedHandles)
+                foreach (ElementId handleId in s_deletedHandleIds)
                 {
                     NavisworksServer server = NavisworksServerManagement.CreateServerFromHandle(modifiedDocument, modifiedDocument.GetElement(handleId));
                     if (server == null)
@@ -429,7 +429,7 @@ namespace Autodesk.CoordinationModelDB
                 foreach (NavisworksServer server in servers)
                 {
                     if (IsInTransactionGroup(modifiedDocument))
-                        s_deletedHandles.Add(server.HandleId);
+                        s_deletedHandleIds.Add(server.HandleId);
                     else
                         server.DestroyServer();
 
@@ -537,7 +537,7 @@ namespace Autodesk.CoordinationModelDB
 
             //going to clear any possible "undo" information
             s_addedHandleIds.Clear();
-            s_deletedHandles.Clear();
+            s_deletedHandleIds.Clear();
             s_modifiedHandles.Clear();
         }
 
