@@ -16,7 +16,7 @@ using Xunit;
 
 namespace CoordinationModelDB.Tests
 {
-    // Jobs 10, 11 and 12: cloud links, their latest version through Forge, sign-in, and the model browser.
+    // Cloud links, their latest version through Forge, sign-in, and the model browser.
     // Forge is answered by a loopback HTTP server that serves the JSON the test gives it.
     public class CloudTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CoordinationModelDB.Tests
 {
-    // Jobs 2 to 9, 13 and 23: the external data server, as Revit calls it for the local models linked into a document.
+    // The external data server, as Revit calls it for the local models linked into a document.
     public class ExternalDataServerTests
     {
         private static readonly Color s_red = new Color(255, 0, 0);

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CoordinationModelDB.Tests
 {
-    // Job 20: the file cache that keeps private copies of linked files.
+    // The file cache that keeps private copies of linked files.
     public class FileCacheTests : IDisposable
     {
         private readonly string m_folder = Path.Combine(Path.GetTempPath(), "cmdb-cache-" + Guid.NewGuid().ToString("N"));

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace CoordinationModelDB.Tests
 {
-    // Jobs 14-19: the old coordination model path (EnableOldCoordinationModel), from the start through the add-in's servers.
+    // The old coordination model path (EnableOldCoordinationModel), from the start through the add-in's servers.
     public class OldPathTests
     {
         private const string OldPath = "EnableOldCoordinationModel";
@@ -91,7 +91,7 @@ namespace CoordinationModelDB.Tests
             }
         }
 
-        // Job 14: the dialog links a model file beside the saved document; the same file again is refused.
+        // The dialog links a model file beside the saved document; the same file again is refused.
         [Fact]
         public void CreateServerLinksACachedModelWithOneInstanceAndLinkingItTwiceFails()
         {
@@ -129,7 +129,7 @@ namespace CoordinationModelDB.Tests
             });
         }
 
-        // Job 14: shared positioning places the instance by the project position, origin-to-origin leaves it.
+        // Shared positioning places the instance by the project position, origin-to-origin leaves it.
         [Fact]
         public void SharedPositioningMovesAndRotatesTheInstanceByTheProjectPosition()
         {
@@ -147,7 +147,7 @@ namespace CoordinationModelDB.Tests
             });
         }
 
-        // Job 15: reload after the file changed, unload, reload, another instance; unknown paths are refused.
+        // Reload after the file changed, unload, reload, another instance; unknown paths are refused.
         [Fact]
         public void ReloadUnloadAndAnotherInstanceUpdateTheServerHandleAndLinkStatus()
         {
@@ -187,7 +187,7 @@ namespace CoordinationModelDB.Tests
             });
         }
 
-        // Job 15: the dialog's changes: unlisted links go, a changed (here relative) path is kept.
+        // The dialog's changes: unlisted links go, a changed (here relative) path is kept.
         [Fact]
         public void ApplyDialogChangesRemovesUnlistedLinksAndRenamesAChangedPath()
         {
@@ -213,7 +213,7 @@ namespace CoordinationModelDB.Tests
             });
         }
 
-        // Job 16: reopening a saved document rebuilds its servers from the stored handles.
+        // Reopening a saved document rebuilds its servers from the stored handles.
         [Fact]
         public void OpeningASavedDocumentRebuildsItsServersLoadedOrUnloadedAsSaved()
         {
@@ -242,7 +242,7 @@ namespace CoordinationModelDB.Tests
             });
         }
 
-        // Job 16: NavisFileList.ini beside the add-in links its files into a new document, once.
+        // NavisFileList.ini beside the add-in links its files into a new document, once.
         [Fact]
         public void NavisFileListLinksItsFilesIntoANewDocumentAndSkipsMissingOnes()
         {
@@ -280,7 +280,7 @@ namespace CoordinationModelDB.Tests
             }
         }
 
-        // Job 17: handles added, modified and deleted by the host in committed transactions.
+        // Handles added, modified and deleted by the host in committed transactions.
         [Fact]
         public void CommittedHandleChangesCreateReloadUnloadAndDestroyServersAndKeepInstanceCounts()
         {
@@ -318,7 +318,7 @@ namespace CoordinationModelDB.Tests
             });
         }
 
-        // Job 17: a link made and an instance deleted inside a transaction group are undone by its roll-back.
+        // A link made and an instance deleted inside a transaction group are undone by its roll-back.
         [Fact]
         public void RollingBackATransactionGroupRestoresServersAndInstanceCounts()
         {
@@ -351,7 +351,7 @@ namespace CoordinationModelDB.Tests
             });
         }
 
-        // Job 18: the updater warns when the last instance of a link goes, not when the link itself goes.
+        // The updater warns when the last instance of a link goes, not when the link itself goes.
         [Fact]
         public void DeletingTheLastInstancePostsTheWarningButDeletingTheHandleDoesNot()
         {
@@ -371,7 +371,7 @@ namespace CoordinationModelDB.Tests
             });
         }
 
-        // Job 18: a second handle of one file (the type name resolves to it only for a model in the document's folder)
+        // A second handle of one file (the type name resolves to it only for a model in the document's folder)
         // takes over the instances and the server.
         [Fact]
         public void ADuplicateHandleOfAModelInTheDocumentFolderIsMergedIntoOneServer()
@@ -404,7 +404,7 @@ namespace CoordinationModelDB.Tests
             });
         }
 
-        // Job 19: the DirectContext3D server draws and bounds the loaded model and answers for its handle.
+        // The DirectContext3D server draws and bounds the loaded model and answers for its handle.
         [Fact]
         public void RenderSceneDrawsTheLoadedModelAndBoundsAndIdentityFollowTheHandle()
         {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CoordinationModelDB.Tests
 {
-    // Job 21: paths relative to the document; job 22: the configuration helper.
+    // Paths relative to the document; the configuration helper.
     public class PathAndConfigurationTests
     {
         private static Document SavedDocument(RevitSession session, string folder)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CoordinationModelDB.Tests
 {
-    // Job 1: Revit loads the add-in from its manifest, starts and stops it.
+    // Revit loads the add-in from its manifest, starts and stops it.
     public class StartupTests
     {
         private static readonly string[] s_events =
