@@ -589,8 +589,7 @@ namespace Autodesk.CoordinationModelDB
             string root = app.CurrentUsersAddinsDataFolderPath;
             try
             {
-                bool result = Directory.Exists(root);
-                if (result)
+                if (Directory.Exists(root))
                 {
                     System.Security.AccessControl.DirectorySecurity securityRules = Directory.GetAccessControl(root);
                 }

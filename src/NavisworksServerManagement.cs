@@ -223,7 +223,7 @@ namespace Autodesk.CoordinationModelDB
 
             foreach (var navisFilePath in paths)
             {
-                NavisworksServer server = NavisworksServerManagement.CreateServerAndHandle(document, navisFilePath, NavisworksLinkPositionType.OriginToOrigin);
+                NavisworksServerManagement.CreateServerAndHandle(document, navisFilePath, NavisworksLinkPositionType.OriginToOrigin);
             }
         }
 
